@@ -1,0 +1,14 @@
+using System;
+using SeldaraSharePointOnlineEntities.Backup;
+using Microsoft.SharePoint.Client;
+using SeldaraSharePointOnlineEntities.Restore;
+using System.Web.Hosting;
+using Microsoft.SharePoint.Client.Search.Portability;
+using Microsoft.Online.SharePoint.TenantAdministration;
+
+namespace MiraRio
+{
+    internal partial class Restore : IDisposable
+    {
+    }
+}
