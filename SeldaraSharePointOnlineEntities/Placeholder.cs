@@ -1,0 +1,1 @@
+namespace SeldaraSharePointOnlineEntities { internal static class Placeholder { } }

@@ -1,0 +1,1 @@
+namespace System.Management.Automation { internal static class StandInPlaceholder { } }

@@ -1,0 +1,1 @@
+namespace Microsoft.SharePoint.Client { internal static class StandInPlaceholder { } }

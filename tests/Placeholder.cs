@@ -1,0 +1,8 @@
+namespace MiraRio.Tests
+{
+    public class Placeholder
+    {
+        [Xunit.Fact]
+        public void Builds() { }
+    }
+}
