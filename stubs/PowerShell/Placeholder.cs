@@ -1,1 +1,0 @@
-namespace System.Management.Automation { internal static class StandInPlaceholder { } }
