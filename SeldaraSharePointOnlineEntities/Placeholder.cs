@@ -1,1 +1,0 @@
-namespace SeldaraSharePointOnlineEntities { internal static class Placeholder { } }
