@@ -1,5 +1,4 @@
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Tenant;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -513,7 +512,7 @@ namespace MiraRio
                 {
                     // A network failure below the retry limit is swallowed, and the text read so
                     // far, often empty, is returned.
-                    if (utility.RetryAttemptExcedded(ex, query:true))
+                    if (utility.RetryAttemptExcedded(ex, recordError:true))
                     {
                         utility.RecordError(errorMsg + " after the max retry attempt: " + Constants.retryCount, ex.Message, ex.StackTrace, "Err_Web_doc_Rmv", generalExceptionVal);
                         throw;
@@ -556,7 +555,7 @@ namespace MiraRio
             {
                 if (ex is WebException || ex is System.IO.IOException)
                 {
-                    if (utility.RetryAttemptExcedded(ex, query:true))
+                    if (utility.RetryAttemptExcedded(ex, recordError:true))
                     {
                         // Once retries are used up, this overload records the caller's own
                         // resource keys and values instead of the fixed generic key.
@@ -630,7 +629,7 @@ namespace MiraRio
             {
                 if (ex is WebException || ex is System.IO.IOException)
                 {
-                    if (utility.RetryAttemptExcedded(ex, query: true))
+                    if (utility.RetryAttemptExcedded(ex, recordError: true))
                     {
                         utility.RecordError(errorMsg, ex.Message, ex.StackTrace, resourcefileWebExceptionKeys, resourceValues);
                         throw;
@@ -667,7 +666,7 @@ namespace MiraRio
             }
             catch (WebException ex)
             {
-                if (utility.RetryAttemptExcedded(ex, query:true))
+                if (utility.RetryAttemptExcedded(ex, recordError:true))
                     throw;
             }
 
@@ -709,7 +708,7 @@ namespace MiraRio
 				fileInfo.Stream.Close();
 				utility.Success = true;
 			} catch(IOException ex) {
-				if(utility.RetryAttemptExcedded(ex, query: true)) {
+				if(utility.RetryAttemptExcedded(ex, recordError: true)) {
 					Utility.DebugLog("OpenBinaryDirect:: Failed " + serverRelativeUrl + " " + ex.Message + ex.StackTrace, true);
 					throw;
 				}
@@ -717,7 +716,7 @@ namespace MiraRio
 				// This WebException passes query false to the retry check, unlike the IOException
 				// branch above, so network failures here follow the non-query retry rules of the
 				// utility.
-				if(utility.RetryAttemptExcedded(ex, query: false)) {
+				if(utility.RetryAttemptExcedded(ex, recordError: false)) {
 					Utility.DebugLog("OpenBinaryDirect:: Failed " + serverRelativeUrl + " " + ex.Message + ex.StackTrace, true);
 					// When skipErrorFiles is set and retries are used up, the file is reported as
 					// a success with a null byte array, so the caller moves on to the next file
@@ -855,7 +854,7 @@ namespace MiraRio
 
                 // When the failure is retryable and the limit is not reached, an empty path comes
                 // back and the caller is expected to retry.
-                if (utility.RetryAttemptExcedded(ex, query:true))
+                if (utility.RetryAttemptExcedded(ex, recordError:true))
                     throw;
             }
 

@@ -220,7 +220,7 @@ namespace MiraRio
                 string dataTransferThread = GetDataTransferThreadName(backupSetName);
                 return (threadList.FindAll(delegate (Thread p) {
                     return (p.Name == backupThreadName) || (p.Name == dataTransferThread);
-                }) != null);
+                }).Count > 0);
             }
             catch (Exception)
             {

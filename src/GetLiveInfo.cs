@@ -2,9 +2,7 @@ namespace MiraRio
 {
     using SeldaraSharePointOnlineEntities.Live;
     using Microsoft.Online.SharePoint.TenantAdministration;
-    using Microsoft.SharePoint;
     using Microsoft.SharePoint.Client;
-    using Microsoft.SharePoint.Client.Search.Query;
     using System;
     using System.Collections.Generic;
     using System.Linq;

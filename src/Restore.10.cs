@@ -14,7 +14,6 @@ using System.Web;
 using System.IO;
 using System.Xml;
 using System.Xml.Xsl;
-using Microsoft.SharePoint.Client.Search.Query;
 using ContentType = SeldaraSharePointOnlineEntities.Backup.ContentTypeEntity;
 using File = Microsoft.SharePoint.Client.File;
 using Folder = Microsoft.SharePoint.Client.Folder;
@@ -629,6 +628,7 @@ namespace MiraRio
                     if (lstFieldEntity.Length > 0)
                     {
                         var web = ctx.Web;
+                        fieldCollection = web.AvailableFields;
 
                         while (!utility.Success)
                         {

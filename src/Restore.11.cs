@@ -1,7 +1,6 @@
 using System;
 using SeldaraSharePointOnlineEntities.Backup;
 using Microsoft.SharePoint.Client;
-using SeldaraSharePointOnlineEntities.Restore;
 using System.Web.Hosting;
 using Microsoft.SharePoint.Client.Search.Portability;
 using Microsoft.Online.SharePoint.TenantAdministration;

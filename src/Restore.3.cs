@@ -12,7 +12,6 @@ using SeldaraSharePointOnlineEntities.Backup;
 using SeldaraSharePointOnlineEntities.Metadata;
 using System.Management.Automation.Runspaces;
 using System.Management.Automation;
-using Microsoft.SharePoint.Client.Search.Query;
 
 namespace MiraRio
 {

@@ -8,7 +8,6 @@ using SeldaraSharePointOnlineEntities;
 using SeldaraSharePointOnlineEntities.Backup;
 using SeldaraSharePointOnlineEntities.Metadata;
 using MiraRio.Entities;
-using MiraRio.Extentions;
 using System.Linq;
 using Microsoft.SharePoint.Client.Search.Portability;
 using Microsoft.SharePoint.Client.Search.Administration;

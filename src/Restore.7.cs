@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Microsoft.SharePoint.Client;
-using SeldaraSharePointOnlineEntities.OfflineStorage;
 using SeldaraSharePointOnlineEntities.Backup;
 using System.IO;
 using Microsoft.SharePoint.Client.WebParts;

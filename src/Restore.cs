@@ -4,22 +4,16 @@ using System.Linq;
 
 using Microsoft.SharePoint.Client;
 
-using SeldaraSharePointOnlineEntities.BackupRestoreRetry;
 using SeldaraSharePointOnlineEntities.Backup;
 using MetadataContracts = SeldaraSharePointOnlineEntities.Metadata;
 using System.Runtime.CompilerServices;
 using SeldaraSharePointOnlineEntities.Metadata;
 using SeldaraSharePointOnlineEntities;
-using Microsoft.SharePoint.Client.UserProfiles;
 using System.Diagnostics;
 using System.Threading;
 using Microsoft.Online.SharePoint.TenantAdministration;
-using Microsoft.SharePoint.Client.Taxonomy;
 using System.Security;
-using Microsoft.SharePoint.Client.Search.Query;
-using Microsoft.SharePoint.Client.Search.BestBets;
 using SP = Microsoft.SharePoint.Client;
-using T = Microsoft.SharePoint.Client.Taxonomy;
 using System.Collections.Concurrent;
 using Microsoft.SharePoint.Client.WebParts;
 

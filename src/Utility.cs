@@ -1480,5 +1480,32 @@ namespace MiraRio
             }
             return strCaml;
         }
+
+        /// <summary>
+        /// SharePoint list template numbers (List.BaseTemplate). Nested so that it does not hide the
+        /// client ListTemplate class. 113/114 are the galleries, so the two catalogs take the ids of
+        /// the other page libraries (Workspace Pages, Help Library).
+        /// </summary>
+        internal enum ListTemplate
+        {
+            DocumentLibrary = 101,
+            PictureLibrary = 109,
+            SiteTemplateGallery = 111,
+            WebPartGallery = 113,
+            ListTemplateGallery = 114,
+            XmlForm = 115,
+            MasterPageGallery = 116,
+            WebPageLibrary = 119,
+            SolutionGallery = 121,
+            ThemeGallery = 123,
+            Composedlook = 124,
+            DataConnectionLibrary = 130,
+            ListTemplateCatalog = 151,
+            MaintenanceLogs = 175,
+            WebPartCatalog = 212,
+            ReportLibrary = 433,
+            MySiteDocumentLibrary = 700,
+            PublishPages = 850
+        }
     }
 }
