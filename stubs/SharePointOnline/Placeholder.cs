@@ -1,1 +1,0 @@
-namespace Microsoft.SharePoint.Client { internal static class StandInPlaceholder { } }
