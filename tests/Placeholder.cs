@@ -1,8 +1,0 @@
-namespace MiraRio.Tests
-{
-    public class Placeholder
-    {
-        [Xunit.Fact]
-        public void Builds() { }
-    }
-}

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using MiraRio;
+using SeldaraSharePointOnlineEntities.Backup;
+using Xunit;
+
+namespace MiraRio.Tests
+{
+    // The rules the jobs rest on, that need no tenant.
+    public class RuleTests
+    {
+        static FileEntity L(Controller c, string id, string root, int template, params string[] schemas)
+        {
+            return c.GetListFileEntity(new ListEntity
+            {
+                Id = id, Title = root, RootFolderName = root, ParentWebUrl = "/", BaseTemplate = template,
+                Fields = schemas.Select(s => (IFieldEntity)new FieldEntity { FieldName = "f", FieldInternalName = "f", SchemaXML = s }).ToArray()
+            });
+        }
+
+        [Fact]
+        public void SortDependantLists_PutsLookupTargetsAndSpecialLibrariesFirstAndPagesLast()
+        {
+            Controller c = Env.NewController();
+            FileEntity[] input =
+            {
+                L(c, "p1", "SitePages", 119),
+                L(c, "aaaa", "A", 100, "<Field Type=\"Lookup\" List=\"{BBBB}\" />"),
+                L(c, "bbbb", "B", 100),
+                L(c, "cccc", "C", 100, "<Field Type=\"Lookup\" List=\"{dddd}\" />"),
+                L(c, "dddd", "D", 100, "<Field Type=\"Lookup\" List=\"{cccc}\" Required = \"TRUE\" />"),
+                L(c, "d1", "design", 101),
+                L(c, "eeee", "E", 100, "<Field Type=\"Lookup\" List=\"{ffff}\" ReadOnly=\"TRUE\" />", "<Field Type=\"Lookup\" List=\"{9999}\" />"),
+                L(c, "ffff", "F", 100),
+                L(c, "m1", "masterpage", 116),
+                L(c, "p2", "Pages", 850),
+                L(c, "t1", "theme", 123),
+            };
+            FileEntity[] sorted = c.SortDependantLists(input);
+            // theme, masterpage, design first; B (looked up by A) before A; C before D because D's
+            // back-reference to C is required; E keeps its place (read-only lookup, unknown target);
+            // page libraries last in their input order.
+            Assert.Equal(new[] { "theme", "masterpage", "design", "B", "A", "C", "D", "E", "F", "SitePages", "Pages" },
+                sorted.Select(f => c.GetListInfo(f).RootFolderName).ToArray());
+            Assert.Equal("bbbb_B.list", sorted[3].FileName);
+            Assert.Equal(new[] { "BBBB" }, c.GetLookupListIds(input[1]));
+        }
+
+        [Fact]
+        public void CreateIndexFileBytes_SplitsSiteAndListIndexOnTheListsSegment()
+        {
+            Controller c = Env.NewController();
+            MethodInfo create = typeof(Controller).GetMethod("CreateIndexFileBytes", BindingFlags.NonPublic | BindingFlags.Instance);
+            List<IndexFileEntity> entries = new List<IndexFileEntity>
+            {
+                new IndexFileEntity { Url = "/sites/a/Lists/Tasks", Id = "1" },
+                new IndexFileEntity { Url = "/sites/a/Shared Documents", Id = "2" },
+                new IndexFileEntity { Url = "/sites/a/lists/x", Id = "3" },
+                new IndexFileEntity { Url = "/sites/a/MyLists/x", Id = "4" },
+            };
+            create.Invoke(c, new object[] { entries });
+            Assert.Empty(entries);
+            Assert.Equal(new[] { "\\Index.xml", "\\Lists\\Index.xml" }, c.IndexFile.Select(f => f.FileName).ToArray());
+            Assert.Equal(new[] { "2", "3", "4" }, c.GetIndexItemInfo((FileEntity)c.IndexFile[0]).Select(e => e.Id).ToArray());
+            IndexFileEntity list = c.GetIndexItemInfo((FileEntity)c.IndexFile[1]).Single();
+            Assert.Equal("/sites/a/Lists/Tasks", list.Url);
+            // Only a side that received entries gets a file.
+            create.Invoke(c, new object[] { new List<IndexFileEntity> { new IndexFileEntity { Url = "/sites/b", Id = "5" } } });
+            Assert.Equal("\\Index.xml", c.IndexFile.Single().FileName);
+        }
+
+        [Fact]
+        public void MetaInfoParsers_ReadSourceItemIdsAndTime()
+        {
+            Controller c = Env.NewController();
+            string meta = "vti_title|Doc\r\nsource_item_id_Col:SW|5,7_1400000000000\r\nnoseparator\n";
+            Assert.Equal(new[] { "vti_title|Doc", "source_item_id_Col:SW|5,7_1400000000000", "noseparator" }, c.GetMetaInfoKeyValues(meta));
+            Assert.Empty(c.GetMetaInfoKeyValues("  "));
+            Assert.Equal("5,7_1400000000000", c.GetSpecificMetaInfoKeyValue(meta, "ignored", true));
+            Assert.Equal("", c.GetSpecificMetaInfoKeyValue(meta, "source_item_id_Col", false));
+            Assert.Equal("9_1", c.GetSpecificMetaInfoKeyValue("source_item_id_Col|9_1", "x", false));
+            Assert.Equal(new[] { "5", "7" }, c.GetMetaInfoIdColFromTime("5,,7_1400000000000"));
+            Assert.Equal("5,7", c.GetMetaInfoIdStringColFromMeta(meta));
+            Assert.Throws<ArgumentException>(() => c.GetSpecificMetaInfoKeyValue("k|1\nk|2", "k", false));
+        }
+
+        [Fact]
+        public void GetCompleteUrl_JoinsSiteAndServerRelativeUrl()
+        {
+            Controller c = Env.NewController();
+            Assert.Equal("https://contoso.sharepoint.com/sites/a/sub", c.GetCompleteUrl("https://contoso.sharepoint.com/sites/a", "/sites/a/sub"));
+            Assert.Equal("https://contoso.sharepoint.com/sites/b", c.GetCompleteUrl("https://contoso.sharepoint.com", "/sites/b"));
+            Assert.Equal("https://contoso.sharepoint.com/sites/a", c.GetCompleteUrl("https://contoso.sharepoint.com/sites/a/", "/"));
+            Assert.Equal("https://contoso.sharepoint.com/sites/a/sub", c.GetCompleteUrl("https://contoso.sharepoint.com/sites/a/sub/deeper", "/sites/a/sub"));
+            Assert.Equal("https://contoso.sharepoint.com/sites/a/sub", c.GetCompleteUrl("https://contoso.sharepoint.com/sites/a/", "/sites/a/sub"));
+        }
+
+        [Fact]
+        public void UnixTimeStamps_AreLocalMillisecondsSinceTheEpoch()
+        {
+            Controller c = Env.NewController();
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime();
+            Assert.Equal("1000", c.DateTimeToUnixTimeStamp(epoch.AddSeconds(1)));
+            Assert.Equal((1.5).ToString(), c.DateTimeToUnixTimeStamp(epoch.AddTicks(15000)));
+            DateTime back = c.UnixTimeStampToDateTime("1400000000000");
+            Assert.Equal(DateTimeKind.Local, back.Kind);
+            Assert.Equal("1400000000000", c.DateTimeToUnixTimeStamp(back));
+            Assert.Equal(new DateTime(2014, 5, 13, 16, 53, 20, DateTimeKind.Utc), back.ToUniversalTime());
+        }
+
+        [Fact]
+        public void RetryAttemptExcedded_GivesUpAtTheRetryCountAndRecordsOneError()
+        {
+            Env.NewController();
+            int count = Constants.retryCount, wait = Constants.waitTime;
+            try
+            {
+                Constants.retryCount = 3;
+                Constants.waitTime = 1;
+                Utility u = new Utility();
+                u.ResetRetryVariables();
+                Exception ex = null;
+                try { throw new Exception("server busy"); } catch (Exception e) { ex = e; }
+                Assert.False(u.RetryAttemptExcedded(ex));
+                Assert.False(u.RetryAttemptExcedded(ex));
+                Assert.True(u.ErrorNotRecorded());
+                Assert.True(u.RetryAttemptExcedded(ex));
+                string[] messages = u.ReportProgress();
+                Assert.Equal(3, messages.Length);
+                Assert.EndsWith("3", messages[0]);
+                Assert.Equal("server busy", messages[1]);
+                Assert.True(u.RetryAttemptExcedded(ex, false));
+                Assert.True(u.ErrorNotRecorded());
+                u.ResetRetryVariables();
+                Assert.False(u.RetryAttemptExcedded(ex));
+            }
+            finally
+            {
+                Constants.retryCount = count;
+                Constants.waitTime = wait;
+            }
+        }
+    }
+}
