@@ -34,8 +34,17 @@ namespace Microsoft.SharePoint.Client
                 l.Start();
                 listener = l;
                 l.BeginGetContext(Next, null);
+                // The listener speaks plain http only, so requests to the tenant's https hosts are sent as http.
+                string host = new Uri(store.RootUrl).Host;
+                foreach (string h in new[] { host, host.Replace(store.Name + ".", store.Name + "-admin."), host.Replace(store.Name + ".", store.Name + "-my.") })
+                    WebRequest.RegisterPrefix("https://" + h, new PlainHttp());
             }
             catch (Exception) { } // the port is taken, e.g. by another process that serves the same tenant file
+        }
+
+        class PlainHttp : IWebRequestCreate
+        {
+            public WebRequest Create(Uri uri) { return WebRequest.Create(new UriBuilder(uri) { Scheme = "http", Port = -1 }.Uri); }
         }
 
         static void Next(IAsyncResult ar)
@@ -138,7 +147,7 @@ namespace Microsoft.SharePoint.Client
             return TenantStore.FindFile(TenantStore.FindWeb(web.Site, p), p);
         }
 
-        // GetWebPartPage: an HTML preamble, then the page's markup with its web parts in their zones.
+        // GetWebPartPage: an HTML preamble, then the page's web parts (tags with __WebPartId, ZoneID, ID) and its markup.
         // GetWebPart2: the XML of one web part of a page, by its id (storageKey).
         static void WebParts(HttpListenerContext c, WebNode web, XElement call)
         {
@@ -148,13 +157,13 @@ namespace Microsoft.SharePoint.Client
                 var f = Page(web, Arg(call, "documentName") ?? "");
                 if (f == null) { Fault(c, "The file " + Arg(call, "documentName") + " does not exist."); return; }
                 string page = Encoding.UTF8.GetString(f.Content).TrimStart('\uFEFF');
-                var sb = new StringBuilder(page);
-                foreach (var wp in f.WebParts.Where(w => w["Id"] != null && page.IndexOf(w["Id"], StringComparison.OrdinalIgnoreCase) < 0))
+                var sb = new StringBuilder();
+                foreach (var wp in f.WebParts.Where(w => w["Id"] != null && page.IndexOf("__WebPartId=\"{" + w["Id"], StringComparison.OrdinalIgnoreCase) < 0))
                 {
                     string id = new Guid(wp["Id"]).ToString();
                     sb.Append("<WebPartPages:WebPart runat=\"server\" __WebPartId=\"{" + id.ToUpperInvariant() + "}\" ZoneID=\"" + (wp["ZoneId"] ?? "") + "\" ID=\"g_" + id.Replace('-', '_') + "\"></WebPartPages:WebPart>");
                 }
-                SoapReply(c, ns, "GetWebPartPage", "<html><head><title>" + f.Name + "</title></head></html>\n<HasByteOrderMark/>" + sb);
+                SoapReply(c, ns, "GetWebPartPage", "<html><head><title>" + f.Name + "</title></head></html>\n<HasByteOrderMark/>" + sb + page);
             }
             else if (call.Name.LocalName == "GetWebPart2")
             {
