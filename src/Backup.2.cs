@@ -42,6 +42,7 @@ namespace MiraRio
                             run.WaitOne();
                             ContentTypeEntity contentTypeEntity = new ContentTypeEntity();
                             contentTypeEntity.Name = contentType.Name;
+                            contentTypeEntity.SchemaXml = contentType.SchemaXml;
                             contentTypeList.Add(contentTypeEntity);
                         }
                     }
@@ -122,11 +123,13 @@ namespace MiraRio
 
                             GroupEntity groupEntity = new GroupEntity();
                             groupEntity.Id = group.Id.ToString();
+                            groupEntity.Title = group.Title;
 
                             List<IUserEntity> userList = new List<IUserEntity>();
                             foreach (SP.User user in group.Users)
                             {
                                 UserEntity userEntity = new UserEntity();
+                                userEntity.LoginName = user.LoginName;
                                 userList.Add(userEntity);
                             }
                             groupEntity.Users = userList.ToArray();
@@ -478,7 +481,6 @@ namespace MiraRio
                     listItemEntity.FileSystemObjectType = (int)listItem.FileSystemObjectType;
                     listItemEntity.HasUniqueRoleAssignments = listItem.HasUniqueRoleAssignments;
                     listItemEntity.IsDefaultMasterItem = fileRef == ctx.Web.MasterUrl;
-                    listItemEntity.FileLevel = int.MinValue;
                     listItemEntity.RoleAssignments = new RoleAssignmentEntity[0];
                     listItemEntity.Attachments = new AttachmentEntity[0];
 
