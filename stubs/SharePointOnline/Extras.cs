@@ -107,7 +107,7 @@ namespace Microsoft.SharePoint.Client.Utilities
 
 namespace Microsoft.SharePoint.Client.Search.Administration
 {
-    public enum SearchObjectLevel { SPWeb = 0, SPSite = 1, SPSiteSubscription = 2, Ssa = 3 }
+    public enum SearchObjectLevel { SPWeb = 0, SPSite = 1 }
 
     public class SearchObjectOwner : ClientObject
     {
@@ -151,7 +151,6 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
     public class SpoOperation : ClientObject
     {
         internal SpoOperation(ClientRuntimeContext c) : base(c, () => c.Store) { }
-        public bool IsComplete { get { return true; } }
     }
 
     public class SiteCreationProperties
@@ -160,7 +159,6 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
         public string Owner { get; set; }
         public long StorageMaximumLevel { get; set; }
         public string Template { get; set; }
-        public string Title { get; set; }
         public string Url { get; set; }
         public double UserCodeMaximumLevel { get; set; }
     }
@@ -168,7 +166,12 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
     public class SiteProperties : ClientObject
     {
         internal SiteProperties(ClientRuntimeContext c, Func<object> p) : base(c, p) { }
-        internal override void Fill() { Bag["Title"] = ((SiteNode)Node).RootWeb["Title"]; }
+        internal override void Fill()
+        {
+            var s = (SiteNode)Node;
+            Bag["Title"] = s.RootWeb["Title"];
+            if (TenantStore.PathPart(s.Url) == "/") Bag["Url"] = s.Url.TrimEnd('/') + "/";
+        }
         public int CompatibilityLevel { get { return G("CompatibilityLevel", 15); } }
         public string Owner { get { return G("Owner", ""); } }
         public long StorageMaximumLevel { get { return G("StorageMaximumLevel", 26214400L); } }
@@ -217,7 +220,7 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
         public SpoOperation CreateSite(SiteCreationProperties siteCreationProperties)
         {
             var p = siteCreationProperties;
-            string url = p.Url, owner = p.Owner, template = p.Template, title = p.Title;
+            string url = p.Url, owner = p.Owner, template = p.Template, title = "";
             int level = p.CompatibilityLevel; long storage = p.StorageMaximumLevel; double code = p.UserCodeMaximumLevel;
             Ctx.W(() =>
             {

@@ -62,13 +62,11 @@ namespace Microsoft.SharePoint.Client
         {
             var f = F;
             Bag["Name"] = f.Name; Bag["ServerRelativeUrl"] = f.Url; Bag["WelcomePage"] = f.Props["WelcomePage"] ?? "";
-            Bag["ItemCount"] = f.Files().Count() + f.Folders().Count();
         }
         internal override void Apply(string name, object value) { F.Props[name] = ClientRuntimeContext.Str(value); }
         public string Name { get { return G<string>("Name"); } }
         public string ServerRelativeUrl { get { return G<string>("ServerRelativeUrl"); } }
         public string WelcomePage { get { return G<string>("WelcomePage"); } set { S("WelcomePage", value); } }
-        public int ItemCount { get { return G<int>("ItemCount"); } }
         public FileCollection Files { get { return K("Files", () => new FileCollection(Ctx, () => F)); } }
         public FolderCollection Folders { get { return K("Folders", () => new FolderCollection(Ctx, () => F)); } }
         public ListItem ListItemAllFields { get { return K("ListItemAllFields", () => new ListItem(Ctx, () => F.Item) { MayBeNull = true }); } }
@@ -128,8 +126,6 @@ namespace Microsoft.SharePoint.Client
         public string Name { get { return G<string>("Name"); } }
         public string ServerRelativeUrl { get { return G<string>("ServerRelativeUrl"); } }
         public FileLevel Level { get { return G<FileLevel>("Level"); } }
-        public long Length { get { return G<long>("Length"); } }
-        public string UIVersionLabel { get { return G<string>("UIVersionLabel"); } }
         public ListItem ListItemAllFields { get { return K("ListItemAllFields", () => new ListItem(Ctx, () => Fn.Item) { MayBeNull = true }); } }
         public FileVersionCollection Versions { get { return K("Versions", () => new FileVersionCollection(Ctx, () => Fn)); } }
 
@@ -344,7 +340,7 @@ namespace Microsoft.SharePoint.Client
         internal FileCollection(ClientRuntimeContext c, Func<object> p) : base(c, p, n => ((FolderRef)n).Files(), x => new File(c, x)) { }
         public File Add(FileCreationInformation parameters)
         {
-            byte[] data = parameters.Content ?? File.Read(parameters.ContentStream);
+            byte[] data = File.Read(parameters.ContentStream);
             string url = parameters.Url; bool overwrite = parameters.Overwrite;
             FileNode made = null;
             Ctx.W(() =>

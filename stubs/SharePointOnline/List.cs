@@ -29,12 +29,11 @@ namespace Microsoft.SharePoint.Client
                 new XAttribute("EnableMinorVersions", l.Bool("EnableMinorVersions") ? "TRUE" : "FALSE")).ToString(SaveOptions.DisableFormatting);
         }
         public int BaseTemplate { get { return G<int>("BaseTemplate"); } }
-        public BaseType BaseType { get { return G<BaseType>("BaseType"); } }
         public DateTime Created { get { return G<DateTime>("Created"); } }
-        public string Description { get { return G("Description", ""); } set { S("Description", value); } }
-        public bool EnableMinorVersions { get { return G<bool>("EnableMinorVersions"); } set { S("EnableMinorVersions", value); } }
+        public string Description { get { return G("Description", ""); } }
+        public bool EnableMinorVersions { get { return G<bool>("EnableMinorVersions"); } }
         public bool EnableVersioning { get { return G<bool>("EnableVersioning"); } set { S("EnableVersioning", value); } }
-        public bool Hidden { get { return G<bool>("Hidden"); } set { S("Hidden", value); } }
+        public bool Hidden { get { return G<bool>("Hidden"); } }
         public Guid Id { get { return G<Guid>("Id"); } }
         public string ImageUrl { get { return G("ImageUrl", BaseTemplate == 101 ? "/_layouts/15/images/itdl.png?rev=44" : "/_layouts/15/images/itgen.png?rev=44"); } }
         public bool IsCatalog { get { return G<bool>("IsCatalog"); } }
@@ -48,7 +47,6 @@ namespace Microsoft.SharePoint.Client
         public FieldCollection Fields { get { return K("Fields", () => new FieldCollection(Ctx, () => L, n => Lists.AllFields((ListNode)n))); } }
         public Folder RootFolder { get { return K("RootFolder", () => new Folder(Ctx, () => FolderRef.At(L.Web, L.RootUrl))); } }
         public ViewCollection Views { get { return K("Views", () => new ViewCollection(Ctx, () => L.Views)); } }
-        public ContentTypeCollection ContentTypes { get { return K("ContentTypes", () => new ContentTypeCollection(Ctx, () => L, n => ((ListNode)n).ContentTypes)); } }
         public void Update() { }
         public ListItemCollection GetItems(CamlQuery query)
         {
@@ -123,12 +121,10 @@ namespace Microsoft.SharePoint.Client
         {
             ((FieldNode)Node).Schema.SetAttributeValue(name == "Title" ? "DisplayName" : name, ClientRuntimeContext.Str(value));
         }
-        public Guid Id { get { return G<Guid>("Id"); } }
         public string InternalName { get { return G<string>("InternalName"); } }
         public string SchemaXml { get { return G<string>("SchemaXml"); } }
         public string StaticName { get { return G<string>("StaticName"); } }
         public string Title { get { return G<string>("Title"); } set { S("Title", value); } }
-        public string TypeAsString { get { return G<string>("TypeAsString"); } }
         public void Update() { }
     }
 
@@ -150,7 +146,7 @@ namespace Microsoft.SharePoint.Client
                 var web = owner as WebNode; var list = owner as ListNode;
                 var s = XElement.Parse(schemaXml);
                 string display = (string)s.Attribute("DisplayName") ?? (string)s.Attribute("Name") ?? (string)s.Attribute("StaticName");
-                string name = (options & AddFieldOptions.AddFieldInternalNameHint) != 0 ? (string)s.Attribute("Name") ?? (string)s.Attribute("StaticName") : null;
+                string name = (string)s.Attribute("Name") ?? (string)s.Attribute("StaticName");
                 if (string.IsNullOrEmpty(name)) name = Lists.Encode(display);
                 var existing = list != null ? Lists.AllFields(list).Cast<FieldNode>().Select(f => f.Name) : Web.Chain(web).SelectMany(w => w.Fields).Select(f => f.Name);
                 string baseName = name;
@@ -162,7 +158,7 @@ namespace Microsoft.SharePoint.Client
                     throw new ServerException("A duplicate field name \"" + name + "\" was found.", -2130575340);
                 s.SetAttributeValue("ID", id); s.SetAttributeValue("Name", name); s.SetAttributeValue("StaticName", name); s.SetAttributeValue("DisplayName", display);
                 if (s.Attribute("Type") == null) s.SetAttributeValue("Type", "Text");
-                made = new FieldNode { Schema = s };
+                made = TenantStore.Field(s, list ?? (MNode)web);
                 if (list != null)
                 {
                     list.Fields.Add(made);
@@ -184,7 +180,6 @@ namespace Microsoft.SharePoint.Client
         internal override void Fill() { Bag["ServerRelativeUrl"] = ((MNode)Node)["Url"]; }
         public Guid Id { get { return G<Guid>("Id"); } }
         public string ServerRelativeUrl { get { return G<string>("ServerRelativeUrl"); } }
-        public string Title { get { return G<string>("Title"); } }
     }
 
     public class ViewCollection : ClientObjectCollection<View>
@@ -214,22 +209,15 @@ namespace Microsoft.SharePoint.Client
         internal ListTemplateCollection(ClientRuntimeContext c, Func<object> p) : base(c, p, n => Lists.Templates.Concat(((WebNode)n).Root.ListTemplates), x => new ListTemplate(c, x)) { }
     }
 
-    public class ContentTypeId { internal ContentTypeId(string v) { StringValue = v; } public string StringValue { get; private set; } public override string ToString() { return StringValue; } }
-
     public class ContentType : ClientObject
     {
         internal ContentType(ClientRuntimeContext c, Func<object> p) : base(c, p) { }
         internal override void Fill()
         {
             var ct = (ContentTypeNode)Node;
-            Bag["Id"] = new ContentTypeId(ct["ID"]); Bag["StringId"] = ct["ID"];
             Bag["SchemaXml"] = new XElement("ContentType", ct.A.Select(a => new XAttribute(a.Key, a.Value)), new XElement("FieldRefs", ct.FieldRefs)).ToString(SaveOptions.DisableFormatting);
         }
-        public ContentTypeId Id { get { return G<ContentTypeId>("Id"); } }
-        public string StringId { get { return G<string>("StringId"); } }
         public string Name { get { return G<string>("Name"); } }
-        public string Description { get { return G("Description", ""); } }
-        public string Group { get { return G("Group", ""); } }
         public string SchemaXml { get { return G<string>("SchemaXml"); } }
         public FieldLinkCollection FieldLinks { get { return K("FieldLinks", () => new FieldLinkCollection(Ctx, () => Node)); } }
         public void Update(bool updateChildren) { }
@@ -238,8 +226,7 @@ namespace Microsoft.SharePoint.Client
     public class FieldLink : ClientObject
     {
         internal FieldLink(ClientRuntimeContext c, Func<object> p) : base(c, p) { }
-        internal override void Fill() { var x = (XElement)Node; Bag["Name"] = (string)x.Attribute("Name"); Bag["Id"] = (string)x.Attribute("ID"); }
-        public Guid Id { get { return G<Guid>("Id"); } }
+        internal override void Fill() { var x = (XElement)Node; Bag["Name"] = (string)x.Attribute("Name"); }
         public string Name { get { return G<string>("Name"); } }
     }
 
@@ -417,11 +404,11 @@ namespace Microsoft.SharePoint.Client
     public class FieldStringValues : ClientObject
     {
         readonly bool html;
-        Dictionary<string, string> values;
+        readonly Dictionary<string, string> values = new Dictionary<string, string>();
         internal FieldStringValues(ClientRuntimeContext c, Func<object> p, bool html) : base(c, p) { this.html = html; }
-        internal override void Fill() { values = Lists.Texts(Ctx, (ItemNode)Node, html); }
-        public Dictionary<string, string> FieldValues { get { G<object>("FieldValues"); return values; } }
-        public string this[string fieldName] { get { string v; return FieldValues.TryGetValue(fieldName, out v) ? v : null; } }
+        internal override void Fill() { values.Clear(); foreach (var kv in Lists.Texts(Ctx, (ItemNode)Node, html)) values[kv.Key] = kv.Value; }
+        public Dictionary<string, string> FieldValues { get { return values; } }
+        public string this[string fieldName] { get { string v; if (!values.TryGetValue(fieldName, out v)) G<object>(fieldName); return v; } }
     }
 
     // Lists and items: creation, built-in fields, typed values and their text.
@@ -603,7 +590,7 @@ namespace Microsoft.SharePoint.Client
         static FieldUserValue UserValue(WebNode w, int id)
         {
             var u = w.Root.Users.FirstOrDefault(x => x.Int("Id") == id);
-            return new FieldUserValue { LookupId = id, LookupValue = u == null ? "" : u["Title"], Email = u == null ? "" : u["Email"] };
+            return new FieldUserValue { LookupId = id, LookupValue = u == null ? "" : u["Title"] };
         }
         static FieldLookupValue LookupValue(ListNode l, FieldNode f, int id)
         {

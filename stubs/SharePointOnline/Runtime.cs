@@ -89,6 +89,8 @@ namespace Microsoft.SharePoint.Client
                 var cred = Credentials as SharePointOnlineCredentials;
                 if (cred == null) throw new WebException("The remote server returned an error: (401) Unauthorized.", WebExceptionStatus.ProtocolError);
                 cred.Check(Store);
+                if (!Store.IsAdminUrl(url) && Store.ExactWeb(url) == null)
+                    throw new WebException("The remote server returned an error: (403) Forbidden.", WebExceptionStatus.ProtocolError);
                 Changed = false;
                 try
                 {
@@ -355,12 +357,12 @@ namespace Microsoft.SharePoint.Client
         public int ErrorCode { get; private set; }
     }
 
-    public enum AddFieldOptions { DefaultValue = 0, AddToDefaultContentType = 1, AddToNoContentType = 2, AddToAllContentTypes = 4, AddFieldInternalNameHint = 8, AddFieldToDefaultView = 16, AddFieldCheckDisplayName = 32 }
+    public enum AddFieldOptions { DefaultValue = 0, AddFieldToDefaultView = 16 }
     public enum BaseType { None = -1, GenericList = 0, DocumentLibrary = 1, Unused = 2, DiscussionBoard = 3, Survey = 4, Issue = 5 }
     public enum CheckinType { MinorCheckIn = 0, MajorCheckIn = 1, OverwriteCheckIn = 2 }
     public enum FileLevel { Published = 1, Draft = 2, Checkout = 255 }
-    public enum FileSystemObjectType { Invalid = -1, File = 0, Folder = 1, Web = 2 }
-    public enum ListTemplateType { GenericList = 100, DocumentLibrary = 101, Survey = 102, Links = 103, Announcements = 104, Contacts = 105, Events = 106, Tasks = 107, DiscussionBoard = 108, PictureLibrary = 109, WebPageLibrary = 119 }
+    public enum FileSystemObjectType { File = 0, Folder = 1 }
+    public enum ListTemplateType { DiscussionBoard = 108, WebPageLibrary = 119 }
     public enum UserCustomActionRegistrationType { None = 0, List = 1, ContentType = 2, ProgId = 3, FileType = 4 }
     public enum UserCustomActionScope { Unknown = 0, Site = 2, Web = 3, List = 4 }
 
@@ -369,15 +371,15 @@ namespace Microsoft.SharePoint.Client
         public string ViewXml { get; set; }
         public ListItemCollectionPosition ListItemCollectionPosition { get; set; }
     }
-    public class ListItemCollectionPosition { public string PagingInfo { get; set; } }
-    public class WebCreationInformation { public string Description { get; set; } public string Title { get; set; } public string Url { get; set; } public string WebTemplate { get; set; } public int Language { get; set; } public bool UseSamePermissionsAsParentSite { get; set; } }
-    public class FileCreationInformation { public System.IO.Stream ContentStream { get; set; } public byte[] Content { get; set; } public bool Overwrite { get; set; } public string Url { get; set; } }
+    public class ListItemCollectionPosition { internal string PagingInfo; }
+    public class WebCreationInformation { public string Description { get; set; } public string Title { get; set; } public string Url { get; set; } public string WebTemplate { get; set; } }
+    public class FileCreationInformation { public System.IO.Stream ContentStream { get; set; } public bool Overwrite { get; set; } public string Url { get; set; } }
     public class FileSaveBinaryInformation { public byte[] Content { get; set; } public Dictionary<string, object> FieldValues { get; set; } }
     public class ListItemCreationInformation { public string FolderUrl { get; set; } public string LeafName { get; set; } public FileSystemObjectType UnderlyingObjectType { get; set; } }
     public class AttachmentCreationInformation { public System.IO.Stream ContentStream { get; set; } public string FileName { get; set; } }
     public class NavigationNodeCreationInformation { public bool AsLastNode { get; set; } public bool IsExternal { get; set; } public string Title { get; set; } public string Url { get; set; } }
-    public class FieldLookupValue { public int LookupId { get; set; } public string LookupValue { get; internal set; } }
-    public class FieldUserValue : FieldLookupValue { public string Email { get; internal set; } }
+    public class FieldLookupValue { public int LookupId { get; set; } internal string LookupValue; }
+    public class FieldUserValue : FieldLookupValue { }
     public class FileInformation { internal FileInformation(System.IO.Stream s) { Stream = s; } public System.IO.Stream Stream { get; private set; } }
     public class BasePermissions { }
 }

@@ -311,7 +311,7 @@ namespace Microsoft.SharePoint.Client
                     case "Group": { var g = Node<GroupNode>(x); g.Members.AddRange(x.Elements("Member").Select(m => (string)m.Attribute("LoginName"))); w.Groups.Add(g); break; }
                     case "RoleDefinition": w.RoleDefs.Add(Node<MNode>(x)); break;
                     case "RoleAssignment": w.Roles.Add(ReadRole(x)); break;
-                    case "Field": w.Fields.Add(new FieldNode { Schema = new XElement(x) }); break;
+                    case "Field": w.Fields.Add(Field(x, w)); break;
                     case "ContentType": w.ContentTypes.Add(ReadCt(x)); break;
                     case "Feature": w.Features.Add(Node<MNode>(x)); break;
                     case "CustomAction": w.CustomActions.Add(Node<MNode>(x)); break;
@@ -324,6 +324,13 @@ namespace Microsoft.SharePoint.Client
                 }
             }
             return w;
+        }
+        // A field schema; SourceID names the web (site column) or list that made it, as SharePoint writes it.
+        internal static FieldNode Field(XElement x, MNode owner)
+        {
+            var e = new XElement(x);
+            if (e.Attribute("SourceID") == null) e.SetAttributeValue("SourceID", "{" + owner["Id"] + "}");
+            return new FieldNode { Schema = e };
         }
         static RoleAssignmentNode ReadRole(XElement x)
         {
@@ -348,7 +355,7 @@ namespace Microsoft.SharePoint.Client
             {
                 switch (c.Name.LocalName)
                 {
-                    case "Field": l.Fields.Add(new FieldNode { Schema = new XElement(c) }); break;
+                    case "Field": l.Fields.Add(Field(c, l)); break;
                     case "View": { var v = Node<MNode>(c); Gen(v, "Id"); l.Views.Add(v); break; }
                     case "ContentType": l.ContentTypes.Add(ReadCt(c)); break;
                     case "RoleAssignment": l.Roles.Add(ReadRole(c)); break;

@@ -34,6 +34,7 @@ namespace Microsoft.SharePoint.Client
             var w = W;
             Bag["Url"] = w.AbsoluteUrl;
             Bag["HasUniqueRoleAssignments"] = w.Parent == null || w.Unique;
+            RegionalSettings.LoadNow(); RegionalSettings.TimeZone.LoadNow();
             Bag["LastItemModifiedDate"] = w.Lists.Select(l => l["LastItemModifiedDate"] ?? l["Created"]).Concat(new[] { w["LastItemModifiedDate"], w["Created"] })
                 .Where(x => x != null).Select(x => (DateTime)ClientRuntimeContext.Conv(x, typeof(DateTime))).DefaultIfEmpty().Max();
         }
@@ -149,7 +150,6 @@ namespace Microsoft.SharePoint.Client
         internal WebInformation(ClientRuntimeContext c, Func<object> p) : base(c, p) { MayBeNull = true; }
         public Guid Id { get { return G<Guid>("Id"); } }
         public string ServerRelativeUrl { get { return G<string>("ServerRelativeUrl"); } }
-        public string Title { get { return G<string>("Title"); } }
     }
 
     public class RegionalSettings : ClientObject
@@ -164,7 +164,6 @@ namespace Microsoft.SharePoint.Client
         internal TimeZone(ClientRuntimeContext c, Func<object> p) : base(c, p) { }
         internal override void Fill() { var r = (MNode)Node; Bag["Description"] = r["TimeZone"] ?? "UTC"; Bag["Id"] = r["TimeZoneId"] ?? "0"; }
         public string Description { get { return G<string>("Description"); } }
-        public int Id { get { return G<int>("Id"); } }
         internal static TimeZoneInfo Find(string description)
         {
             string d = (description ?? "UTC").Replace(" and ", " & ");
@@ -187,10 +186,10 @@ namespace Microsoft.SharePoint.Client
     {
         internal PropertyValues(ClientRuntimeContext c, Func<object> p) : base(c, p) { }
         internal override void Fill() { Bag.Clear(); foreach (var kv in (Dictionary<string, string>)Node) Bag[kv.Key] = kv.Value; }
-        public Dictionary<string, object> FieldValues { get { G<object>("-"); return Bag; } }
+        public Dictionary<string, object> FieldValues { get { return Bag ?? (Bag = new Dictionary<string, object>()); } }
         public object this[string propertyName]
         {
-            get { G<object>("-"); object v; return Bag.TryGetValue(propertyName, out v) ? v : null; }
+            get { object v; if (Bag == null || !Bag.TryGetValue(propertyName, out v)) v = G<object>(propertyName); return v; }
             set { S(propertyName, value); }
         }
         internal override void Apply(string name, object value) { ((Dictionary<string, string>)Node)[name] = ClientRuntimeContext.Str(value); }
@@ -237,7 +236,7 @@ namespace Microsoft.SharePoint.Client
         public bool IsDocLib { get { return G<bool>("IsDocLib"); } }
         public bool IsExternal { get { return G<bool>("IsExternal"); } }
         public bool IsVisible { get { return G("IsVisible", true); } }
-        public string Title { get { return G<string>("Title"); } set { S("Title", value); } }
+        public string Title { get { return G<string>("Title"); } }
         public string Url { get { return G<string>("Url"); } set { S("Url", value); } }
         public void Update() { }
         public void DeleteObject() { Ctx.W(() => ((List<NavNode>)owner.Node).Remove(Nn)); }
@@ -332,7 +331,6 @@ namespace Microsoft.SharePoint.Client
     public class Group : Principal
     {
         internal Group(ClientRuntimeContext c, Func<object> p, bool mayBeNull = false) : base(c, p) { MayBeNull = mayBeNull; }
-        public string Description { get { return G("Description", ""); } }
         public UserCollection Users
         {
             get { return K("Users", () => new UserCollection(Ctx, () => Node, n => { var g = (GroupNode)n; var root = Ctx.Store.Sites.Select(x => x.RootWeb).First(r => r.Groups.Contains(g)); return g.Members.Select(m => TenantStore.FindUser(root, m)).Where(u => u != null); })); }
@@ -421,6 +419,7 @@ namespace Microsoft.SharePoint.Client
         }
         public RoleAssignment Add(Principal principal, RoleDefinitionBindingCollection roleBindings)
         {
+            if (principal == null) throw new ArgumentNullException("principal");
             var bindings = (roleBindings.Local ?? new List<RoleDefinition>()).ToList();
             RoleAssignmentNode made = null;
             var web = new Owned();
@@ -457,8 +456,13 @@ namespace Microsoft.SharePoint.Client
         {
             var u = TenantStore.FindUser(web, login);
             if (u != null) return u;
+            var g = web.Root.Groups.FirstOrDefault(x => string.Equals(x["Title"], login, StringComparison.OrdinalIgnoreCase));
+            if (g != null) return g;
             var store = ctx.Store;
-            var a = store.FindAccount(login);
+            var byName = web.Root.Users.Where(x => string.Equals(x["Title"], login, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (byName.Count == 1) return byName[0];
+            var a = store.FindAccount(login) ?? store.Accounts.SingleOrDefault(x => string.Equals(x["DisplayName"], login, StringComparison.OrdinalIgnoreCase) || string.Equals(x["Email"], login, StringComparison.OrdinalIgnoreCase));
+            if (a != null && (u = TenantStore.FindUser(web, a.Login)) != null) return u;
             bool claim = (login ?? "").StartsWith("c:0");
             if (a == null && !claim) throw new ServerException("The specified user " + login + " could not be found.", -2146232832);
             u = new MNode();
@@ -487,8 +491,17 @@ namespace Microsoft.SharePoint.Client
             w["WebTemplate"] = (template ?? "STS").Split('#')[0]; w["Configuration"] = (template ?? "STS#0").Contains("#") ? template.Split('#')[1] : "0";
             w["Id"] = Guid.NewGuid().ToString(); w["Created"] = ClientRuntimeContext.Str(DateTime.UtcNow); w["Language"] = "1033";
             if (parent == null) { TenantStore.DefaultRoles(w); w.Unique = true; }
-            var docs = Lists.NewList(w, "Documents", "Shared Documents", 101, "");
-            w.Lists.Add(docs);
+            w.Lists.Add(Lists.NewList(w, "Documents", "Shared Documents", 101, ""));
+            var design = Lists.NewList(w, "Composed Looks", "_catalogs/design", 124, "");
+            design["Hidden"] = design["IsCatalog"] = "true";
+            foreach (var f in new[] { "MasterPageUrl", "ThemeUrl", "ImageUrl", "FontSchemeUrl" })
+                design.Fields.Add(TenantStore.Field(new System.Xml.Linq.XElement("Field", new System.Xml.Linq.XAttribute("Name", f), new System.Xml.Linq.XAttribute("DisplayName", f), new System.Xml.Linq.XAttribute("Type", "URL")), design));
+            w.Lists.Add(design);
+            var office = new ItemNode { List = design };
+            office["ID"] = "1"; office["Title"] = "Office"; office["UniqueId"] = Guid.NewGuid().ToString(); office["FileDirRef"] = design.RootUrl; office["FileLeafRef"] = "1_.000"; office["FSObjType"] = "0";
+            office["Created"] = office["Modified"] = w["Created"]; office["MasterPageUrl"] = "/_catalogs/masterpage/seattle.master, /_catalogs/masterpage/seattle.master";
+            office["ThemeUrl"] = "/_catalogs/theme/15/palette011.spcolor, /_catalogs/theme/15/palette011.spcolor"; office["FontSchemeUrl"] = "/_catalogs/theme/15/SharePointPersonality.spfont, /_catalogs/theme/15/SharePointPersonality.spfont";
+            design.Items.Add(office); design["LastItemId"] = "1";
             return w;
         }
     }
