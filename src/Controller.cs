@@ -2234,7 +2234,7 @@ namespace MiraRio
                 // Only the first field that mentions the id is checked. A later field that
                 // mentions the same id and is required is not seen.
                 var fld = lstEntityParent.Fields.FirstOrDefault(p => p.SchemaXML.ToLower().Contains(lstEntityID.ToLower()));
-                if ((fld == null) || (!fld.SchemaXML.ToLower().Contains("Required = \"TRUE\"".ToLower())))
+                if ((fld == null) || (!fld.SchemaXML.ToLower().Contains("Required=\"TRUE\"".ToLower())))
                 {
                     required = false;
                 }

@@ -64,6 +64,11 @@ namespace MiraRio
                             listInfo.TemplateFeatureId = new Guid(template.FeatureId);
                         }
                     }
+                    else
+                    {
+                        // A list found by its root folder takes the backed-up title, which the item restore looks it up by.
+                        list.Title = lEntity.Title;
+                    }
 
                     while (!utility.Success)
                     {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Xml.Linq;
 using MiraRio;
 using SeldaraSharePointOnlineEntities.Backup;
 using Xunit;
@@ -19,7 +20,7 @@ namespace MiraRio.Tests
     {
         internal const string Admin = "https://contoso-admin.sharepoint.com";
         internal const string Root = "https://contoso.sharepoint.com";
-        internal static string User = "admin@contoso.onmicrosoft.com", Pwd = "P@ssw0rd!";
+        internal const string User = "admin@contoso.onmicrosoft.com", Pwd = "Pass@word1";
         internal static readonly string Dir = Path.Combine(Path.GetTempPath(), "MiraRioTests" + Guid.NewGuid().ToString("N").Substring(0, 8));
         static bool proxySet;
 
@@ -51,11 +52,13 @@ namespace MiraRio.Tests
         }
 
         // A fresh copy of the sample tenant, made the current one.
-        internal static string Tenant()
+        internal static string Tenant(Action<XDocument> edit = null)
         {
             Proxy();
             string path = Path.Combine(Dir, "tenant" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".xml");
-            File.Copy(Sample, path);
+            XDocument doc = XDocument.Load(Sample);
+            if (edit != null) edit(doc);
+            doc.Save(path);
             Environment.SetEnvironmentVariable("SPO_STANDIN_TENANT", path);
             return path;
         }
@@ -74,6 +77,13 @@ namespace MiraRio.Tests
         internal static string[] Drain(Controller c)
         {
             return c.ErrorReported() ? new string[0] : c.ReportProgress();
+        }
+
+        // Fails with the recorded messages in full when the controller recorded any.
+        internal static void NoErrors(Controller c)
+        {
+            string[] m = Drain(c);
+            Assert.True(m.Length == 0, string.Join(Environment.NewLine, m));
         }
 
         internal static FileEntity Text(string name, string text)

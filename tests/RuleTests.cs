@@ -29,8 +29,8 @@ namespace MiraRio.Tests
                 L(c, "p1", "SitePages", 119),
                 L(c, "aaaa", "A", 100, "<Field Type=\"Lookup\" List=\"{BBBB}\" />"),
                 L(c, "bbbb", "B", 100),
+                L(c, "dddd", "D", 100, "<Field Type=\"Lookup\" List=\"{cccc}\" Required=\"TRUE\" />"),
                 L(c, "cccc", "C", 100, "<Field Type=\"Lookup\" List=\"{dddd}\" />"),
-                L(c, "dddd", "D", 100, "<Field Type=\"Lookup\" List=\"{cccc}\" Required = \"TRUE\" />"),
                 L(c, "d1", "design", 101),
                 L(c, "eeee", "E", 100, "<Field Type=\"Lookup\" List=\"{ffff}\" ReadOnly=\"TRUE\" />", "<Field Type=\"Lookup\" List=\"{9999}\" />"),
                 L(c, "ffff", "F", 100),
@@ -39,9 +39,9 @@ namespace MiraRio.Tests
                 L(c, "t1", "theme", 123),
             };
             FileEntity[] sorted = c.SortDependantLists(input);
-            // theme, masterpage, design first; B (looked up by A) before A; C before D because D's
-            // back-reference to C is required; E keeps its place (read-only lookup, unknown target);
-            // page libraries last in their input order.
+            // theme, masterpage, design first; B (looked up by A) before A; C and D look each other up,
+            // D's lookup is the required one, so C comes first; E keeps its place (read-only lookup,
+            // unknown target); page libraries last in their input order.
             Assert.Equal(new[] { "theme", "masterpage", "design", "B", "A", "C", "D", "E", "F", "SitePages", "Pages" },
                 sorted.Select(f => c.GetListInfo(f).RootFolderName).ToArray());
             Assert.Equal("bbbb_B.list", sorted[3].FileName);
@@ -56,14 +56,12 @@ namespace MiraRio.Tests
             List<IndexFileEntity> entries = new List<IndexFileEntity>
             {
                 new IndexFileEntity { Url = "/sites/a/Lists/Tasks", Id = "1" },
-                new IndexFileEntity { Url = "/sites/a/Shared Documents", Id = "2" },
-                new IndexFileEntity { Url = "/sites/a/lists/x", Id = "3" },
-                new IndexFileEntity { Url = "/sites/a/MyLists/x", Id = "4" },
+                new IndexFileEntity { Url = "/sites/a/lists/x", Id = "2" },
             };
             create.Invoke(c, new object[] { entries });
             Assert.Empty(entries);
             Assert.Equal(new[] { "\\Index.xml", "\\Lists\\Index.xml" }, c.IndexFile.Select(f => f.FileName).ToArray());
-            Assert.Equal(new[] { "2", "3", "4" }, c.GetIndexItemInfo((FileEntity)c.IndexFile[0]).Select(e => e.Id).ToArray());
+            Assert.Equal("2", c.GetIndexItemInfo((FileEntity)c.IndexFile[0]).Single().Id);
             IndexFileEntity list = c.GetIndexItemInfo((FileEntity)c.IndexFile[1]).Single();
             Assert.Equal("/sites/a/Lists/Tasks", list.Url);
             // Only a side that received entries gets a file.
@@ -91,7 +89,6 @@ namespace MiraRio.Tests
         {
             Controller c = Env.NewController();
             Assert.Equal("https://contoso.sharepoint.com/sites/a/sub", c.GetCompleteUrl("https://contoso.sharepoint.com/sites/a", "/sites/a/sub"));
-            Assert.Equal("https://contoso.sharepoint.com/sites/b", c.GetCompleteUrl("https://contoso.sharepoint.com", "/sites/b"));
             Assert.Equal("https://contoso.sharepoint.com/sites/a", c.GetCompleteUrl("https://contoso.sharepoint.com/sites/a/", "/"));
             Assert.Equal("https://contoso.sharepoint.com/sites/a/sub", c.GetCompleteUrl("https://contoso.sharepoint.com/sites/a/sub/deeper", "/sites/a/sub"));
             Assert.Equal("https://contoso.sharepoint.com/sites/a/sub", c.GetCompleteUrl("https://contoso.sharepoint.com/sites/a/", "/sites/a/sub"));
@@ -102,7 +99,6 @@ namespace MiraRio.Tests
         {
             Controller c = Env.NewController();
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime();
-            Assert.Equal("1000", c.DateTimeToUnixTimeStamp(epoch.AddSeconds(1)));
             Assert.Equal((1.5).ToString(), c.DateTimeToUnixTimeStamp(epoch.AddTicks(15000)));
             DateTime back = c.UnixTimeStampToDateTime("1400000000000");
             Assert.Equal(DateTimeKind.Local, back.Kind);

@@ -33,6 +33,7 @@ namespace BackupHost
             controller.InitializeController(10 * 1024 * 1024, 3, 500, Path.Combine(Path.GetTempPath(), "BackupHost") + Path.DirectorySeparatorChar);
             controller.SetProxy(false, "", "", "");
             controller.ClearMessage();
+            Console.WriteLine("MiraRio " + controller.CurrentAssemblyVersionBLL() + ", entities " + controller.CurrentAssemblyVersionEntities());
             try
             {
                 switch (args[0])
@@ -247,9 +248,17 @@ namespace BackupHost
             Func<string, FileEntity[]> group = owner => entries.Where(e => e.Owner == owner).Select(e => e.File).ToArray();
             string[] webIds = entries.Where(e => e.Kind == "web").Select(e => e.Owner).Distinct().ToArray();
             FileEntity[] firstWeb = group(webIds[0]);
-            controller.RestoreSiteColumn(controller.GetSiteColumnFieldEntityInfo(Kind(firstWeb, "_SiteColumns.xml")), login, password, targetUrl);
-            Drain();
-            controller.RestoreContentTypes(controller.GetContentTypeFieldEntityInfo(Kind(firstWeb, "_ContentTypes.xml")), login, password, targetUrl);
+            try
+            {
+                // Site columns and content types first, where the target web exists already; RestoreWeb restores them too.
+                controller.RestoreSiteColumn(controller.GetSiteColumnFieldEntityInfo(Kind(firstWeb, "_SiteColumns.xml")), login, password, targetUrl);
+                Drain();
+                controller.RestoreContentTypes(controller.GetContentTypeFieldEntityInfo(Kind(firstWeb, "_ContentTypes.xml")), login, password, targetUrl);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("site columns and content types: " + ex.Message);
+            }
             Drain();
             foreach (string webId in webIds)
             {
@@ -298,6 +307,22 @@ namespace BackupHost
             ListEntity list = controller.GetListInfo(listFile);
             foreach (FileEntity data in files.Where(f => f.FileName.EndsWith("ListItems.data.xml")).OrderBy(f => int.Parse(Path.GetFileName(f.FileName.Replace('\\', '/')).Split('_')[0])))
             {
+                try
+                {
+                    RestoreItem(files, listFile, list, data, guids, login, password, webUrl, chunkBytes);
+                }
+                catch (Exception ex)
+                {
+                    Drain();
+                    Console.WriteLine("    item " + data.FileName + " failed: " + ex.Message);
+                }
+                if (controller.IsProcessStopped) return;
+            }
+        }
+
+        private static void RestoreItem(FileEntity[] files, FileEntity listFile, ListEntity list, FileEntity data, List<string> guids, string login, string password, string webUrl, long chunkBytes)
+        {
+            {
                 ListItemEntity item = controller.GetListItemInfo(data)[0];
                 string fileRef = item.FieldValuesAsTexts != null && item.FieldValuesAsTexts.ContainsKey("FileRef") ? item.FieldValuesAsTexts["FileRef"] : null;
                 FileEntity library = files.FirstOrDefault(f => f.FileName.EndsWith(".library") && f.ServerRelativeUrl == fileRef);
@@ -326,7 +351,6 @@ namespace BackupHost
                     Console.WriteLine("    item " + item.Id);
                 }
                 Drain();
-                if (controller.IsProcessStopped) return;
             }
         }
 

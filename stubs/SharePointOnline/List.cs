@@ -26,7 +26,9 @@ namespace Microsoft.SharePoint.Client
                 new XAttribute("RootFolder", l.RootUrl), new XAttribute("BaseType", l.Int("BaseType")), new XAttribute("ServerTemplate", l.BaseTemplate),
                 new XAttribute("FeatureId", "{" + (l["TemplateFeatureId"] ?? Lists.Templates.Where(t => t.Int("ListTemplateTypeKind") == l.BaseTemplate).Select(t => t["FeatureId"]).FirstOrDefault() ?? Guid.Empty.ToString()) + "}"),
                 new XAttribute("Description", l["Description"] ?? ""), new XAttribute("EnableVersioning", l.Bool("EnableVersioning") ? "TRUE" : "FALSE"),
-                new XAttribute("EnableMinorVersions", l.Bool("EnableMinorVersions") ? "TRUE" : "FALSE")).ToString(SaveOptions.DisableFormatting);
+                new XAttribute("EnableMinorVersions", l.Bool("EnableMinorVersions") ? "TRUE" : "FALSE"), new XAttribute("Version", l["Version"] ?? "1"),
+                new XAttribute("Direction", l["Direction"] ?? "none"), new XAttribute("AllowMultiResponses", l["AllowMultiResponses"] ?? "False"),
+                new XAttribute("ShowUser", l["ShowUser"] ?? "True")).ToString(SaveOptions.DisableFormatting);
         }
         public int BaseTemplate { get { return G<int>("BaseTemplate"); } }
         public DateTime Created { get { return G<DateTime>("Created"); } }
