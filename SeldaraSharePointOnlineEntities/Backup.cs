@@ -550,44 +550,14 @@ namespace SeldaraSharePointOnlineEntities.Backup
         }
     }
 
-    public class TopNavigationEntity : IXmlEntity
+    // A top bar or quick launch heading: a navigation node of its own kind.
+    public class TopNavigationEntity : NavigationNodeEntity
     {
-        public int Id { get; set; }
-        public bool IsDocLib { get; set; }
-        public bool IsExternal { get; set; }
-        public bool IsVisible { get; set; }
-        public string Title { get; set; }
-        public string Url { get; set; }
-        public NavigationNodeEntity[] NavigationNodeEntities { get; set; }
-
-        void IXmlEntity.WriteXml(XmlWriter w) { NavigationNodeEntity.Write(w, Id, IsDocLib, IsExternal, IsVisible, Title, Url, NavigationNodeEntities); }
-
-        void IXmlEntity.ReadXml(XmlReader r)
-        {
-            if (!X.Begin(r)) return;
-            Id = X.I(r, "Id"); IsDocLib = X.B(r, "IsDocLib"); IsExternal = X.B(r, "IsExternal"); IsVisible = X.B(r, "IsVisible");
-            Title = X.S(r, "Title"); Url = X.S(r, "Url"); NavigationNodeEntities = NavigationNodeEntity.Children(r);
-        }
     }
 
-    public class QuickLaunchEntity : IXmlEntity
+    // A top bar or quick launch heading: a navigation node of its own kind.
+    public class QuickLaunchEntity : NavigationNodeEntity
     {
-        public int Id { get; set; }
-        public bool IsDocLib { get; set; }
-        public bool IsExternal { get; set; }
-        public bool IsVisible { get; set; }
-        public string Title { get; set; }
-        public string Url { get; set; }
-        public NavigationNodeEntity[] NavigationNodeEntities { get; set; }
-
-        void IXmlEntity.WriteXml(XmlWriter w) { NavigationNodeEntity.Write(w, Id, IsDocLib, IsExternal, IsVisible, Title, Url, NavigationNodeEntities); }
-
-        void IXmlEntity.ReadXml(XmlReader r)
-        {
-            if (!X.Begin(r)) return;
-            Id = X.I(r, "Id"); IsDocLib = X.B(r, "IsDocLib"); IsExternal = X.B(r, "IsExternal"); IsVisible = X.B(r, "IsVisible");
-            Title = X.S(r, "Title"); Url = X.S(r, "Url"); NavigationNodeEntities = NavigationNodeEntity.Children(r);
-        }
     }
 
     // A navigation node below a top bar or quick launch heading, with its own children.
@@ -601,27 +571,19 @@ namespace SeldaraSharePointOnlineEntities.Backup
         public string Url { get; set; }
         public NavigationNodeEntity[] NavigationNodeEntities { get; set; }
 
-        void IXmlEntity.WriteXml(XmlWriter w) { Write(w, Id, IsDocLib, IsExternal, IsVisible, Title, Url, NavigationNodeEntities); }
+        void IXmlEntity.WriteXml(XmlWriter w)
+        {
+            X.V(w, "Id", Id); X.V(w, "IsDocLib", IsDocLib); X.V(w, "IsExternal", IsExternal); X.V(w, "IsVisible", IsVisible);
+            X.S(w, "Title", Title); X.S(w, "Url", Url);
+            X.Arr(w, "NavigationNodeEntities", "NavigationNodeEntity", NavigationNodeEntities);
+        }
 
         void IXmlEntity.ReadXml(XmlReader r)
         {
             if (!X.Begin(r)) return;
             Id = X.I(r, "Id"); IsDocLib = X.B(r, "IsDocLib"); IsExternal = X.B(r, "IsExternal"); IsVisible = X.B(r, "IsVisible");
-            Title = X.S(r, "Title"); Url = X.S(r, "Url"); NavigationNodeEntities = Children(r);
-        }
-
-        internal static void Write(XmlWriter w, int id, bool isDocLib, bool isExternal, bool isVisible, string title, string url, NavigationNodeEntity[] nodes)
-        {
-            X.V(w, "Id", id); X.V(w, "IsDocLib", isDocLib); X.V(w, "IsExternal", isExternal); X.V(w, "IsVisible", isVisible);
-            X.S(w, "Title", title); X.S(w, "Url", url);
-            X.Arr(w, "NavigationNodeEntities", "NavigationNodeEntity", nodes);
-        }
-
-        internal static NavigationNodeEntity[] Children(XmlReader r)
-        {
-            NavigationNodeEntity[] nodes = null;
-            X.Body(r, n => { if (n == "NavigationNodeEntities") nodes = X.Arr(r, "NavigationNodeEntity", () => new NavigationNodeEntity()); });
-            return nodes;
+            Title = X.S(r, "Title"); Url = X.S(r, "Url");
+            X.Body(r, n => { if (n == "NavigationNodeEntities") NavigationNodeEntities = X.Arr(r, "NavigationNodeEntity", () => new NavigationNodeEntity()); });
         }
     }
 
