@@ -713,9 +713,8 @@ namespace MiraRio
 					throw;
 				}
 			} catch(WebException ex) {
-				// This WebException passes query false to the retry check, unlike the IOException
-				// branch above, so network failures here follow the non-query retry rules of the
-				// utility.
+				// This WebException passes recordError false to the retry check, unlike the IOException
+				// branch above, so giving up here records no Err_Connect error of the utility's own.
 				if(utility.RetryAttemptExcedded(ex, recordError: false)) {
 					Utility.DebugLog("OpenBinaryDirect:: Failed " + serverRelativeUrl + " " + ex.Message + ex.StackTrace, true);
 					// When skipErrorFiles is set and retries are used up, the file is reported as
