@@ -322,36 +322,34 @@ namespace BackupHost
 
         private static void RestoreItem(FileEntity[] files, FileEntity listFile, ListEntity list, FileEntity data, List<string> guids, string login, string password, string webUrl, long chunkBytes)
         {
+            ListItemEntity item = controller.GetListItemInfo(data)[0];
+            string fileRef = item.FieldValuesAsTexts != null && item.FieldValuesAsTexts.ContainsKey("FileRef") ? item.FieldValuesAsTexts["FileRef"] : null;
+            FileEntity library = files.FirstOrDefault(f => f.FileName.EndsWith(".library") && f.ServerRelativeUrl == fileRef);
+            string attachmentFolder = "\\Attachments\\" + item.Id + "\\";
+            List<FileEntity> itemFiles = new List<FileEntity> { data };
+            if (library != null && chunkBytes > 0 && library.Data.Length > chunkBytes && !controller.ValidateListTemplate(list.BaseTemplate))
             {
-                ListItemEntity item = controller.GetListItemInfo(data)[0];
-                string fileRef = item.FieldValuesAsTexts != null && item.FieldValuesAsTexts.ContainsKey("FileRef") ? item.FieldValuesAsTexts["FileRef"] : null;
-                FileEntity library = files.FirstOrDefault(f => f.FileName.EndsWith(".library") && f.ServerRelativeUrl == fileRef);
-                string attachmentFolder = "\\Attachments\\" + item.Id + "\\";
-                List<FileEntity> itemFiles = new List<FileEntity> { data };
-                if (library != null && chunkBytes > 0 && library.Data.Length > chunkBytes && !controller.ValidateListTemplate(list.BaseTemplate))
+                long offset = controller.StartListItemRestore(listFile, new[] { data, Chunk(library, 0, chunkBytes) }, login, password, webUrl);
+                while (offset >= 0 && library.Data.Length - offset > chunkBytes)
                 {
-                    long offset = controller.StartListItemRestore(listFile, new[] { data, Chunk(library, 0, chunkBytes) }, login, password, webUrl);
-                    while (offset >= 0 && library.Data.Length - offset > chunkBytes)
-                    {
-                        offset = controller.ContinueListItemRestore(new[] { Chunk(library, offset, chunkBytes) }, offset);
-                    }
-                    if (offset >= 0)
-                    {
-                        itemFiles = new List<FileEntity> { Chunk(library, offset, chunkBytes) };
-                        itemFiles.AddRange(files.Where(f => f.FileName.Contains(attachmentFolder)));
-                        controller.FinishListItemRestore(itemFiles.ToArray(), guids.ToArray(), offset);
-                    }
-                    Console.WriteLine("    item " + item.Id + " in chunks");
+                    offset = controller.ContinueListItemRestore(new[] { Chunk(library, offset, chunkBytes) }, offset);
                 }
-                else
+                if (offset >= 0)
                 {
-                    if (library != null) itemFiles.Add(library);
+                    itemFiles = new List<FileEntity> { Chunk(library, offset, chunkBytes) };
                     itemFiles.AddRange(files.Where(f => f.FileName.Contains(attachmentFolder)));
-                    controller.RestoreListItem(listFile, itemFiles.ToArray(), guids.ToArray(), login, password, webUrl);
-                    Console.WriteLine("    item " + item.Id);
+                    controller.FinishListItemRestore(itemFiles.ToArray(), guids.ToArray(), offset);
                 }
-                Drain();
+                Console.WriteLine("    item " + item.Id + " in chunks");
             }
+            else
+            {
+                if (library != null) itemFiles.Add(library);
+                itemFiles.AddRange(files.Where(f => f.FileName.Contains(attachmentFolder)));
+                controller.RestoreListItem(listFile, itemFiles.ToArray(), guids.ToArray(), login, password, webUrl);
+                Console.WriteLine("    item " + item.Id);
+            }
+            Drain();
         }
 
         private static FileEntity Chunk(FileEntity file, long offset, long size)
