@@ -41,7 +41,7 @@ namespace BackupHost
                     case "browse": Browse(args[1], args[2], args[3], args.Length > 4 ? args[4] : ""); break;
                     case "users": Users(args); break;
                     case "backup": WithKeys(() => Backup(args[1], args[2], args[3], args[4], args[5])); break;
-                    case "restore": WithKeys(() => Restore(args[1], args[2], args[3], args[4], args.Length > 5 ? long.Parse(args[5]) : 0)); break;
+                    case "restore": restoring = true; WithKeys(() => Restore(args[1], args[2], args[3], args[4], args.Length > 5 ? long.Parse(args[5]) : 0)); break;
                 }
                 return 0;
             }
@@ -235,7 +235,6 @@ namespace BackupHost
 
         private static void Restore(string folder, string targetUrl, string login, string password, long chunkBytes)
         {
-            restoring = true;
             List<Entry> entries = new List<Entry>();
             foreach (string line in System.IO.File.ReadAllLines(Path.Combine(folder, "manifest.txt")))
             {
