@@ -40,7 +40,8 @@ namespace MiraRio
                     listCol = ctx.Web.Lists;
                     LoadListCollection();
 
-                    List list = listCol.FirstOrDefault(p => p.Id.ToString().ToLower() == lEntity.Id.ToLower() || p.Title.Trim() == lEntity.Title.Trim() || p.RootFolder.Name == lEntity.RootFolderName);
+                    List list = listCol.FirstOrDefault(p => p.Id.ToString().ToLower() == lEntity.Id.ToLower()) ?? listCol.FirstOrDefault(p => p.Title.Trim() == lEntity.Title.Trim())
+                        ?? listCol.FirstOrDefault(p => p.RootFolder.Name == lEntity.RootFolderName);
                     ListCreationInformation listInfo = null;
 
                     if (list == null)

@@ -362,7 +362,6 @@ namespace Microsoft.SharePoint.Client
     public class Attachment : ClientObject
     {
         internal Attachment(ClientRuntimeContext c, Func<object> p) : base(c, p) { }
-        public string FileName { get { return G<string>("FileName"); } }
         public string ServerRelativeUrl { get { return G<string>("ServerRelativeUrl"); } }
     }
 

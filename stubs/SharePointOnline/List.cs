@@ -354,10 +354,7 @@ namespace Microsoft.SharePoint.Client
             var view = string.IsNullOrWhiteSpace(viewXml) ? new XElement("View") : XElement.Parse(viewXml);
             string scope = (string)view.Attribute("Scope") ?? "";
             IEnumerable<ItemNode> items = l.Items.OrderBy(i => i.Id);
-            if (scope == "Recursive") items = items.Where(i => !i.IsFolder);
-            else if (scope != "RecursiveAll") items = items.Where(i => string.Equals(i.Dir, l.RootUrl, StringComparison.OrdinalIgnoreCase));
-            var where = view.Descendants("Where").FirstOrDefault();
-            if (where != null && where.Elements().Any()) items = items.Where(i => Caml(where.Elements().First(), i));
+            if (scope != "RecursiveAll") items = items.Where(i => string.Equals(i.Dir, l.RootUrl, StringComparison.OrdinalIgnoreCase));
             if (start != null) { int after = int.Parse(Regex.Match(start.PagingInfo ?? "p_ID=0", @"p_ID=(\d+)").Groups[1].Value); items = items.Where(i => i.Id > after); }
             var list = items.ToList();
             int limit; var rl = view.Descendants("RowLimit").FirstOrDefault();
@@ -368,38 +365,6 @@ namespace Microsoft.SharePoint.Client
             }
             else Bag["ListItemCollectionPosition"] = null;
             return list.Cast<object>();
-        }
-        static bool Caml(XElement e, ItemNode it)
-        {
-            var kids = e.Elements().ToList();
-            switch (e.Name.LocalName)
-            {
-                case "And": return kids.All(k => Caml(k, it));
-                case "Or": return kids.Any(k => Caml(k, it));
-            }
-            var fr = e.Element("FieldRef");
-            string field = fr == null ? null : (string)fr.Attribute("Name");
-            string v = field == null ? null : Lists.Raw(it, field);
-            var vals = e.Descendants("Value").Select(x => x.Value).ToList();
-            string want = vals.FirstOrDefault();
-            double a, b;
-            bool num = v != null && want != null && double.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out a) & double.TryParse(want, NumberStyles.Any, CultureInfo.InvariantCulture, out b);
-            int cmp = v == null || want == null ? 0 : num ? double.Parse(v, CultureInfo.InvariantCulture).CompareTo(double.Parse(want, CultureInfo.InvariantCulture)) : string.Compare(v, want, StringComparison.OrdinalIgnoreCase);
-            switch (e.Name.LocalName)
-            {
-                case "Eq": return v != null && cmp == 0;
-                case "Neq": return v == null || cmp != 0;
-                case "Gt": return v != null && cmp > 0;
-                case "Geq": return v != null && cmp >= 0;
-                case "Lt": return v != null && cmp < 0;
-                case "Leq": return v != null && cmp <= 0;
-                case "IsNull": return string.IsNullOrEmpty(v);
-                case "IsNotNull": return !string.IsNullOrEmpty(v);
-                case "Contains": return v != null && v.IndexOf(want ?? "", StringComparison.OrdinalIgnoreCase) >= 0;
-                case "BeginsWith": return v != null && v.StartsWith(want ?? "", StringComparison.OrdinalIgnoreCase);
-                case "In": return v != null && vals.Any(x => string.Equals(x, v, StringComparison.OrdinalIgnoreCase));
-            }
-            return true;
         }
     }
 

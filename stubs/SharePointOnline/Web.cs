@@ -267,7 +267,7 @@ namespace Microsoft.SharePoint.Client
 
     public enum FeatureDefinitionScope { None = 0, Farm = 1, Site = 2, Web = 3 }
 
-    public class GroupCreationInformation { public string Title { get; set; } public string Description { get; set; } }
+    public class GroupCreationInformation { public string Title { get; set; } }
 
 
     public class UserCustomAction : ClientObject
@@ -342,7 +342,7 @@ namespace Microsoft.SharePoint.Client
         internal GroupCollection(ClientRuntimeContext c, Func<object> p) : base(c, p, n => ((WebNode)n).Groups, x => new Group(c, x)) { }
         public Group Add(GroupCreationInformation parameters)
         {
-            string title = parameters.Title, desc = parameters.Description;
+            string title = parameters.Title;
             GroupNode made = null;
             Ctx.W(() =>
             {
@@ -351,7 +351,7 @@ namespace Microsoft.SharePoint.Client
                     throw new ServerException("The specified name is already in use.", -2130575293);
                 made = new GroupNode();
                 made["Id"] = (w.Groups.Select(g => g.Int("Id")).Concat(w.Users.Select(u => u.Int("Id"))).DefaultIfEmpty(0).Max() + 1).ToString();
-                made["Title"] = title; made["Description"] = desc ?? ""; made["OwnerTitle"] = Users.Current(Ctx, w)["Title"];
+                made["Title"] = title; made["OwnerTitle"] = Users.Current(Ctx, w)["Title"];
                 w.Groups.Add(made);
             });
             return new Group(Ctx, () => made);
