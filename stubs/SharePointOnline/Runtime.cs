@@ -89,6 +89,7 @@ namespace Microsoft.SharePoint.Client
                 var cred = Credentials as SharePointOnlineCredentials;
                 if (cred == null) throw new WebException("The remote server returned an error: (401) Unauthorized.", WebExceptionStatus.ProtocolError);
                 cred.Check(Store);
+                // A URL with no web answers 403, the failure the restore's climb to the parent web expects.
                 if (!Store.IsAdminUrl(url) && Store.ExactWeb(url) == null)
                     throw new WebException("The remote server returned an error: (403) Forbidden.", WebExceptionStatus.ProtocolError);
                 Changed = false;

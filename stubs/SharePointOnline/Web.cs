@@ -452,6 +452,8 @@ namespace Microsoft.SharePoint.Client
         {
             return (MNode)TenantStore.FindUser(web, name) ?? web.Root.Groups.FirstOrDefault(g => string.Equals(g["Title"], name, StringComparison.OrdinalIgnoreCase));
         }
+        // EnsureUser: a login, e-mail or display name of an account, or a site group's title (backups name users
+        // by display name and role assignments by group title).
         internal static MNode Ensure(ClientRuntimeContext ctx, WebNode web, string login)
         {
             var u = TenantStore.FindUser(web, login);
