@@ -19,7 +19,6 @@ namespace MiraRio
         private byte[] BackupContentTypes()
         {
             byte[] byteArray = new byte[0];
-            MemoryStream stream = null;
 
             try
             {
@@ -49,37 +48,13 @@ namespace MiraRio
 
                     if (contentTypeList.Count > 0)
                     {
-                        stream = new MemoryStream();
-                        /*Free the resources that were instantiated for the XML creation process.*/
-                        using (XmlWriter xmlWriter = XmlWriter.Create(stream))
-                        {
-                            xmlWriter.WriteStartElement("ContentTypes");
-                            foreach (ContentTypeEntity entity in contentTypeList)
-                            {
-                                xmlWriter.WriteStartElement("ContentTypeEntity");
-                                entity.WriteXml(xmlWriter);
-                                xmlWriter.WriteEndElement();
-                            }
-                            xmlWriter.WriteEndElement();
-
-                            xmlWriter.Flush();
-                            xmlWriter.Close();
-
-                            byteArray = new byte[stream.Length];
-                            stream.Position = 0;
-                            stream.Read(byteArray, 0, (int)stream.Length);
-                        }
+                        byteArray = WriteEntityFile("ContentTypes", "ContentTypeEntity", contentTypeList, (entity, xmlWriter) => entity.WriteXml(xmlWriter));
                     }
                 }
             }
             catch (Exception)
             {
                 throw;
-            }
-            finally
-            {
-                /*Free the resources that were instantiated for the XML creation process.*/
-                if (stream != null) { stream.Dispose(); }
             }
 
             return byteArray;
@@ -92,7 +67,6 @@ namespace MiraRio
         private byte[] BackupSiteGroups()
         {
             byte[] byteArray = new byte[0];
-            MemoryStream stream = null;
 
             try
             {
@@ -139,38 +113,14 @@ namespace MiraRio
 
                     if (groupList.Count > 0)
                     {
-                        stream = new MemoryStream();
-                        /*Free the resources that were instantiated for the XML creation process.*/
-                        using (XmlWriter xmlWriter = XmlWriter.Create(stream))
-                        {
-                            xmlWriter.WriteStartElement("SiteGroups");
-                            foreach (GroupEntity entity in groupList)
-                            {
-                                // GroupEntity.WriteXml writes its Users as UserEntity children.
-                                xmlWriter.WriteStartElement("SiteGroup");
-                                entity.WriteXml(xmlWriter);
-                                xmlWriter.WriteEndElement();
-                            }
-                            xmlWriter.WriteEndElement();
-
-                            xmlWriter.Flush();
-                            xmlWriter.Close();
-
-                            byteArray = new byte[stream.Length];
-                            stream.Position = 0;
-                            stream.Read(byteArray, 0, (int)stream.Length);
-                        }
+                        // GroupEntity.WriteXml writes its Users as UserEntity children.
+                        byteArray = WriteEntityFile("SiteGroups", "SiteGroup", groupList, (entity, xmlWriter) => entity.WriteXml(xmlWriter));
                     }
                 }
             }
             catch (Exception)
             {
                 throw;
-            }
-            finally
-            {
-                /*Free the resources that were instantiated for the XML creation process.*/
-                if (stream != null) { stream.Dispose(); }
             }
 
             return byteArray;
@@ -183,7 +133,6 @@ namespace MiraRio
         private byte[] BackupRoleAssignments()
         {
             byte[] byteArray = new byte[0];
-            MemoryStream stream = null;
 
             try
             {
@@ -195,29 +144,7 @@ namespace MiraRio
 
                     if (roleAssignmentEntities.Length > 0)
                     {
-                        stream = new MemoryStream();
-                        /*Free the resources that were instantiated for the XML creation process.*/
-                        using (XmlWriter xmlWriter = XmlWriter.Create(stream))
-                        {
-                            xmlWriter.WriteStartElement("RoleAssignments");
-                            foreach (RoleAssignmentEntity entity in roleAssignmentEntities)
-                            {
-                                if (!stopBackup)
-                                {
-                                    xmlWriter.WriteStartElement("RoleAssignmentEntity");
-                                    entity.WriteXml(xmlWriter);
-                                    xmlWriter.WriteEndElement();
-                                }
-                            }
-                            xmlWriter.WriteEndElement();
-
-                            xmlWriter.Flush();
-                            xmlWriter.Close();
-
-                            byteArray = new byte[stream.Length];
-                            stream.Position = 0;
-                            stream.Read(byteArray, 0, (int)stream.Length);
-                        }
+                        byteArray = WriteEntityFile("RoleAssignments", "RoleAssignmentEntity", roleAssignmentEntities.Where(entity => !stopBackup), (entity, xmlWriter) => entity.WriteXml(xmlWriter));
                     }
                 }
             }
@@ -225,13 +152,30 @@ namespace MiraRio
             {
                 throw;
             }
-            finally
-            {
-                /*Free the resources that were instantiated for the XML creation process.*/
-                if (stream != null) { stream.Dispose(); }
-            }
 
             return byteArray;
+        }
+
+        /// <summary>
+        /// One root element with a child element per entity, in the layout of BackupSiteColumns.
+        /// </summary>
+        private static byte[] WriteEntityFile<T>(string rootName, string elementName, IEnumerable<T> entities, Action<T, XmlWriter> writeEntity)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                using (XmlWriter xmlWriter = XmlWriter.Create(stream))
+                {
+                    xmlWriter.WriteStartElement(rootName);
+                    foreach (T entity in entities)
+                    {
+                        xmlWriter.WriteStartElement(elementName);
+                        writeEntity(entity, xmlWriter);
+                        xmlWriter.WriteEndElement();
+                    }
+                    xmlWriter.WriteEndElement();
+                }
+                return stream.ToArray();
+            }
         }
 
         /// <summary>
