@@ -777,11 +777,13 @@ namespace MiraRio
         {
             try
             {
-                // Monitor.Wait must be called while holding the lock. It releases the lock while
-                // waiting, and a pulse sent before this wait begins is not remembered.
+                // Monitor.Wait must be called while holding the lock. A pulse sent before the wait
+                // begins is not remembered, so it waits only while the backup thread has not yet
+                // released its buffers (buffer 2 is marked Consume last, before the final pulse).
                 lock (backup.lock_DataTransfer)
                 {
-                    Monitor.Wait(backup.lock_DataTransfer);
+                    while (backup.NotificationType_Buf2 != NotificationType.Consume)
+                        Monitor.Wait(backup.lock_DataTransfer);
                 }
                 // isError is only ever set to true here. The reset to false happens in
                 // GetPreBackupInfo before the threads start.
