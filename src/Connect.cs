@@ -947,6 +947,7 @@ namespace MiraRio
                     {
                         Command connSpoCmd = new Command("Connect-SPOService");
                         connSpoCmd.Parameters.Add("Credential", credential);
+                        connSpoCmd.Parameters.Add("Url", adminTargetUrl);
                         shell.Commands.AddCommand(connSpoCmd);
                         shell.Invoke();
 

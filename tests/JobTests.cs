@@ -49,10 +49,12 @@ namespace MiraRio.Tests
         [Fact]
         public void Job02_AllowedUsers()
         {
-            Env.Tenant();
+            const string Adele = "adele@contoso.onmicrosoft.com";
+            Env.Tenant(x => x.Root.Elements("Account").Single(a => (string)a.Attribute("Login") == Adele).SetAttributeValue("CompanyAdministrator", "true"));
             Controller c = Env.NewController();
-            Assert.Equal(new[] { Env.User }, c.GetAllowedUsers(Env.Admin, Env.User, Env.Pwd, "", ""));
-            Assert.Equal(new[] { Env.User }, c.GetAllowedUsers(Env.Admin, Env.User, Env.Pwd, "contoso.com", Projects));
+            Assert.Equal(new[] { Env.User, Adele }, c.GetAllowedUsers(Env.Admin, Env.User, Env.Pwd, "", ""));
+            Assert.Equal(new[] { Env.User, Adele }, c.GetAllowedUsers(Env.Admin, Env.User, Env.Pwd, "contoso.com", Projects));
+            Assert.Equal(new[] { Env.User }, c.GetAllowedUsers(Env.Admin, Env.User, Env.Pwd, "", "https://contoso-my.sharepoint.com/personal/admin_contoso_onmicrosoft_com"));
             Env.NoErrors(c);
         }
 

@@ -63,9 +63,9 @@ namespace System.Management.Automation
                 case "connect-sposervice":
                 {
                     XElement t = Tenant();
-                    // -Url is mandatory in the module; Connect.cs sends none, so then the tenant of the credential is used.
                     string url = Arg(s, "Url", current) as string;
-                    if (url != null && Norm(url) != Norm("https://" + (string)t.Attribute("Name") + "-admin.sharepoint.com"))
+                    if (url == null) throw new CmdletInvocationException("Cannot process command because of one or more missing mandatory parameters: Url.");
+                    if (Norm(url) != Norm("https://" + (string)t.Attribute("Name") + "-admin.sharepoint.com"))
                         throw new CmdletInvocationException("Current site is not a tenant administration site.");
                     rs.SpoLogin = SignIn(t, Arg(s, "Credential", current), "The sign-in name or password does not match one in the Microsoft account system.");
                     break;
