@@ -204,13 +204,13 @@ namespace MiraRio
 
                                     if (!stopRestore)
                                     {
-                                        // The attachment bytes are matched on the item's FileRef,
-                                        // not on the attachment's own name, so every attachment of
-                                        // an item takes the first file whose ServerRelativeUrl
-                                        // equals that FileRef.
+                                        // The attachment bytes are matched on the item's FileRef
+                                        // and on the attachment's own name, which the backup file
+                                        // is named after ("...\<FileName>.attachment").
                                         FileEntity fileEntity =
                                             listItemAttachments.FirstOrDefault(
-                                                p => p.ServerRelativeUrl == listItemEntity.FieldValuesAsTexts["FileRef"]);
+                                                p => p.ServerRelativeUrl == listItemEntity.FieldValuesAsTexts["FileRef"]
+                                                    && p.FileName.EndsWith("\\" + attachment.FileName + Constants.attachExt));
 
                                         // Only the last stream created is disposed after the loop,
                                         // because sr is overwritten on each attachment.

@@ -216,7 +216,9 @@ namespace MiraRio.Tests
         [Fact]
         public void Job11_RestoreListItems()
         {
-            List<Entry> b = Host.RootBackup();
+            Env.Tenant(x => x.Descendants("Attachment").Single(a => (string)a.Attribute("FileName") == "brief.txt")
+                .AddAfterSelf(new XElement("Attachment", new XAttribute("FileName", "scope.txt"), new XElement("Content", Convert.ToBase64String(Encoding.UTF8.GetBytes("Home page and news only."))))));
+            List<Entry> b = Host.Backup(Env.NewController(), Env.Root, "/");
             TenantWithoutRootLists();
             Controller c = Env.NewController();
             Host.Restore(c, b, RootWebId, Env.Root, new List<string>(), 0);
@@ -230,6 +232,7 @@ namespace MiraRio.Tests
             Assert.Equal("Website redesign", redesign.FieldValuesAsTexts["Title"]);
             Assert.Equal("Engineering", redesign.FieldValuesAsTexts["Department"]);
             Assert.Equal("Redesign the public website by June.", Encoding.UTF8.GetString(Env.One(check.Files, "brief.txt.attachment").Data));
+            Assert.Equal("Home page and news only.", Encoding.UTF8.GetString(Env.One(check.Files, "scope.txt.attachment").Data));
         }
 
         [Fact]
