@@ -16,7 +16,7 @@ namespace SeldaraSharePointOnlineEntities.Backup
     }
 
     // One backup file. Large files are kept on disk at TempFileLocation instead of in Data.
-    public class FileEntity : IFileEntity, IXmlEntity
+    public class FileEntity : IFileEntity
     {
         public byte[] Data { get; set; }
         public string FileName { get; set; }
@@ -31,22 +31,6 @@ namespace SeldaraSharePointOnlineEntities.Backup
                 if (Data != null) return Data.LongLength;
                 return !string.IsNullOrEmpty(TempFileLocation) && File.Exists(TempFileLocation) ? new FileInfo(TempFileLocation).Length : 0L;
             }
-        }
-
-        void IXmlEntity.WriteXml(XmlWriter w)
-        {
-            X.S(w, "FileName", FileName); X.S(w, "ServerRelativeUrl", ServerRelativeUrl); X.S(w, "FileGuid", FileGuid);
-            X.S(w, "TempFileLocation", TempFileLocation); X.S(w, "Data", Data == null ? null : Convert.ToBase64String(Data));
-        }
-
-        void IXmlEntity.ReadXml(XmlReader r)
-        {
-            if (!X.Begin(r)) return;
-            FileName = X.S(r, "FileName"); ServerRelativeUrl = X.S(r, "ServerRelativeUrl"); FileGuid = X.S(r, "FileGuid");
-            TempFileLocation = X.S(r, "TempFileLocation");
-            string data = X.S(r, "Data");
-            Data = data == null ? null : Convert.FromBase64String(data);
-            X.Body(r, null);
         }
     }
 
@@ -263,7 +247,6 @@ namespace SeldaraSharePointOnlineEntities.Backup
             X.Arr(w, "RoleAssignments", "RoleAssignmentEntity", RoleAssignments);
             X.Arr(w, "WebParts", "WebPartEntity", WebParts);
             X.Arr(w, "Attachments", "AttachmentEntity", Attachments);
-            X.Arr(w, "Versions", "FileEntity", Versions);
         }
 
         public void ReadXml(XmlReader r)
@@ -282,7 +265,6 @@ namespace SeldaraSharePointOnlineEntities.Backup
                     case "RoleAssignments": RoleAssignments = X.Arr(r, "RoleAssignmentEntity", () => new RoleAssignmentEntity()); break;
                     case "WebParts": WebParts = X.Arr<IWebPartEntity>(r, "WebPartEntity", () => new WebPartEntity()); break;
                     case "Attachments": Attachments = X.Arr(r, "AttachmentEntity", () => new AttachmentEntity()); break;
-                    case "Versions": Versions = X.Arr(r, "FileEntity", () => new FileEntity()); break;
                 }
             });
         }

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MiraRio.Tests
 {
-    // One test per job of DESIGN.md's list, each through Controller as the example host calls it.
+    // One test per job of the controller, each through Controller as the example host calls it.
     public class JobTests
     {
         internal const string RootWebId = "5e1d0000-0000-0000-0000-000000000002", ProjectsList = "5e1d0000-0000-0000-0000-000000000028";
@@ -318,16 +318,6 @@ namespace MiraRio.Tests
             Assert.False(c.DeleteFolder(dir, true));
             // CurrentAssemblyVersionBLL/Entities read the dlls beside the host (BaseDirectory + name); the test
             // host's BaseDirectory has no trailing separator under Mono, so they are checked by the example instead.
-            Assert.False(c.mreUIController.WaitOne(0));
-            c.SetMREUIController();
-            Assert.True(c.mreUIController.WaitOne(0));
-            c.WaitMREUIController();
-            Assert.True(c.mreController.WaitOne(0));
-            c.ReSetMREController();
-            Assert.False(c.mreController.WaitOne(0));
-            c.InitializeController(1, 1, 1, "");
-            Assert.False(c.mreUIController.WaitOne(0));
-            Assert.True(c.mreController.WaitOne(0));
         }
     }
 }

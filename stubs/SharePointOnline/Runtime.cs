@@ -185,7 +185,6 @@ namespace Microsoft.SharePoint.Client
                 return N;
             }
         }
-        internal T NodeAs<T>() where T : class { return Node as T; }
 
         internal void LoadNow()
         {
@@ -385,11 +384,3 @@ namespace Microsoft.SharePoint.Client
     public class BasePermissions { }
 }
 
-// Namespaces the code imports without using a type from them.
-namespace Microsoft.SharePoint { internal static class NamespacePlaceholder { } }
-namespace Microsoft.SharePoint.Client.Tenant { internal static class NamespacePlaceholder { } }
-namespace Microsoft.SharePoint.Client.Taxonomy { internal static class NamespacePlaceholder { } }
-namespace Microsoft.SharePoint.Client.UserProfiles { internal static class NamespacePlaceholder { } }
-namespace Microsoft.SharePoint.Client.Search.Query { internal static class NamespacePlaceholder { } }
-namespace Microsoft.SharePoint.Client.Search.BestBets { internal static class NamespacePlaceholder { } }
-namespace Microsoft.Online.SharePoint.TenantManagement { internal static class NamespacePlaceholder { } }

@@ -99,7 +99,7 @@ namespace Microsoft.SharePoint.Client
         public string Name { get { return Url.Substring(Url.LastIndexOf('/') + 1); } }
     }
 
-    // Tells the web endpoints (WebEndpoints.cs, written separately) that a tenant was loaded.
+    // Tells the web endpoints (WebEndpoints.cs) that a tenant was loaded.
     internal static partial class WebEndpoints
     {
         static partial void Start(TenantStore store);
@@ -212,18 +212,6 @@ namespace Microsoft.SharePoint.Client
                 return it != null ? it.File : l.Forms.FirstOrDefault(f => string.Equals(f.Url, p, StringComparison.OrdinalIgnoreCase));
             }
             return web.Files.FirstOrDefault(f => string.Equals(f.Url, p, StringComparison.OrdinalIgnoreCase));
-        }
-        // Resolves an absolute URL to its site, web, list, item and file (the parts that exist).
-        internal bool Resolve(string url, out SiteNode site, out WebNode web, out ListNode list, out ItemNode item, out FileNode file)
-        {
-            site = FindSite(url); web = null; list = null; item = null; file = null;
-            if (site == null) return false;
-            string p = PathPart(url);
-            web = FindWeb(site, p);
-            list = FindList(web, p);
-            file = FindFile(web, p);
-            if (list != null) item = list.Items.FirstOrDefault(i => string.Equals(i.Ref, p, StringComparison.OrdinalIgnoreCase));
-            return true;
         }
         internal static MNode FindUser(WebNode web, string login)
         {

@@ -1,5 +1,5 @@
 // Stand-in for SharePoint Online's web endpoints: /_vti_bin/WebPartPages.asmx, Lists.asmx, UserProfileService.asmx, the
-// FrontPage RPC /_vti_bin/_vti_aut/author.dll and GETs of files, versions and images. An HttpListener on the port of
+// FrontPage RPC /_vti_bin/_vti_aut/author.dll and GETs of images. An HttpListener on the port of
 // http_proxy answers the requests the code sends through that proxy (absolute URLs, plain http) from the in-process tenant.
 using System;
 using System.Collections.Generic;
@@ -90,7 +90,6 @@ namespace Microsoft.SharePoint.Client
                 if (lower.EndsWith("/_vti_bin/webpartpages.asmx")) WebParts(c, web, Call(body));
                 else if (lower.EndsWith("/_vti_bin/lists.asmx")) UpdateList(c, store, web, Call(body));
                 else if (lower.EndsWith("/_vti_bin/_vti_aut/author.dll")) Rpc(c, store, acct, site, body.ToArray());
-                else if (q.HttpMethod == "GET") Get(c, site, path);
                 else Reply(c, 404, "text/plain", Encoding.UTF8.GetBytes("404 NOT FOUND"));
             }
         }
@@ -333,27 +332,6 @@ namespace Microsoft.SharePoint.Client
                     }
             }
             RpcError(c, method, "The method \"" + method + "\" is not supported.");
-        }
-
-        // --- GET of a file, or of an earlier version by its /_vti_history/<id>/ URL (id = major * 512 + minor) ---------
-        static void Get(HttpListenerContext c, SiteNode site, string path)
-        {
-            BinNode b = null;
-            int h = path.IndexOf("/_vti_history/", StringComparison.OrdinalIgnoreCase);
-            if (h >= 0)
-            {
-                string rest = path.Substring(h + 14);
-                int s = rest.IndexOf('/'), id;
-                if (s > 0 && int.TryParse(rest.Substring(0, s), out id))
-                {
-                    string p = path.Substring(0, h) + rest.Substring(s), label = id / 512 + "." + id % 512;
-                    var f = TenantStore.FindFile(TenantStore.FindWeb(site, p), p);
-                    if (f != null) b = f.Versions.FirstOrDefault(v => v["Label"] == label) ?? (f["UIVersionLabel"] == label ? f : null);
-                }
-            }
-            else b = TenantStore.FindFile(TenantStore.FindWeb(site, path), path);
-            if (b == null) { Reply(c, 404, "text/plain", Encoding.UTF8.GetBytes("404 NOT FOUND")); return; }
-            Reply(c, 200, MimeMapping.GetMimeMapping(path), b.Content);
         }
     }
 }
