@@ -216,8 +216,15 @@ namespace MiraRio.Tests
         [Fact]
         public void Job11_RestoreListItems()
         {
-            Env.Tenant(x => x.Descendants("Attachment").Single(a => (string)a.Attribute("FileName") == "brief.txt")
-                .AddAfterSelf(new XElement("Attachment", new XAttribute("FileName", "scope.txt"), new XElement("Content", Convert.ToBase64String(Encoding.UTF8.GetBytes("Home page and news only."))))));
+            const string Adele = "i:0#.f|membership|adele@contoso.onmicrosoft.com";
+            Env.Tenant(x =>
+            {
+                XElement item = x.Descendants("Item").Single(i => (string)i.Attribute("Title") == "Website redesign");
+                item.Add(new XAttribute("HasUniqueRoleAssignments", "true"),
+                    new XElement("Attachment", new XAttribute("FileName", "scope.txt"), new XElement("Content", Convert.ToBase64String(Encoding.UTF8.GetBytes("Home page and news only.")))),
+                    new XElement("RoleAssignment", new XAttribute("Principal", "Contoso Owners"), new XAttribute("Roles", "Full Control")),
+                    new XElement("RoleAssignment", new XAttribute("Principal", Adele), new XAttribute("Roles", "Read")));
+            });
             List<Entry> b = Host.Backup(Env.NewController(), Env.Root, "/");
             TenantWithoutRootLists();
             Controller c = Env.NewController();
@@ -233,6 +240,8 @@ namespace MiraRio.Tests
             Assert.Equal("Engineering", redesign.FieldValuesAsTexts["Department"]);
             Assert.Equal("Redesign the public website by June.", Encoding.UTF8.GetString(Env.One(check.Files, "brief.txt.attachment").Data));
             Assert.Equal("Home page and news only.", Encoding.UTF8.GetString(Env.One(check.Files, "scope.txt.attachment").Data));
+            Assert.True(redesign.HasUniqueRoleAssignments);
+            Assert.Equal(new[] { "Contoso Owners:Full Control", Adele + ":Read" }, redesign.RoleAssignments.Select(r => r.MemberLoginName + ":" + string.Join(";", r.RoleDefinitionNames.Select(d => d.RoleDefinitionName))).OrderBy(n => n));
         }
 
         [Fact]

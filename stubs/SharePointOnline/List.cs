@@ -495,6 +495,7 @@ namespace Microsoft.SharePoint.Client
         internal static Dictionary<string, string> Values(ClientRuntimeContext ctx, ItemNode it)
         {
             var d = new Dictionary<string, string>(it.A);
+            d.Remove("HasUniqueRoleAssignments");
             d["ID"] = it.Id.ToString(); d["FileRef"] = it.Ref; d["FileDirRef"] = it.Dir; d["FileLeafRef"] = it.Leaf; d["FSObjType"] = it.IsFolder ? "1" : "0";
             if (!d.ContainsKey("MetaInfo")) d["MetaInfo"] = "";
             if (!d.ContainsKey("GUID")) d["GUID"] = it["UniqueId"];
