@@ -270,8 +270,8 @@ namespace MiraRio
 
         /// <summary>
         /// Returns the user for a login, from the cache or through EnsureUser. A login that the
-        /// site cannot resolve gives null. The role definitions, when given, are loaded on every
-        /// call, because each caller passes a fresh collection.
+        /// site cannot resolve is logged and its ServerException rethrown. The role definitions,
+        /// when given, are loaded on every call, because each caller passes a fresh collection.
         /// </summary>
         private User GetCachedUser(string login, RoleDefinitionCollection roleDefinitions)
         {
@@ -309,7 +309,7 @@ namespace MiraRio
             {
                 Utility.DebugLog("GetCachedUser:: The login could not be resolved on the site: " + login + " " + ex.Message, true);
                 utility.ResetRetryVariables();
-                user = null;
+                throw;
             }
             return user;
         }
@@ -447,11 +447,11 @@ namespace MiraRio
                         {
                             foreach (IUserEntity uEntity in gEntity.Users)
                             {
-                                User user = GetCachedUser(((UserEntity)uEntity).LoginName, null);
-                                if (user != null)
+                                try
                                 {
-                                    users.Add(user);
+                                    users.Add(GetCachedUser(((UserEntity)uEntity).LoginName, null));
                                 }
+                                catch (ServerException) { }
                             }
                         }
 

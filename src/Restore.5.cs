@@ -252,12 +252,12 @@ namespace MiraRio
                 int i = 0;
                 foreach (string userEmailId in emailIdCol)
                 {
-                    // A user missing on the server shows up as a ServerException when Id is read,
+                    // A user missing on the server shows up as a ServerException from GetCachedUser,
                     // and is then recorded and skipped. The returned array can therefore be
                     // shorter than the number of ';'-separated entries.
-                    User user = GetCachedUser(userEmailId, null);
                     try
                     {
+                        User user = GetCachedUser(userEmailId, null);
                         FieldUserValue fieldUserValue = new FieldUserValue();
                         fieldUserValue.LookupId = user.Id;
                         fieldUserValues.Add(fieldUserValue);

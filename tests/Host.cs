@@ -128,8 +128,9 @@ namespace MiraRio.Tests
             return order;
         }
 
-        // The example's whole restore of one web; chunk > 0 restores larger documents in chunks of that size.
-        internal static void Restore(Controller c, List<Entry> entries, string webId, string target, List<string> guids, int chunk)
+        // The example's whole restore of one web; chunk > 0 restores larger documents in chunks of that size,
+        // and messages, when given, collects what each item's restore recorded.
+        internal static void Restore(Controller c, List<Entry> entries, string webId, string target, List<string> guids, int chunk, List<string> messages = null)
         {
             WebEntity web = c.GetWebItemInfo(Kind(Group(entries, webId, "web"), "_webs.xml"));
             string webUrl = c.GetCompleteUrl(target, web.ServerRelativeURL);
@@ -160,6 +161,7 @@ namespace MiraRio.Tests
                         attachments.Insert(0, data);
                         c.RestoreListItem(listFile, attachments.ToArray(), guids.ToArray(), Env.User, Env.Pwd, webUrl);
                     }
+                    if (messages != null) messages.AddRange(Env.Drain(c));
                 }
             }
             c.ConcludeListAndItemRestore();

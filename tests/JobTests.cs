@@ -208,9 +208,13 @@ namespace MiraRio.Tests
         }
 
         // A copy of the sample whose root web lost its own lists (not the catalogs): the web restores into its place.
-        static void TenantWithoutRootLists()
+        internal static void TenantWithoutRootLists(Action<XDocument> more = null)
         {
-            Env.Tenant(x => x.Root.Element("Site").Element("Web").Elements("List").Where(l => !((string)l.Attribute("RootFolder")).Contains("/_catalogs/")).Remove());
+            Env.Tenant(x =>
+            {
+                x.Root.Element("Site").Element("Web").Elements("List").Where(l => !((string)l.Attribute("RootFolder")).Contains("/_catalogs/")).Remove();
+                if (more != null) more(x);
+            });
         }
 
         [Fact]

@@ -2,13 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 using MiraRio;
 using SeldaraSharePointOnlineEntities.Backup;
+using SeldaraSharePointOnlineEntities.PreBackup;
 using Xunit;
 
 namespace MiraRio.Tests
 {
-    // The rules the jobs rest on, that need no tenant.
+    // The rules the jobs rest on, and their error paths.
     public class RuleTests
     {
         static FileEntity L(Controller c, string id, string root, int template, params string[] schemas)
@@ -137,6 +139,27 @@ namespace MiraRio.Tests
                 Constants.retryCount = count;
                 Constants.waitTime = wait;
             }
+        }
+
+        [Fact]
+        public void RestoreListItems_RecordsAUserTheTargetLacksAndRestoresTheRestOfTheItem()
+        {
+            List<Entry> b = Host.RootBackup();
+            JobTests.TenantWithoutRootLists(x =>
+            {
+                x.Descendants().Where(e => ((string)e.Attribute("Login") ?? (string)e.Attribute("LoginName") ?? "").EndsWith("adele@contoso.onmicrosoft.com")
+                    && (e.Name == "Account" || e.Name == "Member" || e.Parent.Attribute("ServerRelativeUrl").Value == "/")).Remove();
+            });
+            Controller c = Env.NewController();
+            List<string> messages = new List<string>();
+            Host.Restore(c, b, JobTests.RootWebId, Env.Root, new List<string>(), 0, messages);
+            Assert.Contains("The user was not found in Office 365: Adele Vance", messages);
+            Controller check = Env.NewController();
+            PreBackupListEntity projects = Host.PreBackup(check, Env.Root, "/")[0].PreBackupLists.Cast<PreBackupListEntity>().Single(l => l.Title == "Projects");
+            Host.BackupItems(check, projects);
+            ListItemEntity redesign = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
+            Assert.Equal("Website redesign", redesign.FieldValuesAsTexts["Title"]);
+            Assert.Equal("Engineering", redesign.FieldValuesAsTexts["Department"]);
         }
     }
 }
