@@ -271,24 +271,9 @@ namespace MiraRio
                 }
                 listEntity.Fields = fieldEntityList.ToArray();
 
-                // The same bytes as Controller.GetListBytes, so Controller.GetListInfo reads them.
-                byte[] listBytes;
-                using (MemoryStream stream = new MemoryStream())
-                {
-                    XmlWriter xmlWriter = XmlWriter.Create(stream);
-                    xmlWriter.WriteStartElement("ListEntity");
-                    listEntity.WriteXml(xmlWriter);
-                    xmlWriter.WriteEndElement();
-                    xmlWriter.Flush();
-                    xmlWriter.Close();
-                    listBytes = new byte[stream.Length];
-                    stream.Position = 0;
-                    stream.Read(listBytes, 0, (int)stream.Length);
-                }
-
                 string listFolderPath = String.Concat(backupFilePath, Constants.ListFolder, '\\', list.Id, '_', list.RootFolder.Name);
                 FileEntity listFileEntity = new FileEntity();
-                listFileEntity.Data = listBytes;
+                listFileEntity.Data = Controller.GetListBytes(listEntity);
                 listFileEntity.FileName = String.Concat(listFolderPath, Constants.listExt);
                 listFileEntity.FileGuid = listEntity.Id;
                 listFileEntity.ServerRelativeUrl = list.ParentWebUrl;

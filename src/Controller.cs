@@ -1617,7 +1617,7 @@ namespace MiraRio
             return listFiles.ToArray();
         }
 
-        private byte[] GetListBytes(SeldaraSharePointOnlineEntities.Backup.ListEntity listEntity)
+        internal static byte[] GetListBytes(SeldaraSharePointOnlineEntities.Backup.ListEntity listEntity)
         {
             byte[] fileAsByte = new byte[0];
             try
