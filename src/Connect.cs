@@ -581,13 +581,11 @@ namespace MiraRio
             {
                 using (WebResponse webResponse = webRequest.GetResponse())
                 {
-                    using (StreamReader sr = new StreamReader(webResponse.GetResponseStream()))
+                    using (MemoryStream memoryStream = new MemoryStream())
                     {
-                        string str = sr.ReadToEnd();
-
-                        // The body is decoded as text and then re-encoded as UTF-16, so these
-                        // bytes are not the raw response bytes.
-                        responseByte = System.Text.Encoding.Unicode.GetBytes(str);
+                        // The body is copied as it is, so binary content keeps its bytes.
+                        webResponse.GetResponseStream().CopyTo(memoryStream);
+                        responseByte = memoryStream.ToArray();
                     }
                 }
 
@@ -615,11 +613,10 @@ namespace MiraRio
             {
                 using (WebResponse webResponse = webRequest.GetResponse())
                 {
-                    using (StreamReader sr = new StreamReader(webResponse.GetResponseStream()))
+                    using (MemoryStream memoryStream = new MemoryStream())
                     {
-                        string str = sr.ReadToEnd();
-
-                        responseByte = System.Text.Encoding.Unicode.GetBytes(str);
+                        webResponse.GetResponseStream().CopyTo(memoryStream);
+                        responseByte = memoryStream.ToArray();
                     }
                 }
 

@@ -108,6 +108,8 @@ namespace MiraRio.Tests
             Assert.Equal(ProjectsList, list.FileGuid);
             Assert.Equal("Projects", c.GetListInfo(list).Title);
             Assert.Contains(c.Files, f => f.FileName.EndsWith("AllItems.aspx.form"));
+            // The list's image is kept byte for byte (a PNG starts with 0x89 "PNG").
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, Env.One(c.Files, "_itgen.png").Data.Take(4));
             Assert.Equal(ProjectsList, c.GetIndexItemInfo((FileEntity)c.IndexFile.Single()).Single().Id);
             Env.NoErrors(c);
         }
