@@ -1280,9 +1280,9 @@ namespace MiraRio
             {
                 System.Net.WebException wex = (System.Net.WebException)ex;
 
-                // Disposing the response here means the second block below may see an already
-                // disposed response.
-                using (System.Net.WebResponse wr = wex.Response)
+                // Below the limit the response is read for Retry-After and released here. At the
+                // limit no wait follows, so it is left open for the block below to log its body.
+                using (System.Net.WebResponse wr = (this.CurrentRetryNo < Constants.retryCount) ? wex.Response : null)
                 {
                     if (wr != null)
                     {

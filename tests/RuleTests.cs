@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Xml.Linq;
 using MiraRio;
@@ -133,6 +134,17 @@ namespace MiraRio.Tests
                 Assert.True(u.ErrorNotRecorded());
                 u.ResetRetryVariables();
                 Assert.False(u.RetryAttemptExcedded(ex));
+                // A web error that carries the server's answer (a 401 from the web endpoints, which start with
+                // the first context) still gives up at the limit.
+                Env.Tenant();
+                new Microsoft.SharePoint.Client.ClientContext(Env.Root).Dispose();
+                Func<WebException> denied = () =>
+                {
+                    try { WebRequest.Create(Env.Root + "/x").GetResponse(); } catch (WebException e) { return e; }
+                    return null;
+                };
+                Assert.False(u.RetryAttemptExcedded(denied()));
+                Assert.True(u.RetryAttemptExcedded(denied()));
             }
             finally
             {
