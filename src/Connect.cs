@@ -51,7 +51,7 @@ namespace MiraRio
         {
             int retryCnt = 0;
             bool success = false;
-            int waitTime = 0;
+            int waitTime = Constants.waitTime;
 
             try
             {
@@ -59,8 +59,6 @@ namespace MiraRio
 
                 while (!success)
                 {
-                    waitTime = Constants.waitTime;
-
                     try
                     {
                         SecureString passWord = Utility.ConvertToSecureString(password);
@@ -122,12 +120,11 @@ namespace MiraRio
 
                         retryCnt = retryCnt + 1;
 
-                        // After Constants.retryCount failures the loop ends without throwing, and
-                        // the last ctx is returned with whatever credentials it had. The outer
-                        // catch only runs when an exception gets out of the loop.
+                        // After Constants.retryCount failures the last error goes on to the outer
+                        // catch, which records it and throws it to the caller.
                         if (retryCnt >= Constants.retryCount)
                         {
-                            break;
+                            throw;
                         }
 
                         Thread.Sleep(waitTime);
