@@ -882,10 +882,12 @@ namespace MiraRio
             if (!string.IsNullOrEmpty(domain) && !domain.Contains("onmicrosoft.com"))
             {
                 string newTargetUrl = GetAdminPortalByPowerShell(userName, password);
-                // Unlike the admin connect path, a null lookup result is copied here too, which
-                // clears the caller's admin URL.
-                adminTargetUrl = newTargetUrl;
-                adminSiteUrl = adminTargetUrl;
+                // As on the admin connect path, a lookup that finds nothing keeps the caller's admin URL.
+                if (!string.IsNullOrEmpty(newTargetUrl))
+                {
+                    adminTargetUrl = newTargetUrl;
+                    adminSiteUrl = adminTargetUrl;
+                }
             }
 
             Utility ut = new Utility();

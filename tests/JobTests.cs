@@ -55,6 +55,9 @@ namespace MiraRio.Tests
             Assert.Equal(new[] { Env.User, Adele }, c.GetAllowedUsers(Env.Admin, Env.User, Env.Pwd, "", ""));
             Assert.Equal(new[] { Env.User, Adele }, c.GetAllowedUsers(Env.Admin, Env.User, Env.Pwd, "contoso.com", Projects));
             Assert.Equal(new[] { Env.User }, c.GetAllowedUsers(Env.Admin, Env.User, Env.Pwd, "", "https://contoso-my.sharepoint.com/personal/admin_contoso_onmicrosoft_com"));
+            // A custom domain whose lookup finds no initial domain keeps the given admin URL.
+            Env.Tenant(x => x.Root.Attribute("InitialDomain").Remove());
+            Assert.Equal(new[] { Env.User }, c.GetAllowedUsers(Env.Admin, Env.User, Env.Pwd, "contoso.com", Projects));
             Env.NoErrors(c);
         }
 
