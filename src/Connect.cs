@@ -227,12 +227,11 @@ namespace MiraRio
                     this.adminCtx = new ClientContext(adminTargetUrl);
                     if (useProxy)
                     {
-                        // This proxy handler sets only the address and no proxy credentials,
-                        // unlike the other contexts.
                         adminCtx.ExecutingWebRequest += (EventHandler<WebRequestEventArgs>)((sen, args) =>
                         {
                             WebProxy webProxy = new WebProxy();
                             webProxy.Address = new Uri(proxyUrl);
+                            webProxy.Credentials = new System.Net.NetworkCredential(proxyUserName, proxyPassword);
                             args.WebRequestExecutor.WebRequest.Proxy = webProxy;
                         });
                     }
