@@ -812,16 +812,20 @@ namespace MiraRio
                                     // Only the first chunk that holds the marker is searched. The
                                     // author.dll response puts an HTML status block in front of
                                     // the raw document bytes, and everything up to the closing tag
-                                    // is dropped.
-                                    string str = UTF8Encoding.UTF8.GetString(buffer);
+                                    // is dropped. Only the bytes read are decoded, one character
+                                    // per byte, so a position in the text is the same byte here.
+                                    string str = Encoding.ASCII.GetString(buffer, 0, bytesRead);
 
                                     int pos = str.IndexOf("</html>");
                                     if (pos > -1)
                                     {
-                                        // The 8 skips the seven characters of "</html>" plus the
-                                        // one line break after it. With the tag starting at 100,
-                                        // writing begins at byte 108 of this buffer.
-                                        pos = pos + 8;
+                                        // The seven characters of "</html>" are skipped, and the
+                                        // line break after it, LF or CRLF.
+                                        pos = pos + 7;
+                                        if (pos < bytesRead && buffer[pos] == '\r')
+                                            pos++;
+                                        if (pos < bytesRead && buffer[pos] == '\n')
+                                            pos++;
                                         localFileStream.Write(buffer, pos, bytesRead - pos);
                                         filterFlag = true;
                                     }
