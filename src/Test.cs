@@ -309,18 +309,27 @@ namespace MiraRio
         /// </summary>
         private void gotRequestStream(IAsyncResult asynchronousResult)
         {
-            HttpWebRequest webRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-            Stream requestStream = webRequest.EndGetRequestStream(asynchronousResult);
-            List<byte> arrByte = new List<byte>();
-            // The command string ends with a newline, which separates it from the binary content
-            // that follows.
-            arrByte.AddRange(Encoding.UTF8.GetBytes(rpcCallString));
-            arrByte.AddRange(newFileData);
-            byte[] byteArray = arrByte.ToArray();
-            requestStream.Write(byteArray, 0, byteArray.Length);
-            requestStream.Close();
+            try
+            {
+                HttpWebRequest webRequest = (HttpWebRequest)asynchronousResult.AsyncState;
+                Stream requestStream = webRequest.EndGetRequestStream(asynchronousResult);
+                List<byte> arrByte = new List<byte>();
+                // The command string ends with a newline, which separates it from the binary content
+                // that follows.
+                arrByte.AddRange(Encoding.UTF8.GetBytes(rpcCallString));
+                arrByte.AddRange(newFileData);
+                byte[] byteArray = arrByte.ToArray();
+                requestStream.Write(byteArray, 0, byteArray.Length);
+                requestStream.Close();
 
-            webRequest.BeginGetResponse(new AsyncCallback(gotResponse), webRequest);
+                webRequest.BeginGetResponse(new AsyncCallback(gotResponse), webRequest);
+            }
+            catch (Exception ex)
+            {
+                // This runs on a thread-pool callback, where an exception left unhandled ends the
+                // process, so the failure is recorded instead.
+                utility.RecordError("Failed to upload the document.", ex.Message, ex.StackTrace, "Err_Restore_Put_Doc", string.Empty);
+            }
         }
 
         /// <summary>
@@ -346,7 +355,7 @@ namespace MiraRio
                 webResponse.Close();
 
                 // The RPC service answers with an HTML body. Success is detected only by this
-                // marker, and any other reply is raised as an exception carrying the full text.
+                // marker, and any other reply is recorded as an error carrying the full text.
                 if ((reponse_data.IndexOf("\n<p>message=successfully")) < 0)
                 {
                     throw new Exception(reponse_data);
@@ -381,7 +390,9 @@ namespace MiraRio
             }
             catch (Exception ex)
             {
-                throw ex;
+                // As in gotRequestStream, an exception thrown on this callback would end the
+                // process, so the failure is recorded instead.
+                utility.RecordError("Failed to upload the document.", ex.Message, ex.StackTrace, "Err_Restore_Put_Doc", string.Empty);
             }
         }
 
