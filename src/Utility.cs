@@ -1071,7 +1071,8 @@ namespace MiraRio
             int idx = str.Length - 1;
             try
             {
-                while (true)
+                // The search stops when it has stepped back past the start of the string.
+                while (idx >= 0)
                 {
                     int tmpIdx = str.LastIndexOf(delimeter, idx);
                     // LastIndexOf returns -1 when no more delimiters exist before idx.
@@ -1089,6 +1090,8 @@ namespace MiraRio
                 // position of the first delimiter in the string is returned, not -1.
                 if (foundTimes == 0)
                     idx = -1;
+                else
+                    idx = str.IndexOf(delimeter);
             }
             catch (Exception ex)
             {
