@@ -1392,7 +1392,9 @@ namespace MiraRio
 
         internal static string GetServerRelativeUrl(string fullUrl)
         {
-            return RemoveTrailingString(fullUrl.Substring(fullUrl.IndexOf("/", 9)), "/");
+            // A root site URL with no "/" after the host gives the same as one that ends in "/".
+            int pathIndex = fullUrl.IndexOf("/", 9);
+            return (pathIndex < 0) ? string.Empty : RemoveTrailingString(fullUrl.Substring(pathIndex), "/");
         }
 
         internal static string RemoveTrailingString(string strVal, string stringToBeReplaced)
