@@ -125,7 +125,7 @@ namespace MiraRio
         public const string listId = "List=\"";
         public const string showField = "ShowField=\"";
         public const string rootFolder = "RootFolder=\"";
-        public const string isRequired = "Required = \"TRUE\"";
+        public const string isRequired = "Required=\"TRUE\"";
         public const string readonlyTrue = "ReadOnly=\"TRUE\"";
         public const string displayName = "DisplayName=\"";
         public const string FSObjType = "FSObjType";
