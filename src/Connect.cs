@@ -861,8 +861,7 @@ namespace MiraRio
         {
             try
             {
-                // The upload always overwrites, whatever overwriteIfExists says.
-                Microsoft.SharePoint.Client.File.SaveBinaryDirect(_ctx, serverRelativeUrl, mStream, true);
+                Microsoft.SharePoint.Client.File.SaveBinaryDirect(_ctx, serverRelativeUrl, mStream, overwriteIfExists);
                 utility.Success = true;
             }
             catch (IOException ex)
