@@ -96,9 +96,9 @@ namespace MiraRio
             }
             catch
             {
+                throw;
             }
-            // Any failure in the request is caught above, so callers get an empty string both on
-            // error and when nothing is returned.
+            // A failed request is thrown to the caller, so an empty string means no web parts.
             return webPartsString;
         }
 
