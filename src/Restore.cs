@@ -208,6 +208,12 @@ namespace MiraRio
 
                   Utility.DebugLog( "RestoreWeb:: Creating the new Site " + webEntity.Title, true );
                   webNew = CreateSite( webEntity.CompatibilityLevel, webEntity.Owner, webEntity.SiteUrl, webEntity.StorageMaximumLevel, webEntity.Template, webEntity.UserCodeMaximumLevel );
+
+                  // A stop during the creation leaves no web to restore into.
+                  if ( webNew == null )
+                  {
+                    return;
+                  }
                 }
               }
               else
@@ -494,9 +500,9 @@ namespace MiraRio
           bool exitWhile = false;
 
           #region while repeat
-          // The outer loop stops only when an ExecuteQuery on the admin context returns true; a
-          // false return with no exception leaves exitWhile unset, so the creation request is sent
-          // again.
+          // The outer loop stops when an ExecuteQuery on the admin context returns true or when a
+          // stop is requested; a false return with no exception leaves exitWhile unset, so the
+          // creation request is sent again.
           while ( !exitWhile )
           {
             while ( !utility.Success )
@@ -584,6 +590,11 @@ namespace MiraRio
 
                 }
               }
+              else
+              {
+                exitWhile = true;
+                break;
+              }
             }
 
             utility.ResetRetryVariables();
@@ -591,7 +602,8 @@ namespace MiraRio
           #endregion
 
           // The new site collection may not answer right away, so the connection is tried up to 11
-          // times, five minutes apart, which is close to an hour in the worst case.
+          // times, five minutes apart, which is close to an hour in the worst case. A stop ends the
+          // attempts, and no web is returned.
           int retryCount = 0;
 
           while ( !utility.Success )
@@ -616,6 +628,10 @@ namespace MiraRio
                 // Success has to be set by hand, because the direct ExecuteQuery above does not
                 // update the retry state that ends this loop.
                 utility.Success = true;
+              }
+              else
+              {
+                break;
               }
             }
             catch ( Exception ex )

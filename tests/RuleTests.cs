@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
 using MiraRio;
 using SeldaraSharePointOnlineEntities.Backup;
@@ -172,6 +173,26 @@ namespace MiraRio.Tests
             ListItemEntity redesign = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
             Assert.Equal("Website redesign", redesign.FieldValuesAsTexts["Title"]);
             Assert.Equal("Engineering", redesign.FieldValuesAsTexts["Department"]);
+        }
+
+        [Fact]
+        public void CreateSite_EndsWithoutASiteWhenTheRestoreIsStopped()
+        {
+            Env.Tenant(x => x.Root.Elements("Site").Single(s => (string)s.Attribute("Url") == "http://contoso.sharepoint.com/sites/projects").Remove());
+            Controller c = Env.NewController();
+            c.RestoreSiteColumn(new FieldEntity[0], Env.User, Env.Pwd, Env.Root);
+            Restore r = (Restore)typeof(Controller).GetField("restore", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
+            c.StopRestore();
+            object web = "not returned";
+            Thread create = new Thread(() => web = typeof(Restore).GetMethod("CreateSite", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(r, new object[] { 15, Env.User, JobTests.Projects, 1048576L, "STS#0", 100.0 }));
+            create.IsBackground = true;
+            create.Start();
+            Assert.True(create.Join(TimeSpan.FromSeconds(30)));
+            Assert.Null(web);
+            Controller check = Env.NewController();
+            check.ConnectToSharePointAdmin(Env.Admin, Env.User, Env.Pwd, "");
+            Assert.DoesNotContain(check.GetSiteCollections().Cast<SeldaraSharePointOnlineEntities.Live.LiveSiteEntity>(), s => s.SiteURL == JobTests.Projects);
         }
     }
 }
