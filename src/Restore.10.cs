@@ -755,9 +755,12 @@ namespace MiraRio
                                                         break;
                                                 }
                                             }
+                                            else
+                                            {
+                                                // The SourceID web is already in matchFound.
+                                                fieldFound = true;
+                                            }
 
-                                            // When the SourceID web was already in matchFound,
-                                            // fieldFound stays false, so this column is skipped.
                                             if (fieldFound)
                                             {
                                                 run.WaitOne(); 

@@ -172,6 +172,14 @@ namespace MiraRio.Tests
             check.StartBackupWeb(Env.User, Env.Pwd, "/", Env.Root, RootWebId, Host.Set);
             Assert.Contains(check.GetSiteColumnFieldEntityInfo(Env.One(check.Files, "_SiteColumns.xml")), f => f.FieldName == "ProjectCode");
             Assert.Contains(check.GetContentTypeFieldEntityInfo(Env.One(check.Files, "_ContentTypes.xml")), t => t.Name == "Project Item" && t.SchemaXml.Contains("ProjectCode"));
+
+            // Two columns of the parent web, restored at its subweb, both go to the parent web.
+            const string projectsWebId = "5e1d0000-0000-0000-0000-000000000004";
+            c.RestoreSiteColumn(new[] { "Phase", "Sponsor" }.Select(n => new FieldEntity { FieldName = n, SchemaXML = "<Field ID=\"{" + Guid.NewGuid() + "}\" Name=\"" + n
+                + "\" StaticName=\"" + n + "\" DisplayName=\"" + n + "\" Type=\"Text\" SourceID=\"{" + projectsWebId + "}\" />" }).ToArray(), Env.User, Env.Pwd, Projects + "/alpha");
+            Env.NoErrors(c);
+            check.StartBackupWeb(Env.User, Env.Pwd, "/sites/projects", Projects, projectsWebId, Host.Set);
+            Assert.Equal(2, check.GetSiteColumnFieldEntityInfo(Env.One(check.Files, "_SiteColumns.xml")).Count(f => f.FieldName == "Phase" || f.FieldName == "Sponsor"));
         }
 
         [Fact]
