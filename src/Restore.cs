@@ -251,6 +251,10 @@ namespace MiraRio
 
                   connect.ExecuteQuery( ctx );
                 }
+                else
+                {
+                  throw;
+                }
               }
             }
 
