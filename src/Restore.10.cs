@@ -560,9 +560,8 @@ namespace MiraRio
             }
             catch (Exception ex)
             {
-                // If recording the error fails, this calls itself with a fixed message. If that
-                // also fails, the recursion continues.
-                RecordError(string.Concat("Failed to report an unexpected error."), ex.Message, ex.StackTrace, "Err_Restore_Err", "");
+                // If recording the error fails, the utility records a fixed message once.
+                utility.RecordError(string.Concat("Failed to report an unexpected error."), ex.Message, ex.StackTrace, "Err_Restore_Err", "");
                 throw;
             }
         }
@@ -582,7 +581,7 @@ namespace MiraRio
             }
             catch (Exception ex)
             {
-                RecordError(string.Concat("Failed to report an unexpected error."), ex.Message, ex.StackTrace, "Err_Restore_Err", "");
+                utility.RecordError(string.Concat("Failed to report an unexpected error."), ex.Message, ex.StackTrace, "Err_Restore_Err", "");
                 throw ex;
             }
         }
