@@ -115,8 +115,9 @@ namespace MiraRio
                 string method = Utility.GetEncodedString("put document:15.0.0.4420");
 
                 // The RPC service name must start with a slash. A leading slash is added when it
-                // is missing, then the value is encoded.
-                serviceName = (!serviceName.StartsWith("/")) ? Utility.GetEncodedString("/" + serviceName)
+                // is missing, then the value is encoded; serviceName itself stays as given, so a
+                // retry encodes the same name.
+                string encodedServiceName = (!serviceName.StartsWith("/")) ? Utility.GetEncodedString("/" + serviceName)
                                                              : Utility.GetEncodedString(serviceName);
                 string putOption = "overwrite";
 
@@ -136,7 +137,7 @@ namespace MiraRio
                 // After formatting, every underscore is replaced with %5f. The whole header,
                 // including names such as service_name and put_option, therefore reaches the
                 // endpoint percent-encoded.
-                rpcCallString = string.Format(rpcCallString, method, serviceName, documentName, putOption, comment).Replace("_", "%5f");
+                rpcCallString = string.Format(rpcCallString, method, encodedServiceName, documentName, putOption, comment).Replace("_", "%5f");
 
                 HttpWebRequest webRequest = WebRequest.Create(RPCUrl) as HttpWebRequest;
                 webRequest.Method = "POST";
