@@ -654,9 +654,9 @@ namespace MiraRio
                                     // The value is read from the SourceID attribute of the field
                                     // schema. The 10 added to the index is the length of the text
                                     // SourceID=" itself. If the attribute is missing, IndexOf
-                                    // returns -1 and the read starts at index 9.
+                                    // returns -1 and the column is taken as one of the current web.
                                     int startIndex = fEntity.SchemaXML.IndexOf("SourceID=\"") + 10;//10 is the number of chars
-                                    webId = fEntity.SchemaXML.Substring(startIndex, fEntity.SchemaXML.IndexOf('"', startIndex) - startIndex);
+                                    webId = startIndex < 10 ? web.Id.ToString() : fEntity.SchemaXML.Substring(startIndex, fEntity.SchemaXML.IndexOf('"', startIndex) - startIndex);
 
                                     // A SourceID that is a URL rather than a GUID is routed to the
                                     // root web, which is loaded once and then reused through the
