@@ -118,7 +118,7 @@ namespace MiraRio
                 // is missing, then the value is encoded; serviceName itself stays as given, so a
                 // retry encodes the same name.
                 string encodedServiceName = (!serviceName.StartsWith("/")) ? Utility.GetEncodedString("/" + serviceName)
-                                                             : Utility.GetEncodedString(serviceName);
+                                                                           : Utility.GetEncodedString(serviceName);
                 string putOption = "overwrite";
 
                 string comment = Utility.GetEncodedString("File uploaded using RPC call");
