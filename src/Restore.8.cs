@@ -368,7 +368,8 @@ namespace MiraRio
                 {
                     string oldListid = xEleListName.InnerText;
                     // The braces are stripped so the bare id matches wherever it appears; every
-                    // match in the whole XML is replaced, ignoring case.
+                    // match in the whole XML is replaced, ignoring case, taking the id as plain
+                    // text. An empty ListName leaves the XML as it is.
                     if (oldListid.StartsWith("{"))
                     {
                         oldListid = oldListid.Substring(1);
@@ -377,7 +378,8 @@ namespace MiraRio
                             oldListid = oldListid.Substring(0, oldListid.Length - 1);
                         }
                     }
-                    webpartXml = Regex.Replace(webpartXml, oldListid, currentListId, RegexOptions.IgnoreCase);
+                    if (oldListid != string.Empty)
+                        webpartXml = Regex.Replace(webpartXml, Regex.Escape(oldListid), currentListId, RegexOptions.IgnoreCase);
                 }
 
             }

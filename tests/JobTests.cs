@@ -241,6 +241,9 @@ namespace MiraRio.Tests
                     new XElement("Attachment", new XAttribute("FileName", "scope.txt"), new XElement("Content", Convert.ToBase64String(Encoding.UTF8.GetBytes("Home page and news only.")))),
                     new XElement("RoleAssignment", new XAttribute("Principal", "Contoso Owners"), new XAttribute("Roles", "Full Control")),
                     new XElement("RoleAssignment", new XAttribute("Principal", Adele), new XAttribute("Roles", "Read")));
+                XElement page = x.Descendants("Item").Single(i => (string)i.Attribute("FileLeafRef") == "Home.aspx");
+                XElement part = page.Descendants("WebPart").Single();
+                part.Value = part.Value.Replace("<properties>", "<properties><property name=\"ListName\" type=\"string\" />");
             });
             List<Entry> b = Host.Backup(Env.NewController(), Env.Root, "/");
             TenantWithoutRootLists();
@@ -250,8 +253,11 @@ namespace MiraRio.Tests
             Controller check = Env.NewController();
             check.ConnectToSharePointAdmin(Env.Admin, Env.User, Env.Pwd, "");
             Assert.Equal(new[] { "Website redesign", "Sales kickoff" }, Titles(check.GetLiveListItems(Env.Root, "/", "Projects").Skip(2)));
-            PreBackupListEntity projects = Host.PreBackup(check, Env.Root, "/")[0].PreBackupLists.Cast<PreBackupListEntity>().Single(l => l.Title == "Projects");
-            Host.BackupItems(check, projects);
+            PreBackupListEntity[] lists = Host.PreBackup(check, Env.Root, "/")[0].PreBackupLists.Cast<PreBackupListEntity>().ToArray();
+            Host.BackupItems(check, lists.Single(l => l.Title == "Site Pages"));
+            ListItemEntity home = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
+            Assert.Contains("<property name=\"Content\" type=\"string\">Welcome to Contoso</property>", home.WebParts.Single().WebpartXml);
+            Host.BackupItems(check, lists.Single(l => l.Title == "Projects"));
             ListItemEntity redesign = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
             Assert.Equal("Website redesign", redesign.FieldValuesAsTexts["Title"]);
             Assert.Equal("Engineering", redesign.FieldValuesAsTexts["Department"]);
