@@ -564,9 +564,10 @@ namespace MiraRio
                 {
                     // For each '>' the text up to the next '<' is removed when it is made only of
                     // spaces and is at least two characters long; a single space is kept. Example:
-                    // "<p>   </p>" becomes "<p></p>". Every copy of that run in the page is
-                    // removed, not only this one. With no later '<', the index is -1, the length
-                    // check fails and the loop moves on; the loop ends when no '>' remains.
+                    // "<p>   </p>" becomes "<p></p>". Only this run is removed, so the same
+                    // spaces inside text elsewhere on the page stay. With no later '<', the index
+                    // is -1, the length check fails and the loop moves on; the loop ends when no
+                    // '>' remains.
                     pos = pageContent.IndexOf('>', pos);
                     if (pos == -1)
                     {
@@ -582,7 +583,7 @@ namespace MiraRio
                             var result = strVal.All(p => p == ' ');
                             if (result)
                             {
-                                pageContent = pageContent.Replace(strVal, "");
+                                pageContent = pageContent.Remove(pos, strVal.Length);
                             }
                         }
                     }

@@ -242,6 +242,7 @@ namespace MiraRio.Tests
                     new XElement("RoleAssignment", new XAttribute("Principal", "Contoso Owners"), new XAttribute("Roles", "Full Control")),
                     new XElement("RoleAssignment", new XAttribute("Principal", Adele), new XAttribute("Roles", "Read")));
                 XElement page = x.Descendants("Item").Single(i => (string)i.Attribute("FileLeafRef") == "Home.aspx");
+                page.SetAttributeValue("WikiField", ((string)page.Attribute("WikiField")).Replace("Welcome to Contoso.</p>", "Welcome  to Contoso.</p><p>  </p>"));
                 XElement part = page.Descendants("WebPart").Single();
                 part.Value = part.Value.Replace("<properties>", "<properties><property name=\"ListName\" type=\"string\" />");
             });
@@ -257,6 +258,7 @@ namespace MiraRio.Tests
             Host.BackupItems(check, lists.Single(l => l.Title == "Site Pages"));
             ListItemEntity home = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
             Assert.Contains("<property name=\"Content\" type=\"string\">Welcome to Contoso</property>", home.WebParts.Single().WebpartXml);
+            Assert.StartsWith("<div class=\"ExternalClass\"><p>Welcome  to Contoso.</p><p></p><div", home.FieldValuesAsHtml["WikiField"]);
             Host.BackupItems(check, lists.Single(l => l.Title == "Projects"));
             ListItemEntity redesign = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
             Assert.Equal("Website redesign", redesign.FieldValuesAsTexts["Title"]);
