@@ -109,9 +109,11 @@ namespace MiraRio
                                 fileLstItem["MetaInfo"] = ltItemEntity.FieldValuesAsTexts["MetaInfo"];
                                 fileLstItem.Update();
                                 connect.ExecuteQuery(ctx);
+                                utility.ResetRetryVariables();
 
                                 // The recursive call runs the whole second pass inside this loop.
-                                // Line 168 then ends the loop for both passes.
+                                // Setting Success at the end of the loop then ends it for both
+                                // passes.
                                 SwapHomePage(list, lstItem, ltItemEntity, listItemFile, welcomePage, randVal, fileLstItem);
                             }
                         }
@@ -127,6 +129,7 @@ namespace MiraRio
                                 // into one round trip.
                                 newLstItem.DeleteObject();
                                 connect.ExecuteQuery(ctx);
+                                utility.ResetRetryVariables();
 
                                 while (!utility.Success)
                                 {
