@@ -134,9 +134,11 @@ namespace MiraRio
                                 while (!utility.Success)
                                 {
                                     ctx.Web.Update();
-                                    // Loads Level, ID, UniqueId and the list settings, which the
-                                    // checkout, MetaInfo and check-in steps below read.
+                                    // Loads Level, ID, UniqueId, the field texts and the list
+                                    // settings, which the checkout, MetaInfo, Title and check-in
+                                    // steps below read.
                                     ctx.Load(file, f => f.ListItemAllFields.FieldValuesAsHtml,
+                                               f => f.ListItemAllFields.FieldValuesAsText,
                                                f => f.ListItemAllFields["ID"],
                                                f => f.ListItemAllFields["GUID"],
                                                f => f.ListItemAllFields["Modified"],
