@@ -283,6 +283,7 @@ namespace MiraRio
                 foreach (var listItemEntity in listItemEntityArray)
                 {
                     listItemActionText = listItemEntity.DisplayName;
+                    disUid = string.Empty;
                     if (!stopRestore)
                     {
                         // Any item already restored from the same backup id and creation time is
