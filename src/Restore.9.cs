@@ -327,7 +327,7 @@ namespace MiraRio
                                 // recorded in MetaInfo. The second match covers discussions
                                 // restored with a new ID.
                                 ListItem discussion = listListItemCollection.FirstOrDefault(t => t["ID"].ToString() == listItemEntity.FieldValuesAsTexts["ParentFolderId"])
-                                    ?? listListItemCollection.FirstOrDefault(t => Utility.GetMetaInfoIdColFromMeta(t["MetaInfo"].ToString()).FirstOrDefault(p => p == listItemEntity.FieldValuesAsTexts["ParentFolderId"]) != null);
+                                    ?? listListItemCollection.FirstOrDefault(t => Utility.GetMetaInfoIdColFromMeta(Convert.ToString(t["MetaInfo"])).FirstOrDefault(p => p == listItemEntity.FieldValuesAsTexts["ParentFolderId"]) != null);
                                 uploadItem = Microsoft.SharePoint.Client.Utilities.Utility.CreateNewDiscussionReply(ctx, discussion);
                             }
 
