@@ -341,9 +341,10 @@ namespace MiraRio
                                 foreach (AttachmentEntity attachEntity in listItemEntity.Attachments)
                                 {
                                     run.WaitOne();
-                                    // Attachments are matched by the item's FileRef plus file
-                                    // name.
-                                    FileEntity attachment = listItemAttachments.FirstOrDefault(p => p.ServerRelativeUrl == listItemEntity.FieldValuesAsTexts["FileRef"] && p.FileName == attachEntity.FileName);
+                                    // Attachments are matched by the item's FileRef plus the
+                                    // attachment's name, which the backup file is named after
+                                    // ("...\<FileName>.attachment").
+                                    FileEntity attachment = listItemAttachments.FirstOrDefault(p => p.ServerRelativeUrl == listItemEntity.FieldValuesAsTexts["FileRef"] && p.FileName.EndsWith("\\" + attachEntity.FileName + Constants.attachExt));
                                     documentStream = new MemoryStream(attachment.Data);
                                     AttachmentCreationInformation attachmentInfo = new AttachmentCreationInformation();
                                     attachmentInfo.ContentStream = documentStream;
