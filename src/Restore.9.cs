@@ -422,7 +422,7 @@ namespace MiraRio
 
                 // Compares only the last path segment, so a file with the same name in another
                 // directory is not confused with this one.
-                if (lstFiles.LastOrDefault(t => t.Split('\\').LastOrDefault(p => p == strFileName) != null) != null)
+                if (lstFiles.LastOrDefault(t => t.Split('\\').LastOrDefault() == strFileName) != null)
                     strFilePath = strDirectoryPath;
                 else
                 {
