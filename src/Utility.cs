@@ -355,7 +355,7 @@ namespace MiraRio
             try
             {
                 string[] files = Directory.GetFiles(strDirectoryPath);
-                if (files.LastOrDefault(t => t.Split('\\', '/').LastOrDefault(p => p == strFileName) != null) != null)
+                if (files.LastOrDefault(t => t.Split('\\', '/').LastOrDefault() == strFileName) != null)
                 {
                     path = strDirectoryPath;
                 }
