@@ -2979,7 +2979,7 @@ namespace MiraRio
             }
             catch(Exception ex)
             {
-                RecordError("An unexpected error occurred while trying to report an error.", ex.Message, ex.StackTrace, "Err_Restore_Err");
+                utility.RecordError("An unexpected error occurred while trying to report an error.", ex.Message, ex.StackTrace, "Err_Restore_Err");
                 throw;
             }
         }
@@ -2992,7 +2992,7 @@ namespace MiraRio
             }
             catch (Exception ex)
             {
-                RecordError("Failed to report an unexpected error.", ex.Message, ex.StackTrace, "Err_Restore_Err");
+                utility.RecordError("Failed to report an unexpected error.", ex.Message, ex.StackTrace, "Err_Restore_Err");
                 throw ex;
             }
         }
