@@ -508,7 +508,15 @@ namespace MiraRio
                 tBackup.Start();
                 tDataTransfer = new Thread(delegate()
                 {
-                    this.GenerateBackupStream();
+                    // The two-buffer transfer was removed and GenerateBackupStream only throws;
+                    // an exception left unhandled on this thread would end the host process.
+                    try
+                    {
+                        this.GenerateBackupStream();
+                    }
+                    catch (NotImplementedException)
+                    {
+                    }
                 });
                 tDataTransfer.Name = GetDataTransferThreadName(backupSetName);
                 tDataTransfer.Start();
@@ -1012,13 +1020,29 @@ namespace MiraRio
                 }
                 this.tBackup = new Thread(delegate()
                 {
-                    this.backup.StartBackupIncremental(metadataConnectionInfoEntity, preBackupWebEntityFull, preBackupListEntityFull, preBackupListItemEntity);
+                    // StartBackupIncremental records its error before rethrowing it; the host reads
+                    // it through ErrorReported, as an unhandled exception here ends the process.
+                    try
+                    {
+                        this.backup.StartBackupIncremental(metadataConnectionInfoEntity, preBackupWebEntityFull, preBackupListEntityFull, preBackupListItemEntity);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 });
                 this.tBackup.Name = GetBackupThreadName(backupSetName);
                 this.tBackup.Start();
                 tDataTransfer = new Thread(delegate()
                 {
-                    this.GenerateBackupStream();
+                    // The two-buffer transfer was removed and GenerateBackupStream only throws;
+                    // an exception left unhandled on this thread would end the host process.
+                    try
+                    {
+                        this.GenerateBackupStream();
+                    }
+                    catch (NotImplementedException)
+                    {
+                    }
                 });
                 tDataTransfer.Name = GetDataTransferThreadName(backupSetName);
                 tDataTransfer.Start();
