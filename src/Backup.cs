@@ -363,14 +363,15 @@ namespace MiraRio
                     IPreBackupListItemEntity[] preBackupListItemEntities;
                     int count = preBackupListItemEntityFull.Length;
 
-                    // Items are handled in batches of five. For example, 12 items give batches of
-                    // 5, 5 and 2.
-                    for (int index = 0; index < count; index += 5)
+                    // Items are handled in batches of at most five items of one list. For example,
+                    // 12 items of one list give batches of 5, 5 and 2, and 2 items of one list
+                    // followed by 3 of another give batches of 2 and 3.
+                    for (int index = 0; index < count; index += preBackupListItemEntities.Length)
                     {
                         int take = count - index;
                         take = take > 5 ? 5 : take;
 
-                        preBackupListItemEntities = preBackupListItemEntityFull.Skip(index).Take(take).ToArray();
+                        preBackupListItemEntities = preBackupListItemEntityFull.Skip(index).Take(take).TakeWhile(i => i.ListEntityID == preBackupListItemEntityFull[index].ListEntityID).ToArray();
 
                         backupFilePath = Path.Combine("\\");
 
@@ -379,9 +380,8 @@ namespace MiraRio
 
                             if (!string.IsNullOrWhiteSpace(preBackupListItemEntities[0].SiteUrl))
                             {
-                                // The item collection is reloaded only when the batch's first item
-                                // belongs to a different list than the last batch. Batches are
-                                // assumed not to mix lists.
+                                // The item collection is reloaded only when the batch's list
+                                // differs from the last batch's. A batch holds one list's items.
                                 if (listItemCollection == null || preBackupListItemEntities[0].ListEntityID != currentListID)
                                 {
                                     currentListID = preBackupListItemEntities[0].ListEntityID;

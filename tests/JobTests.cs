@@ -135,6 +135,10 @@ namespace MiraRio.Tests
             FileEntity brief = Env.One(c.Files, ".attachment");
             Assert.EndsWith("brief.txt.attachment", brief.FileName);
             Assert.Equal("Redesign the public website by June.", Encoding.UTF8.GetString(brief.Data));
+            // Three items of Documents then two of Projects: each list's items are read from that list.
+            Host.BackupItems(c, new PreBackupListEntity { PreBackupListItems = docs.PreBackupListItems.Concat(projects.PreBackupListItems).ToArray() });
+            Assert.Equal(5, c.Files.Count(f => f.FileName.EndsWith("ListItems.data.xml")));
+            Assert.Equal("Redesign the public website by June.", Encoding.UTF8.GetString(Env.One(c.Files, "brief.txt.attachment").Data));
             Env.NoErrors(c);
         }
 
