@@ -2730,7 +2730,7 @@ namespace MiraRio
 
         /// <summary>
         /// A server error naming the column 'attachments' means the list has no attachments. The
-        /// collection is then treated as empty.
+        /// collection is then treated as empty; any other server error is thrown.
         /// </summary>
         private void BackupAttachmentsInc(SP.AttachmentCollection attachmentCollection, string folderPath, string listServerRelativeURL)
         {
@@ -2750,6 +2750,7 @@ namespace MiraRio
                             attachmentCollection = null;
                             break;
                         }
+                        throw;
                     }
                 }
                 utility.ResetRetryVariables();
