@@ -2706,8 +2706,7 @@ namespace MiraRio
                             // others under "Pages/".
                             string webPartsZone = (baseTemplate == 119) ? "SitePages/" : "Pages/";
                             string webParts = GetWebPartsPage(webPartsZone + fieldStringValueDictionary["FileLeafRef"]);
-                            // ASCII encoding turns every non-ASCII character into '?'.
-                            byte[] webPart = Encoding.ASCII.GetBytes(webParts);
+                            byte[] webPart = Encoding.UTF8.GetBytes(webParts);
 
                             fileEntity.Data = webPart;
                             string strFileName = fileName2.EndsWith(".000") ? Path.Combine(folderPath + '\\' + fileName2) : Path.Combine(folderPath + '\\' + fileName2 + ".library");

@@ -120,9 +120,13 @@ namespace MiraRio.Tests
         [Fact]
         public void Job06_BackupListItems()
         {
-            Env.Tenant();
+            Env.Tenant(x => { XElement home = x.Descendants("Item").First(i => (string)i.Attribute("FileLeafRef") == "Home.aspx").Element("File").Element("Content");
+                home.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(Convert.FromBase64String(home.Value)).Replace("<body>", "<body>Café"))); });
             Controller c = Env.NewController();
-            PreBackupListEntity docs = Host.PreBackup(c, Env.Root, "/")[0].PreBackupLists.Cast<PreBackupListEntity>().Single(l => l.Title == "Documents");
+            PreBackupListEntity[] lists = Host.PreBackup(c, Env.Root, "/")[0].PreBackupLists.Cast<PreBackupListEntity>().ToArray();
+            Host.BackupItems(c, lists.Single(l => l.Title == "Site Pages"));
+            Assert.Contains("<body>Café", Encoding.UTF8.GetString(Env.One(c.Files, "Home.aspx.library").Data));
+            PreBackupListEntity docs = lists.Single(l => l.Title == "Documents");
             Host.BackupItems(c, docs);
             Assert.Equal(3, c.Files.Count(f => f.FileName.EndsWith("ListItems.data.xml")));
             FileEntity welcome = (FileEntity)c.Files.Single(f => f.FileName.EndsWith("Welcome.txt.library"));
