@@ -162,7 +162,7 @@ namespace MiraRio
         internal LiveSiteEntity[] GetSiteCollections()
         {
             Utility.DebugLog("GetSiteCollections:: from SharePoint Admin Center ", true);
-            List<LiveSiteEntity> outSites = null;
+            List<LiveSiteEntity> outSites = new List<LiveSiteEntity>();
             try
             {
                 if (tenant != null)
