@@ -447,12 +447,15 @@ namespace MiraRio
                 {
                     Web web = connect.liveCtx.Site.OpenWeb(serverRelativeUrl);
 
+                    // The locale parses each item's Modified text below, so it is loaded with
+                    // every new web.
                     connect.liveCtx.Load(web,
                         w => w.ServerRelativeUrl,
-                        w => w.Lists
+                        w => w.Lists,
+                        w => w.RegionalSettings.LocaleId
                         );
-                    // Regional settings are fetched only when this context's site differs from the
-                    // site whose time zone is cached. They arrive in the same round trip as the
+                    // The time zone is fetched only when this context's site differs from the
+                    // site whose time zone is cached. It arrives in the same round trip as the
                     // lists.
                     if (connect.liveCtx.Url != spTimeZoneSiteUrl)
                     {
