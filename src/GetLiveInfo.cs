@@ -253,11 +253,15 @@ namespace MiraRio
                     utility.ResetRetryVariables();
                     if (web != null)
                     {
-                        // Regional settings are loaded here for the web, but the cached time zone
-                        // used by ConvertDateTimeToUTC is not refreshed in this method.
+                        // Regional settings are loaded here for the web, and the cached time zone
+                        // used by ConvertDateTimeToUTC is refreshed when it belongs to another site.
                         connect.liveCtx.Load(web.RegionalSettings, w => w.LocaleId, w => w.TimeZone);
                         connect.ExecuteQuery(connect.liveCtx);
                         utility.ResetRetryVariables();
+                        if (connect.liveCtx.Url != spTimeZoneSiteUrl)
+                        {
+                            GetTimeZone(web);
+                        }
                         // Slot 0 holds an entry for the web itself, titled ".webmetadata", and
                         // sub-webs follow at i + 1. For example, a web with 3 sub-webs yields 4
                         // entries.
