@@ -2261,6 +2261,7 @@ namespace MiraRio
                         else
                         {
                             webPartPage = webPartPage.Substring(index);
+                            index = 0;
                         }
 
                         // At most two matches are tried before giving up with an empty value.
