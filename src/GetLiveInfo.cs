@@ -167,37 +167,42 @@ namespace MiraRio
             {
                 if (tenant != null)
                 {
-                    // GetSiteProperties(0, true) starts at index 0 and includes detail. Only the
-                    // single batch returned by this call is enumerated.
-                    SPOSitePropertiesEnumerable iterator = tenant.GetSiteProperties(0, true);
-                    utility.ResetRetryVariables();
-                    // Loading and executing are both required. The enumerable has no contents
-                    // until the admin context round trip completes.
-                    connect.adminCtx.Load(iterator);
-                    connect.ExecuteQuery(connect.adminCtx);
-                    utility.ResetRetryVariables();
-                    if (iterator != null && iterator.Count > 0)
+                    // GetSiteProperties(startIndex, true) includes detail and returns one batch
+                    // of sites; each batch gives the index the next one starts at, -1 after the
+                    // last.
+                    int startIndex = 0;
+                    do
                     {
-                        Utility.DebugLog("GetSiteCollections:: sites found " + iterator.Count, true);
-                        outSites = new List<LiveSiteEntity>();
-                        foreach (SiteProperties site in iterator)
+                        SPOSitePropertiesEnumerable iterator = tenant.GetSiteProperties(startIndex, true);
+                        utility.ResetRetryVariables();
+                        // Loading and executing are both required. The enumerable has no contents
+                        // until the admin context round trip completes.
+                        connect.adminCtx.Load(iterator);
+                        connect.ExecuteQuery(connect.adminCtx);
+                        utility.ResetRetryVariables();
+                        if (iterator != null && iterator.Count > 0)
                         {
-                            String url403 = site.Url.Contains("http:") ? site.Url.Replace("http:", "https:") : site.Url;
-                            LiveSiteEntity liveSite = new LiveSiteEntity();
-                            liveSite.SiteURL = url403;
-                            liveSite.SiteName = site.Title;
-                            liveSite.CompatibilityLevel = site.CompatibilityLevel;
-                            LiveWebEntity webEntity = new LiveWebEntity();
-                            webEntity.IsRootWeb = true;
-                            // The root web's server-relative path is derived from the absolute
-                            // URL, because tenant site properties give no RootWeb object.
-                            webEntity.ServerRelativeURL = Utility.GetServerRelativeUrl(url403);
-                            webEntity.SiteURL = url403;
-                            webEntity.Title = site.Title;
-                            liveSite.LiveWebEntity = webEntity;
-                            outSites.Add(liveSite);                            
+                            Utility.DebugLog("GetSiteCollections:: sites found " + iterator.Count, true);
+                            foreach (SiteProperties site in iterator)
+                            {
+                                String url403 = site.Url.Contains("http:") ? site.Url.Replace("http:", "https:") : site.Url;
+                                LiveSiteEntity liveSite = new LiveSiteEntity();
+                                liveSite.SiteURL = url403;
+                                liveSite.SiteName = site.Title;
+                                liveSite.CompatibilityLevel = site.CompatibilityLevel;
+                                LiveWebEntity webEntity = new LiveWebEntity();
+                                webEntity.IsRootWeb = true;
+                                // The root web's server-relative path is derived from the absolute
+                                // URL, because tenant site properties give no RootWeb object.
+                                webEntity.ServerRelativeURL = Utility.GetServerRelativeUrl(url403);
+                                webEntity.SiteURL = url403;
+                                webEntity.Title = site.Title;
+                                liveSite.LiveWebEntity = webEntity;
+                                outSites.Add(liveSite);                            
+                            }
                         }
-                    }
+                        startIndex = iterator.NextStartIndex;
+                    } while (startIndex > 0);
                 }
             }
             catch (Exception ex)

@@ -44,6 +44,10 @@ namespace MiraRio.Tests
             LiveSiteEntity site = (LiveSiteEntity)c.GetSiteCollection(Projects, Env.User, Env.Pwd, "");
             Assert.Equal("Projects", site.SiteName);
             Assert.Equal(15, site.CompatibilityLevel);
+            Env.Tenant(x => x.Root.Add(Enumerable.Range(0, 300).Select(i => new XElement("Site", new XAttribute("Url", Env.Root + "/sites/s" + i), new XElement("Web", new XAttribute("ServerRelativeUrl", "/sites/s" + i))))));
+            c = Env.NewController();
+            Assert.True(c.ConnectToSharePointAdmin(Env.Admin, Env.User, Env.Pwd, ""));
+            Assert.Equal(303, c.GetSiteCollections().Length);
             Env.Tenant(x => x.Root.Elements("Site").Remove());
             c = Env.NewController();
             Assert.True(c.ConnectToSharePointAdmin(Env.Admin, Env.User, Env.Pwd, ""));

@@ -181,10 +181,15 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
         public double UserCodeMaximumLevel { get { return G("UserCodeMaximumLevel", 300.0); } }
     }
 
+    // One batch of at most 300 sites from startIndex, as SharePoint Online returns them; NextStartIndex is -1 after the last.
     public class SPOSitePropertiesEnumerable : ClientObjectCollection<SiteProperties>
     {
-        internal SPOSitePropertiesEnumerable(ClientRuntimeContext c, Func<object> p)
-            : base(c, p, n => ((TenantStore)n).Sites.Where(s => !s.Url.ToLowerInvariant().Contains("-my.sharepoint.com")), x => new SiteProperties(c, x)) { }
+        readonly int start;
+        internal SPOSitePropertiesEnumerable(ClientRuntimeContext c, Func<object> p, int startIndex)
+            : base(c, p, n => All(n).Skip(startIndex).Take(300), x => new SiteProperties(c, x)) { start = startIndex; }
+        static IEnumerable<SiteNode> All(object n) { return ((TenantStore)n).Sites.Where(s => !s.Url.ToLowerInvariant().Contains("-my.sharepoint.com")); }
+        internal override void Fill() { base.Fill(); Bag["NextStartIndex"] = All(Node).Count() > start + 300 ? start + 300 : -1; }
+        public int NextStartIndex { get { return G("NextStartIndex", -1); } }
     }
 
     public class Tenant : ClientObject
@@ -207,7 +212,7 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
         public long StorageQuota { get { return G("StorageQuota", 1099511627776L); } }
         public long StorageQuotaAllocated { get { return G<long>("StorageQuotaAllocated"); } }
 
-        public SPOSitePropertiesEnumerable GetSiteProperties(int startIndex, bool includeDetail) { return new SPOSitePropertiesEnumerable(Ctx, () => T); }
+        public SPOSitePropertiesEnumerable GetSiteProperties(int startIndex, bool includeDetail) { return new SPOSitePropertiesEnumerable(Ctx, () => T, startIndex); }
         public SiteProperties GetSitePropertiesByUrl(string url, bool includeDetail)
         {
             return new SiteProperties(Ctx, () =>
