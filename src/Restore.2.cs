@@ -135,8 +135,9 @@ namespace MiraRio
 
                         Utility.DebugLog("RestoreSiteColumn:: Fetching all the SiteColumns for the current Web.", true);
 
-                        // always cache away the site columns of the current site to limit network calls
-                        Tuple<String, ClientContext, bool> CurrentWebClientContextAndFields = new Tuple<String, ClientContext, bool>(web.Id.ToString(), ctx, false);
+                        // always cache away the site columns of the current site to limit network calls;
+                        // its entry is the one flagged as the current web
+                        Tuple<String, ClientContext, bool> CurrentWebClientContextAndFields = new Tuple<String, ClientContext, bool>(web.Id.ToString(), ctx, true);
                         AddedClientContexts.Add(CurrentWebClientContextAndFields);
 
                         // Main loop, go thru site columns and upload them

@@ -263,7 +263,11 @@ namespace MiraRio.Tests
                 part.Value = part.Value.Replace("<properties>", "<properties><property name=\"ListName\" type=\"string\" />");
             });
             List<Entry> b = Host.Backup(Env.NewController(), Env.Root, "/");
-            TenantWithoutRootLists();
+            // The target lost a site column of its own web.
+            TenantWithoutRootLists(x =>
+            {
+                x.Descendants("Field").Single(f => (string)f.Attribute("Name") == "ProjectCode" && f.Parent.Name == "Web").Remove();
+            });
             Controller c = Env.NewController();
             Host.Restore(c, b, RootWebId, Env.Root, new List<string>(), 0);
             Env.NoErrors(c);
@@ -283,6 +287,8 @@ namespace MiraRio.Tests
             Assert.Equal("Home page and news only.", Encoding.UTF8.GetString(Env.One(check.Files, "scope.txt.attachment").Data));
             Assert.True(redesign.HasUniqueRoleAssignments);
             Assert.Equal(new[] { "Contoso Owners:Full Control", Adele + ":Read" }, redesign.RoleAssignments.Select(r => r.MemberLoginName + ":" + string.Join(";", r.RoleDefinitionNames.Select(d => d.RoleDefinitionName))).OrderBy(n => n));
+            check.StartBackupWeb(Env.User, Env.Pwd, "/", Env.Root, RootWebId, Host.Set);
+            Assert.Contains(check.GetSiteColumnFieldEntityInfo(Env.One(check.Files, "_SiteColumns.xml")), f => f.FieldName == "ProjectCode");
         }
 
         [Fact]
