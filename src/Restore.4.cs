@@ -206,17 +206,16 @@ namespace MiraRio
                     // Queued together with the deletions and sent by the following ExecuteQuery.
                     web.Navigation.UseShared = false;
 
-                    // Nodes are deleted from the last index down, and each is looked up again by
-                    // title in the web's own collection; two nodes with the same title resolve to
-                    // the same first match.
+                    // Nodes are deleted from the last index down, each by its own index, so two
+                    // nodes with the same title are both deleted.
                     for (int i = navNodeQuickLaunch.Count - 1; i >= 0; i--)
                     {
-                        NavigationNode nodeToDelete = web.Navigation.QuickLaunch.FirstOrDefault(p => p.Title == navNodeQuickLaunch[i].Title);
+                        NavigationNode nodeToDelete = navNodeQuickLaunch[i];
                         nodeToDelete.DeleteObject();
                     }
                     for (int i = navNodeTopNavigation.Count - 1; i >= 0; i--)
                     {
-                        NavigationNode nodeToDelete = web.Navigation.TopNavigationBar.FirstOrDefault(p => p.Title == navNodeTopNavigation[i].Title);
+                        NavigationNode nodeToDelete = navNodeTopNavigation[i];
                         nodeToDelete.DeleteObject();
                     }
                     // The deletions are sent in one batch before any new node is added, so

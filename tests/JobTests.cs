@@ -187,6 +187,7 @@ namespace MiraRio.Tests
             Controller check = Env.NewController();
             check.StartBackupWeb(Env.User, Env.Pwd, "/", Env.Root, RootWebId, Host.Set);
             Assert.Contains(check.GetSiteColumnFieldEntityInfo(Env.One(check.Files, "_SiteColumns.xml")), f => f.FieldName == "ProjectCode");
+            Assert.Equal(new[] { "Home", "Documents", "Projects" }, check.GetWebItemInfo(Env.One(check.Files, "_webs.xml")).Navigation.QuickLaunchEntities.Select(n => n.Title));
             Assert.Contains(check.GetContentTypeFieldEntityInfo(Env.One(check.Files, "_ContentTypes.xml")), t => t.Name == "Project Item" && t.SchemaXml.Contains("ProjectCode"));
 
             // Two columns of the parent web, restored at its subweb, both go to the parent web.
@@ -263,10 +264,11 @@ namespace MiraRio.Tests
                 part.Value = part.Value.Replace("<properties>", "<properties><property name=\"ListName\" type=\"string\" />");
             });
             List<Entry> b = Host.Backup(Env.NewController(), Env.Root, "/");
-            // The target lost a site column of its own web.
+            // The target lost a site column of its own web and has two quick launch nodes of one title.
             TenantWithoutRootLists(x =>
             {
                 x.Descendants("Field").Single(f => (string)f.Attribute("Name") == "ProjectCode" && f.Parent.Name == "Web").Remove();
+                x.Root.Element("Site").Element("Web").Element("QuickLaunch").Add(new XElement("Node", new XAttribute("Id", "1040"), new XAttribute("Title", "Home"), new XAttribute("Url", "/")));
             });
             Controller c = Env.NewController();
             Host.Restore(c, b, RootWebId, Env.Root, new List<string>(), 0);
@@ -289,6 +291,7 @@ namespace MiraRio.Tests
             Assert.Equal(new[] { "Contoso Owners:Full Control", Adele + ":Read" }, redesign.RoleAssignments.Select(r => r.MemberLoginName + ":" + string.Join(";", r.RoleDefinitionNames.Select(d => d.RoleDefinitionName))).OrderBy(n => n));
             check.StartBackupWeb(Env.User, Env.Pwd, "/", Env.Root, RootWebId, Host.Set);
             Assert.Contains(check.GetSiteColumnFieldEntityInfo(Env.One(check.Files, "_SiteColumns.xml")), f => f.FieldName == "ProjectCode");
+            Assert.Equal(new[] { "Home", "Documents", "Projects" }, check.GetWebItemInfo(Env.One(check.Files, "_webs.xml")).Navigation.QuickLaunchEntities.Select(n => n.Title));
         }
 
         [Fact]
