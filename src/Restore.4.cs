@@ -654,10 +654,9 @@ namespace MiraRio
                 string guidOfLookup = strMatch != null ? Utility.GetLastValueAfterSplit(strMatch, '|') : fieldId;
 
                 string lookupFieldName = Utility.SearchStringValue(schemaXML, "DisplayName=\"", "\"");
-                // Every occurrence of the display name and the old id in the schema is replaced,
-                // not only the attribute values, so the field is created under the internal name;
-                // the display title is restored afterwards.
-                string updatedSchemaXml = schemaXML.Replace(lookupFieldName, fieldInternalName).Replace(fieldId, guidOfLookup);
+                // The DisplayName attribute takes the internal name, so the field is created under
+                // it, and the old id is replaced; the display title is restored afterwards.
+                string updatedSchemaXml = schemaXML.Replace("DisplayName=\"" + lookupFieldName + "\"", "DisplayName=\"" + fieldInternalName + "\"").Replace(fieldId, guidOfLookup);
 
                 fld = documentLibrary.Fields.AddFieldAsXml(updatedSchemaXml, false, AddFieldOptions.DefaultValue);
 

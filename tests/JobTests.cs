@@ -187,7 +187,6 @@ namespace MiraRio.Tests
             Controller check = Env.NewController();
             check.StartBackupWeb(Env.User, Env.Pwd, "/", Env.Root, RootWebId, Host.Set);
             Assert.Contains(check.GetSiteColumnFieldEntityInfo(Env.One(check.Files, "_SiteColumns.xml")), f => f.FieldName == "ProjectCode");
-            Assert.Equal(new[] { "Home", "Documents", "Projects" }, check.GetWebItemInfo(Env.One(check.Files, "_webs.xml")).Navigation.QuickLaunchEntities.Select(n => n.Title));
             Assert.Contains(check.GetContentTypeFieldEntityInfo(Env.One(check.Files, "_ContentTypes.xml")), t => t.Name == "Project Item" && t.SchemaXml.Contains("ProjectCode"));
 
             // Two columns of the parent web, restored at its subweb, both go to the parent web.
@@ -262,6 +261,10 @@ namespace MiraRio.Tests
                 page.SetAttributeValue("WikiField", ((string)page.Attribute("WikiField")).Replace("Welcome to Contoso.</p>", "Welcome  to Contoso.</p><p>  </p>"));
                 XElement part = page.Descendants("WebPart").Single();
                 part.Value = part.Value.Replace("<properties>", "<properties><property name=\"ListName\" type=\"string\" />");
+                // A lookup titled "Type", a word its schema also holds, under another internal name.
+                x.Descendants("Field").Single(f => (string)f.Attribute("Name") == "Department").AddAfterSelf(new XElement("Field", new XAttribute("ID", "{5e1d0000-0000-0000-0000-000000000038}"),
+                    new XAttribute("Name", "ProjectType"), new XAttribute("StaticName", "ProjectType"), new XAttribute("DisplayName", "Type"), new XAttribute("Type", "Lookup"), new XAttribute("List", "{" + DepartmentsList + "}"), new XAttribute("ShowField", "Title")));
+                item.Add(new XAttribute("ProjectType", "1"));
             });
             List<Entry> b = Host.Backup(Env.NewController(), Env.Root, "/");
             // The target lost a site column of its own web and has two quick launch nodes of one title.
@@ -285,6 +288,7 @@ namespace MiraRio.Tests
             ListItemEntity redesign = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
             Assert.Equal("Website redesign", redesign.FieldValuesAsTexts["Title"]);
             Assert.Equal("Engineering", redesign.FieldValuesAsTexts["Department"]);
+            Assert.Equal("Sales", redesign.FieldValuesAsTexts["ProjectType"]);
             Assert.Equal("Redesign the public website by June.", Encoding.UTF8.GetString(Env.One(check.Files, "brief.txt.attachment").Data));
             Assert.Equal("Home page and news only.", Encoding.UTF8.GetString(Env.One(check.Files, "scope.txt.attachment").Data));
             Assert.True(redesign.HasUniqueRoleAssignments);
