@@ -308,10 +308,10 @@ namespace MiraRio
                                         }
                                             else
                                             {
-                                                // Either a cached web already has the id or this is
-                                                // the root site, so the column goes to the current
-                                                // context.
-                                                potentialFieldOrigin = new Tuple<String, ClientContext, bool>(web.Id.ToString(), ctx, true);
+                                                // A cached web that already has the id keeps its own
+                                                // context; at the root site, which has no parent to
+                                                // climb to, the column goes to the current context.
+                                                potentialFieldOrigin = potentialFieldOrigin ?? new Tuple<String, ClientContext, bool>(web.Id.ToString(), ctx, true);
                                                 FieldLocationFound = true;
                                             }
 
