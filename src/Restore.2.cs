@@ -165,8 +165,8 @@ namespace MiraRio
                                     //find out quick the SourceID attr's location
                                     int IDLoc = fEntity.SchemaXML.IndexOf("SourceID=\"") + 10;
 
-                                    //extract SourceID's content
-                                    sId = fEntity.SchemaXML.Substring(IDLoc, fEntity.SchemaXML.IndexOf("\"", IDLoc) - IDLoc);
+                                    //extract SourceID's content; a schema without one is taken as the current web's
+                                    sId = IDLoc > 9 ? fEntity.SchemaXML.Substring(IDLoc, fEntity.SchemaXML.IndexOf("\"", IDLoc) - IDLoc) : web.Id.ToString();
 
                                 // test to see if SourceID holds a GUID (SourceID="7c1e6e37-6793-43f8-b1b2-2ea2bd4af1d3") or a URL
                                 // Two different querie logic paths to get the data.
