@@ -385,7 +385,7 @@ namespace MiraRio
                 if (!string.IsNullOrEmpty(authCookieValue))
                 {
                     httpWReq.CookieContainer = new CookieContainer();
-                    httpWReq.CookieContainer.Add(new Cookie("FedAuth", authCookieValue.TrimStart("SPOIDCRL=".ToCharArray()), string.Empty, authEndpoint.Authority));
+                    httpWReq.CookieContainer.Add(new Cookie("SPOIDCRL", authCookieValue.TrimStart("SPOIDCRL=".ToCharArray()), string.Empty, authEndpoint.Authority));
 
                     using (Stream stream = httpWReq.GetRequestStream())
                     {

@@ -602,7 +602,7 @@ namespace MiraRio
                         // The stored cookie value has "SPOIDCRL=" trimmed from its start.
                         // TrimStart removes any of those characters, not the exact prefix, so a
                         // value starting with one of those letters also loses them.
-                        request.CookieContainer.Add(new Cookie("FedAuth", authCookieValue.TrimStart("SPOIDCRL=".ToCharArray()), string.Empty, contentUri.Authority));
+                        request.CookieContainer.Add(new Cookie("SPOIDCRL", authCookieValue.TrimStart("SPOIDCRL=".ToCharArray()), string.Empty, contentUri.Authority));
 
                         using (Stream stream = request.GetRequestStream())
                         using (StreamWriter streamWriter = new StreamWriter(stream))
