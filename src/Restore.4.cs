@@ -758,12 +758,13 @@ namespace MiraRio
         {
             try
             {
-                // The same stream is passed on each retry without being rewound, so a retry after
-                // a partial read starts from the current stream position.
+                // The same stream is passed on each retry, rewound first, so a retry after a
+                // partial read sends the whole file again.
                 using (MemoryStream ms = new MemoryStream(bytes))
                 {
                     while (!utility.Success)
                     {
+                        ms.Position = 0;
                         // The final argument asks the upload to overwrite an existing file at that
                         // URL.
                         this.connect.SaveBinaryDirect(ctx, strServerRelativeUrl, ms, true);
