@@ -310,7 +310,7 @@ namespace MiraRio
 
         /// <summary>
         /// Each node is added at the end to keep the backup order. A failure on one node is caught
-        /// so the remaining nodes are still restored, and the error text is built but not recorded.
+        /// and recorded, so the remaining nodes are still restored.
         /// </summary>
         private void RestoreTopNavigation(ref Web web, TopNavigationEntity[] topNavigationEntities)
         {
@@ -335,6 +335,7 @@ namespace MiraRio
                 catch (Exception ex)
                 {
                     string errorDetails = string.Format("{0}{1} Stack trace: {2}{0}", Environment.NewLine, ex.Message, ex.StackTrace);
+                    RecordError("Failed to restore some of the Navigations, Top/Quick.", errorDetails, ex.StackTrace, "Err_Restore_Nav", "");
                 }
             }
         }
@@ -366,6 +367,7 @@ namespace MiraRio
                 catch (Exception ex)
                 {
                     string errorDetails = string.Format("{0}{1} Stack trace: {2}{0}", Environment.NewLine, ex.Message, ex.StackTrace);
+                    RecordError("Failed to restore some of the Navigations, Top/Quick.", errorDetails, ex.StackTrace, "Err_Restore_Nav", "");
                 }
             }
         }
@@ -395,6 +397,7 @@ namespace MiraRio
                 catch (Exception ex)
                 {
                     string errorDetails = string.Format("{0}{1} Stack trace: {2}{0}", Environment.NewLine, ex.Message, ex.StackTrace);
+                    RecordError("Failed to restore some of the Navigations, Top/Quick.", errorDetails, ex.StackTrace, "Err_Restore_Nav", "");
                 }
             }
         }
