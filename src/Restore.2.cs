@@ -349,7 +349,12 @@ namespace MiraRio
                     {
                         Utility.DebugLog("RestoreSiteColumn:: Client Context is null.", true);
                     }
-                    // Drops the cached contexts; they belong to this one call only.
+                    // Drops the cached contexts; they belong to this one call only, so all but ctx
+                    // are disposed.
+                    foreach (Tuple<String, ClientContext, bool> addedClientContext in AddedClientContexts.Where(t => t.Item2 != ctx))
+                    {
+                        addedClientContext.Item2.Dispose();
+                    }
                     AddedClientContexts.Clear();
                 }
             }

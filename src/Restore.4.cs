@@ -430,8 +430,8 @@ namespace MiraRio
         }
 
         /// <summary>
-        /// Returns null when no context could be created or the web id could not be loaded; the
-        /// bool tells whether the parent URL is the root URL.
+        /// Returns null when no context could be created or the web id could not be loaded (that
+        /// context is disposed); the bool tells whether the parent URL is the root URL.
         /// </summary>
         private Tuple<string, ClientContext, bool> GetClientContextWebParent(ref MetadataConnectionInfoEntity metadataConnectionInfoEntity)
         {
@@ -496,6 +496,10 @@ namespace MiraRio
                         {
                             tUplele = new Tuple<string, ClientContext, bool>(web.Id.ToString(), cctx, false);
                         }
+                    }
+                    else
+                    {
+                        cctx.Dispose();
                     }
                 }
             }
