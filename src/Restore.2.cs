@@ -304,6 +304,11 @@ namespace MiraRio
                                                             break;
                                                         }
                                                     }
+                                                    // the root web itself could not be loaded, so there is no parent left to climb to
+                                                    else if (CheckTargetUrlForRootUrl(metadataConnectionInfo.TargetUrl))
+                                                    {
+                                                        break;
+                                                    }
                                                 }
                                         }
                                             else
