@@ -430,7 +430,7 @@ namespace MiraRio
                 {
                     // An item is held back only when its backed-up Author text equals the
                     // connected user's Title, ignoring case. The return value is true if at least
-                    // one such item was found, even when other items in the same batch were not.
+                    // one such item was found; the caller restores the batch's other items at once.
                     if (String.Equals(listItemEntit.FieldValuesAsTexts["Author"], currentUser.Title, StringComparison.OrdinalIgnoreCase))
                     {
                         cached = true;
@@ -472,12 +472,18 @@ namespace MiraRio
                 if (RestoreAllowed(listBaseTemplate, strListTitle, listRootFolder))
                 {
                     List currList = InitializeListItemRestore(strListId, strListTitle, listBaseTemplate, listRootFolder, listItemEntity[0].DisplayName);
-                    // Items held back by ItemsCached are not passed to BeginListItemRestore here;
-                    // the list's Id, Title and BaseTemplate from the server, not the backup, form
-                    // the cache key.
+                    // Items held back by ItemsCached are not passed to BeginListItemRestore here,
+                    // only the batch's other items; the list's Id, Title and BaseTemplate from the
+                    // server, not the backup, form the cache key.
                     if (!ItemsCached(fieldEntities, listItemEntity, listItemFiles, listItemAttachments, welcomePage, guidCollection, currList.Id.ToString(), currList.Title, currList.BaseTemplate))
                     {
                         BeginListItemRestore(currList, fieldEntities, listItemEntity, listItemFiles, listItemAttachments, welcomePage, guidCollection);
+                    }
+                    else
+                    {
+                        ListItemEntity[] otherItems = listItemEntity.Except(dictCachedItems[currList.Id.ToString() + '|' + currList.Title].Item1).ToArray();
+                        if (otherItems.Length > 0)
+                            BeginListItemRestore(currList, fieldEntities, otherItems, listItemFiles, listItemAttachments, welcomePage, guidCollection);
                     }
                 }
             }

@@ -265,8 +265,20 @@ namespace MiraRio.Tests
                 x.Descendants("Field").Single(f => (string)f.Attribute("Name") == "Department").AddAfterSelf(new XElement("Field", new XAttribute("ID", "{5e1d0000-0000-0000-0000-000000000038}"),
                     new XAttribute("Name", "ProjectType"), new XAttribute("StaticName", "ProjectType"), new XAttribute("DisplayName", "Type"), new XAttribute("Type", "Lookup"), new XAttribute("List", "{" + DepartmentsList + "}"), new XAttribute("ShowField", "Title")));
                 item.Add(new XAttribute("ProjectType", "1"));
+                XElement answer = x.Descendants("Item").Single(i => (string)i.Attribute("Title") == "Response 1");
+                XElement mine = new XElement(answer);
+                foreach (string[] v in new[] { new[] { "ID", "2" }, new[] { "UniqueId", "5e1d0000-0000-0000-0000-0000000000f1" }, new[] { "GUID", "5e1d0000-0000-0000-0000-0000000000f2" }, new[] { "Title", "Response 2" }, new[] { "Author", "7" } })
+                    mine.SetAttributeValue(v[0], v[1]);
+                answer.AddAfterSelf(mine);
+                answer.Parent.SetAttributeValue("LastItemId", "2");
             });
             List<Entry> b = Host.Backup(Env.NewController(), Env.Root, "/");
+            // A batch of two survey answers, one by the restoring user (held back to the end) and one by another author.
+            Entry[] answers = b.Where(e => e.Owner == "5e1d0000-0000-0000-0000-000000000032" && e.File.FileName.EndsWith("ListItems.data.xml")).ToArray();
+            XDocument both = XDocument.Parse(Encoding.UTF8.GetString(answers[0].File.Data).TrimStart('\uFEFF'));
+            both.Root.Add(XDocument.Parse(Encoding.UTF8.GetString(answers[1].File.Data).TrimStart('\uFEFF')).Root.Elements());
+            answers[0].File.Data = Encoding.UTF8.GetBytes(both.ToString(SaveOptions.DisableFormatting));
+            b.Remove(answers[1]);
             // The target lost a site column of its own web and has two quick launch nodes of one title.
             TenantWithoutRootLists(x =>
             {
@@ -279,6 +291,7 @@ namespace MiraRio.Tests
             Controller check = Env.NewController();
             check.ConnectToSharePointAdmin(Env.Admin, Env.User, Env.Pwd, "");
             Assert.Equal(new[] { "Website redesign", "Sales kickoff" }, Titles(check.GetLiveListItems(Env.Root, "/", "Projects").Skip(2)));
+            Assert.Equal(new[] { "Response 1", "Response 2" }, Titles(check.GetLiveListItems(Env.Root, "/", "Employee Survey").Skip(2)));
             PreBackupListEntity[] lists = Host.PreBackup(check, Env.Root, "/")[0].PreBackupLists.Cast<PreBackupListEntity>().ToArray();
             Host.BackupItems(check, lists.Single(l => l.Title == "Site Pages"));
             ListItemEntity home = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
