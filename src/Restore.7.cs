@@ -467,6 +467,7 @@ namespace MiraRio
                                             ctx.Load(newListItem);
                                             connect.ExecuteQuery(ctx);
                                         }
+                                        utility.ResetRetryVariables();
                                     }
                                 }
                             }

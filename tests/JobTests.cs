@@ -271,6 +271,10 @@ namespace MiraRio.Tests
                     mine.SetAttributeValue(v[0], v[1]);
                 answer.AddAfterSelf(mine);
                 answer.Parent.SetAttributeValue("LastItemId", "2");
+                XElement reports = x.Descendants("Item").Single(i => (string)i.Attribute("Title") == "Reports");
+                reports.Parent.Add(new XElement("Item", new XAttribute("ID", "4"), new XAttribute("FSObjType", "1"), new XAttribute("FileDirRef", "/Shared Documents"), new XAttribute("FileLeafRef", "Archive"), new XAttribute("Title", "Archive"), new XAttribute("Created", "2019-04-02T08:00:00Z"), new XAttribute("Modified", "2019-04-02T08:00:00Z"), new XAttribute("Author", "7"), new XAttribute("Editor", "7"), new XAttribute("ContentTypeId", "0x0120")),
+                    new XElement("Item", new XAttribute("ID", "5"), new XAttribute("FSObjType", "1"), new XAttribute("FileDirRef", "/Shared Documents/Archive"), new XAttribute("FileLeafRef", "2019"), new XAttribute("Title", "Archive of 2019"), new XAttribute("Created", "2019-04-02T08:00:00Z"), new XAttribute("Modified", "2019-04-02T08:00:00Z"), new XAttribute("Author", "7"), new XAttribute("Editor", "7"), new XAttribute("ContentTypeId", "0x0120")));
+                reports.Parent.SetAttributeValue("LastItemId", "5");
             });
             List<Entry> b = Host.Backup(Env.NewController(), Env.Root, "/");
             // A batch of two survey answers, one by the restoring user (held back to the end) and one by another author.
@@ -279,6 +283,7 @@ namespace MiraRio.Tests
             both.Root.Add(XDocument.Parse(Encoding.UTF8.GetString(answers[1].File.Data).TrimStart('\uFEFF')).Root.Elements());
             answers[0].File.Data = Encoding.UTF8.GetBytes(both.ToString(SaveOptions.DisableFormatting));
             b.Remove(answers[1]);
+            b.RemoveAll(e => e.Owner == DocumentsList && e.File.FileName.EndsWith("/4_ListItems.data.xml"));
             // The target lost a site column of its own web and has two quick launch nodes of one title.
             TenantWithoutRootLists(x =>
             {
@@ -297,6 +302,9 @@ namespace MiraRio.Tests
             ListItemEntity home = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
             Assert.Contains("<property name=\"Content\" type=\"string\">Welcome to Contoso</property>", home.WebParts.Single().WebpartXml);
             Assert.StartsWith("<div class=\"ExternalClass\"><p>Welcome  to Contoso.</p><p></p><div", home.FieldValuesAsHtml["WikiField"]);
+            Host.BackupItems(check, lists.Single(l => l.Title == "Documents"));
+            // A folder whose parent folder is not in the backup still gets its own values.
+            Assert.Equal("Archive of 2019", check.GetListItemInfo(Env.One(check.Files, "/5_ListItems.data.xml"))[0].FieldValuesAsTexts["Title"]);
             Host.BackupItems(check, lists.Single(l => l.Title == "Projects"));
             ListItemEntity redesign = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
             Assert.Equal("Website redesign", redesign.FieldValuesAsTexts["Title"]);
