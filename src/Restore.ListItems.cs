@@ -485,9 +485,9 @@ namespace MiraRio
                             {
                                 #region Column Field
 
-                                // Every non-digit is removed, including a decimal point and a
-                                // minus sign. For example, "12.5" becomes "125".
-                                string strValue = Regex.Replace(System.Net.WebUtility.HtmlDecode(fieldValuesAsTexts[key]), @"[^\d]", "");
+                                // Every character but digits, the decimal point and the minus
+                                // sign is removed. For example, "-1,250.5 %" becomes "-1250.5".
+                                string strValue = Regex.Replace(System.Net.WebUtility.HtmlDecode(fieldValuesAsTexts[key]), @"[^\d.\-]", "");
 
                                 if (Utility.IsPercentColumn(fieldEntity.SchemaXML))
                                 {

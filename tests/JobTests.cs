@@ -253,6 +253,7 @@ namespace MiraRio.Tests
             Env.Tenant(x =>
             {
                 XElement item = x.Descendants("Item").Single(i => (string)i.Attribute("Title") == "Website redesign");
+                item.SetAttributeValue("Budget", "-1250.5");
                 item.Add(new XAttribute("HasUniqueRoleAssignments", "true"),
                     new XElement("Attachment", new XAttribute("FileName", "scope.txt"), new XElement("Content", Convert.ToBase64String(Encoding.UTF8.GetBytes("Home page and news only.")))),
                     new XElement("RoleAssignment", new XAttribute("Principal", "Contoso Owners"), new XAttribute("Roles", "Full Control")),
@@ -310,6 +311,7 @@ namespace MiraRio.Tests
             Assert.Equal("Website redesign", redesign.FieldValuesAsTexts["Title"]);
             Assert.Equal("Engineering", redesign.FieldValuesAsTexts["Department"]);
             Assert.Equal("Sales", redesign.FieldValuesAsTexts["ProjectType"]);
+            Assert.Equal("-1250.5", redesign.FieldValuesAsTexts["Budget"]);
             Assert.Equal("Redesign the public website by June.", Encoding.UTF8.GetString(Env.One(check.Files, "brief.txt.attachment").Data));
             Assert.Equal("Home page and news only.", Encoding.UTF8.GetString(Env.One(check.Files, "scope.txt.attachment").Data));
             Assert.True(redesign.HasUniqueRoleAssignments);
