@@ -514,10 +514,11 @@ namespace MiraRio
                                     System.Net.WebUtility.HtmlDecode(fieldValuesAsTexts[key]);
 
                                 // Yes and No text, in any case and with surrounding spaces, maps
-                                // to "1" and "0" for boolean fields.
-                                if (valueString.ToLower().Trim() == "yes")
+                                // to "1" and "0" for boolean fields only.
+                                bool isBoolean = fieldEntity.SchemaXML.Contains("Type=\"Boolean\"");
+                                if (isBoolean && valueString.ToLower().Trim() == "yes")
                                     valueString = "1";
-                                else if (valueString.ToLower().Trim() == "no")
+                                else if (isBoolean && valueString.ToLower().Trim() == "no")
                                     valueString = "0";
                                 else if (Utility.IsNumericPercentColumn(fieldEntity.SchemaXML))
                                 {

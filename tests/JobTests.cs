@@ -268,7 +268,7 @@ namespace MiraRio.Tests
                 item.Add(new XAttribute("ProjectType", "1"));
                 XElement answer = x.Descendants("Item").Single(i => (string)i.Attribute("Title") == "Response 1");
                 XElement mine = new XElement(answer);
-                foreach (string[] v in new[] { new[] { "ID", "2" }, new[] { "UniqueId", "5e1d0000-0000-0000-0000-0000000000f1" }, new[] { "GUID", "5e1d0000-0000-0000-0000-0000000000f2" }, new[] { "Title", "Response 2" }, new[] { "Author", "7" } })
+                foreach (string[] v in new[] { new[] { "ID", "2" }, new[] { "UniqueId", "5e1d0000-0000-0000-0000-0000000000f1" }, new[] { "GUID", "5e1d0000-0000-0000-0000-0000000000f2" }, new[] { "Title", "Response 2" }, new[] { "Comments", "Yes" }, new[] { "Author", "7" } })
                     mine.SetAttributeValue(v[0], v[1]);
                 answer.AddAfterSelf(mine);
                 answer.Parent.SetAttributeValue("LastItemId", "2");
@@ -306,6 +306,8 @@ namespace MiraRio.Tests
             Host.BackupItems(check, lists.Single(l => l.Title == "Documents"));
             // A folder whose parent folder is not in the backup still gets its own values.
             Assert.Equal("Archive of 2019", check.GetListItemInfo(Env.One(check.Files, "/5_ListItems.data.xml"))[0].FieldValuesAsTexts["Title"]);
+            Host.BackupItems(check, lists.Single(l => l.Title == "Employee Survey"));
+            Assert.Equal("Yes", check.GetListItemInfo(Env.One(check.Files, "/2_ListItems.data.xml"))[0].FieldValuesAsTexts["Comments"]);
             Host.BackupItems(check, lists.Single(l => l.Title == "Projects"));
             ListItemEntity redesign = check.GetListItemInfo((FileEntity)check.Files.First(f => f.FileName.EndsWith("ListItems.data.xml")))[0];
             Assert.Equal("Website redesign", redesign.FieldValuesAsTexts["Title"]);
