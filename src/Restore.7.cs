@@ -41,7 +41,6 @@ namespace MiraRio
                 {
                     connect = new Connect(utility, metadataConnectionInfoEntity.User, metadataConnectionInfoEntity.Pwd, metadataConnectionInfoEntity.Domain, useProxy, proxyUrl, proxyUserName, proxyPassword);
                 }
-                string uniqueId = string.Empty;
                 // Blocks until the run signal is set, so a paused restore waits here before any
                 // request is sent.
                 run.WaitOne();
@@ -53,6 +52,7 @@ namespace MiraRio
                     try
                     {
                         bool itemDeleted = false;
+                        string uniqueId = string.Empty;
                         SP.File oFile = null;
                         SP.Folder oFolder = null;
                         // Items are matched on FileRef first. FileRef is a server-relative URL, so
@@ -130,8 +130,8 @@ namespace MiraRio
                         {
                             itemDeleted = true;
                         }
-                        // uniqueId is declared outside the item loop, so a value set for one item
-                        // stays in use for the following items.
+                        // uniqueId starts empty for each item, so a value set for one item is
+                        // not used for the following items.
                         if (string.IsNullOrWhiteSpace(uniqueId))
                         {
                             uniqueId = CheckForSpoGuid(listItemEntity.FieldValuesAsTexts["FileRef"]);

@@ -111,8 +111,6 @@ namespace MiraRio
                             useProxy, proxyUrl, proxyUserName, proxyPassword);
                 }
 
-                string uniqueId = string.Empty;
-
                 ListItem oListItem = null;
 
                 run.WaitOne();
@@ -131,6 +129,8 @@ namespace MiraRio
 
                     if (!stopRestore)
                     {
+                        string uniqueId = string.Empty;
+
                         // Looks up an item already on the site that matches the backed-up id and
                         // creation time. If one exists, it is deleted first so the restore
                         // recreates it rather than duplicating it.
