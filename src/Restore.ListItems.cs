@@ -140,12 +140,13 @@ namespace MiraRio
                         {
                             // When navigation is shared and the existing item's UniqueId is a
                             // navigation key, the key moves from the backed-up UniqueId to the
-                            // live one. The live id is then kept in uniqueId, so UpdateUniqueId
-                            // remaps that key instead of the backed-up one.
+                            // live one, which is already a key and is set again, not added. The
+                            // live id is then kept in uniqueId, so UpdateUniqueId remaps that key
+                            // instead of the backed-up one.
                             if (IsNavShared && dictNavigationIds != null && dictNavigationIds.ContainsKey(oListItem["UniqueId"].ToString()))
                             {
                                 dictNavigationIds.Remove(listItemEntity.FieldValuesAsTexts["UniqueId"]);
-                                dictNavigationIds.Add(oListItem["UniqueId"].ToString(), string.Empty);
+                                dictNavigationIds[oListItem["UniqueId"].ToString()] = string.Empty;
                                 uniqueId = oListItem["UniqueId"].ToString();
                             }
                             // This is the retry pattern used throughout. utility.Success stays
