@@ -281,10 +281,11 @@ namespace MiraRio
                                                 if (itemFolder != null)
                                                 {
                                                     Utility.DebugLog("RestoreWebPageItem:: Found folder for item on Sharepoint server ", true);
-                                                    // Add throws when the key already exists. That can
-                                                    // happen if the loop runs again for the same item
-                                                    // after a failed ExecuteQuery.
-                                                    lstFolders.Add(itemFolder.ServerRelativeUrl, itemFolder);
+                                                    // The key can already exist when the loop runs
+                                                    // again for the same item after a failed
+                                                    // ExecuteQuery; it is then not added again.
+                                                    if (!lstFolders.ContainsKey(itemFolder.ServerRelativeUrl))
+                                                        lstFolders.Add(itemFolder.ServerRelativeUrl, itemFolder);
                                                     oFile = itemFolder.Files.Add(fi);
                                                     itemFolder.Update();
                                                 }
@@ -429,8 +430,9 @@ namespace MiraRio
                                         while (!utility.Success)
                                         {
                                             // This Add sits inside the retry loop, so a second
-                                            // pass adds the same key again.
-                                            lstFolders.Add(parentFolder.ServerRelativeUrl, parentFolder);
+                                            // pass finds the key already there and skips it.
+                                            if (!lstFolders.ContainsKey(parentFolder.ServerRelativeUrl))
+                                                lstFolders.Add(parentFolder.ServerRelativeUrl, parentFolder);
                                             oFolder = parentFolder.Folders.Add(listItemEntity.FieldValuesAsTexts["FileRef"]);
                                             parentFolder.Update();
                                             oFolder.Update();
