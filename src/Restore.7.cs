@@ -175,12 +175,15 @@ namespace MiraRio
                                     fi.ContentStream = mStream;
                                     fi.Url = listItemEntity.FieldValuesAsTexts["FileRef"];
                                     fi.Overwrite = true;
-                                    SP.File blank = list.RootFolder.Files.Add(fi);
                                     using (MemoryStream newMemStream = new MemoryStream(fileEntity.Data))
                                     {
-                                        fileSize = blank.StartUpload(uploadId, newMemStream);
+                                        // The blank file and the first chunk are queued again on
+                                        // each pass, because a failed ExecuteQuery drops them.
                                         while (!utility.Success)
                                         {
+                                            newMemStream.Position = 0;
+                                            SP.File blank = list.RootFolder.Files.Add(fi);
+                                            fileSize = blank.StartUpload(uploadId, newMemStream);
                                             connect.ExecuteQuery(ctx);
                                         }
                                         // fileSize.Value can only be read after ExecuteQuery has

@@ -42,10 +42,12 @@ namespace MiraRio
 
             using (MemoryStream mem = new MemoryStream(listItemFile.Data))
             {
-                result = file.ContinueUpload(uploadId, fileoffset, mem);
-
+                // The chunk is queued again on each pass, from the start of its stream, because a
+                // failed ExecuteQuery drops what was queued.
                 while (!utility.Success)
                 {
+                    mem.Position = 0;
+                    result = file.ContinueUpload(uploadId, fileoffset, mem);
                     connect.ExecuteQuery(ctx);
                 }
 
@@ -68,12 +70,12 @@ namespace MiraRio
 
             using (MemoryStream mem = new MemoryStream(listItemFiles[0].Data))
             {
-                // The final chunk goes at fileoffset, and the committed file is then handed to
-                // RestoreWebPageItem so it can apply fields and metadata.
-                file = file.FinishUpload(uploadId, fileoffset, mem);
-
+                // The final chunk goes at fileoffset, queued again on each pass, and the committed
+                // file is then handed to RestoreWebPageItem so it can apply fields and metadata.
                 while (!utility.Success)
                 {
+                    mem.Position = 0;
+                    file.FinishUpload(uploadId, fileoffset, mem);
                     connect.ExecuteQuery(ctx);
                 }
                 
