@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
+using System.Text;
 using System.Xml.Linq;
 using MiraRio;
 using SeldaraSharePointOnlineEntities.Backup;
@@ -193,6 +194,44 @@ namespace MiraRio.Tests
             Controller check = Env.NewController();
             check.ConnectToSharePointAdmin(Env.Admin, Env.User, Env.Pwd, "");
             Assert.DoesNotContain(check.GetSiteCollections().Cast<SeldaraSharePointOnlineEntities.Live.LiveSiteEntity>(), s => s.SiteURL == JobTests.Projects);
+        }
+
+        [Fact]
+        public void RestoreListItems_SharedNavigationLinkFollowsItsOwnItemOnEveryRestore()
+        {
+            const string Alpha = "5e1d0000-0000-0000-0000-000000000005", Tasks = "5e1d0000-0000-0000-0000-0000000000ec";
+            Env.Tenant(x =>
+            {
+                XElement alpha = x.Descendants("Web").Single(w => (string)w.Attribute("Id") == Alpha);
+                XElement tasks = XElement.Parse(x.Descendants("List").Single(l => (string)l.Attribute("Title") == "Tasks").ToString().Replace("/sites/projects/Lists", "/sites/projects/alpha/Lists").Replace("00000000003", "0000000000e"));
+                XElement second = new XElement(tasks.Element("Item"));
+                foreach (string[] v in new[] { new[] { "ID", "2" }, new[] { "UniqueId", "5e1d0000-0000-0000-0000-0000000000e5" }, new[] { "GUID", "5e1d0000-0000-0000-0000-0000000000e6" }, new[] { "Title", "Book the room" } })
+                    second.SetAttributeValue(v[0], v[1]);
+                tasks.Add(second);
+                tasks.SetAttributeValue("LastItemId", "2");
+                alpha.SetAttributeValue("UseShared", "true");
+                alpha.Add(new XElement("QuickLaunch", new XElement("Node", new XAttribute("Id", "1050"), new XAttribute("Title", "Kickoff"),
+                    new XAttribute("Url", "/sites/projects/alpha/Lists/Tasks/DispForm.aspx?UniqueId=5e1d0000-0000-0000-0000-0000000000ee"), new XAttribute("IsVisible", "true"))), tasks);
+            });
+            List<Entry> b = Host.Backup(Env.NewController(), JobTests.Projects, "/sites/projects/alpha");
+            // Both tasks in one batch: the first is linked from the navigation, the second is not.
+            Entry[] items = b.Where(e => e.Owner == Tasks && e.File.FileName.EndsWith("ListItems.data.xml")).ToArray();
+            XDocument both = XDocument.Parse(Encoding.UTF8.GetString(items[0].File.Data).TrimStart('\uFEFF'));
+            both.Root.Add(XDocument.Parse(Encoding.UTF8.GetString(items[1].File.Data).TrimStart('\uFEFF')).Root.Elements());
+            items[0].File.Data = Encoding.UTF8.GetBytes(both.ToString(SaveOptions.DisableFormatting));
+            b.Remove(items[1]);
+            // Restored twice: the second time the item on the site, and the link, have the id the first restore gave it.
+            for (int run = 0; run < 2; run++)
+            {
+                Controller c = Env.NewController();
+                Host.Restore(c, b.Select(e => new Entry { Kind = e.Kind, Owner = e.Owner, File = new FileEntity { FileName = e.File.FileName, ServerRelativeUrl = e.File.ServerRelativeUrl, FileGuid = e.File.FileGuid, Data = (byte[])e.File.Data.Clone() } }).ToList(), Alpha, JobTests.Projects, new List<string>(), 0);
+                Env.NoErrors(c);
+                Controller check = Env.NewController();
+                List<Entry> now = Host.Backup(check, JobTests.Projects, "/sites/projects/alpha");
+                ListItemEntity first = now.Where(e => e.Owner == Tasks && e.File.FileName.EndsWith("ListItems.data.xml")).SelectMany(e => check.GetListItemInfo(e.File)).Single(i => i.DisplayName == "Plan the kickoff");
+                WebEntity web = check.GetWebItemInfo(Host.Kind(Host.Group(now, Alpha, "web"), "_webs.xml"));
+                Assert.EndsWith("UniqueId=" + first.FieldValuesAsTexts["UniqueId"], web.Navigation.QuickLaunchEntities.Single().Url);
+            }
         }
     }
 }
