@@ -73,15 +73,16 @@ namespace MiraRio
                             {
                                 Utility.DebugLog("RestoreWebPageItem:: Deleting the ListItem: " + existingItem.DisplayName, true);
                                 // For shared navigation the old UniqueId key is swapped for the
-                                // UniqueId of the item being deleted. uniqueId then keeps that
-                                // value, so the new item's UniqueId is later mapped from it
-                                // instead of from the backed-up one.
+                                // UniqueId of the item being deleted, which the navigation shown
+                                // now may hold as a key already. uniqueId then keeps that value,
+                                // so the new item's UniqueId is later mapped from it instead of
+                                // from the backed-up one.
                                 if (IsNavShared)
                                 {
                                     if (dictNavigationIds != null && dictNavigationIds.ContainsKey(listItemEntity.FieldValuesAsTexts["UniqueId"]))
                                     {
                                         dictNavigationIds.Remove(listItemEntity.FieldValuesAsTexts["UniqueId"]);
-                                        dictNavigationIds.Add(existingItem["UniqueId"].ToString(), string.Empty);
+                                        dictNavigationIds[existingItem["UniqueId"].ToString()] = string.Empty;
                                         uniqueId = existingItem["UniqueId"].ToString();
                                     }
                                 }
