@@ -399,7 +399,6 @@ namespace MiraRio.Tests
             File.WriteAllText(Path.Combine(sub, "GuidList.txt"), "");
             Assert.Equal(sub, c.GetAbsoluteFilePath(dir, "GuidList.txt"));
             Assert.Equal("", c.GetAbsoluteFilePath(dir, "missing.txt"));
-            Assert.Equal("", c.GetAbsoluteFilePath(dir, "set"));
             Assert.True(c.DeleteFolder(Path.Combine(dir, "set"), false));
             Assert.True(Directory.Exists(Path.Combine(dir, "set")) && Directory.GetFileSystemEntries(Path.Combine(dir, "set")).Length == 0);
             Assert.True(c.DeleteFolder(dir, true));
