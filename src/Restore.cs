@@ -16,6 +16,7 @@ using System.Security;
 using SP = Microsoft.SharePoint.Client;
 using System.Collections.Concurrent;
 using Microsoft.SharePoint.Client.WebParts;
+using System.Web.Hosting;
 
 namespace MiraRio
 {
