@@ -25,7 +25,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job01_Browse()
+        public void Browse()
         {
             Env.Tenant();
             Controller c = Env.NewController();
@@ -55,7 +55,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job02_AllowedUsers()
+        public void AllowedUsers()
         {
             const string Adele = "adele@contoso.onmicrosoft.com";
             Env.Tenant(x => x.Root.Elements("Account").Single(a => (string)a.Attribute("Login") == Adele).SetAttributeValue("CompanyAdministrator", "true"));
@@ -70,7 +70,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job03_PreBackupInventory()
+        public void PreBackupInventory()
         {
             Env.Tenant();
             Controller c = Env.NewController();
@@ -94,7 +94,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job04_BackupWeb()
+        public void BackupWeb()
         {
             Env.Tenant();
             Controller c = Env.NewController();
@@ -110,7 +110,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job05_BackupList()
+        public void BackupList()
         {
             Env.Tenant();
             Controller c = Env.NewController();
@@ -126,7 +126,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job06_BackupListItems()
+        public void BackupListItems()
         {
             Env.Tenant(x => { XElement home = x.Descendants("Item").First(i => (string)i.Attribute("FileLeafRef") == "Home.aspx").Element("File").Element("Content");
                 home.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(Convert.FromBase64String(home.Value)).Replace("<body>", "<body>Café"))); });
@@ -155,7 +155,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job07_ReadBackupFiles()
+        public void ReadBackupFiles()
         {
             List<Entry> b = Host.RootBackup();
             Controller c = Env.NewController();
@@ -172,7 +172,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job08_RestoreSiteColumnsAndContentTypes()
+        public void RestoreSiteColumnsAndContentTypes()
         {
             FileEntity[] web = Host.Group(Host.RootBackup(), RootWebId, "web");
             Env.Tenant(x =>
@@ -199,7 +199,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job09_RestoreWeb()
+        public void RestoreWeb()
         {
             Env.Tenant();
             Controller c = Env.NewController();
@@ -222,7 +222,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job10_RestoreLists()
+        public void RestoreLists()
         {
             List<Entry> b = Host.RootBackup();
             Env.Tenant();
@@ -247,7 +247,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job11_RestoreListItems()
+        public void RestoreListItems()
         {
             const string Adele = "i:0#.f|membership|adele@contoso.onmicrosoft.com";
             Env.Tenant(x =>
@@ -324,7 +324,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job12_RestoreLargeDocumentInChunks()
+        public void RestoreLargeDocumentInChunks()
         {
             List<Entry> b = Host.RootBackup();
             TenantWithoutRootLists();
@@ -339,7 +339,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job13_PauseResumeAndStop()
+        public void PauseResumeAndStop()
         {
             Env.Tenant();
             Controller c = Env.NewController();
@@ -368,7 +368,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job14_ErrorReporting()
+        public void ErrorReporting()
         {
             Controller c = Env.NewController();
             Assert.True(c.ErrorReported());
@@ -387,7 +387,7 @@ namespace MiraRio.Tests
         }
 
         [Fact]
-        public void Job15_Helpers()
+        public void Helpers()
         {
             Controller c = Env.NewController();
             Assert.True(c.IsLookupField("<Field Type=\"LookupMulti\" List=\"Self\" />"));

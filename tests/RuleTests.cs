@@ -16,7 +16,7 @@ namespace MiraRio.Tests
     // The rules the jobs rest on, and their error paths.
     public class RuleTests
     {
-        static FileEntity L(Controller c, string id, string root, int template, params string[] schemas)
+        static FileEntity ListFile(Controller c, string id, string root, int template, params string[] schemas)
         {
             return c.GetListFileEntity(new ListEntity
             {
@@ -31,17 +31,17 @@ namespace MiraRio.Tests
             Controller c = Env.NewController();
             FileEntity[] input =
             {
-                L(c, "p1", "SitePages", 119),
-                L(c, "aaaa", "A", 100, "<Field Type=\"Lookup\" List=\"{BBBB}\" />"),
-                L(c, "bbbb", "B", 100),
-                L(c, "dddd", "D", 100, "<Field Type=\"Lookup\" List=\"{cccc}\" Required=\"TRUE\" />"),
-                L(c, "cccc", "C", 100, "<Field Type=\"Lookup\" List=\"{dddd}\" />"),
-                L(c, "d1", "design", 101),
-                L(c, "eeee", "E", 100, "<Field Type=\"Lookup\" List=\"{ffff}\" ReadOnly=\"TRUE\" />", "<Field Type=\"Lookup\" List=\"{9999}\" />"),
-                L(c, "ffff", "F", 100),
-                L(c, "m1", "masterpage", 116),
-                L(c, "p2", "Pages", 850),
-                L(c, "t1", "theme", 123),
+                ListFile(c, "p1", "SitePages", 119),
+                ListFile(c, "aaaa", "A", 100, "<Field Type=\"Lookup\" List=\"{BBBB}\" />"),
+                ListFile(c, "bbbb", "B", 100),
+                ListFile(c, "dddd", "D", 100, "<Field Type=\"Lookup\" List=\"{cccc}\" Required=\"TRUE\" />"),
+                ListFile(c, "cccc", "C", 100, "<Field Type=\"Lookup\" List=\"{dddd}\" />"),
+                ListFile(c, "d1", "design", 101),
+                ListFile(c, "eeee", "E", 100, "<Field Type=\"Lookup\" List=\"{ffff}\" ReadOnly=\"TRUE\" />", "<Field Type=\"Lookup\" List=\"{9999}\" />"),
+                ListFile(c, "ffff", "F", 100),
+                ListFile(c, "m1", "masterpage", 116),
+                ListFile(c, "p2", "Pages", 850),
+                ListFile(c, "t1", "theme", 123),
             };
             FileEntity[] sorted = c.SortDependantLists(input);
             // theme, masterpage, design first; B (looked up by A) before A; C and D look each other up,
