@@ -311,7 +311,7 @@ namespace MiraRio
         /// Points ctx at the list's web and caches the list, its fields, base template and root
         /// folder name for BackupListItemsInc. All items are returned, 1000 per page.
         /// </summary>
-        private List<SP.ListItem> IntializeListItemCollection(string listEntityId, string listParentWebUrl, MetadataConnectionInfoEntity metadataConnectionInfoEntity)
+        private List<SP.ListItem> InitializeListItemCollection(string listEntityId, string listParentWebUrl, MetadataConnectionInfoEntity metadataConnectionInfoEntity)
         {
             List<SP.ListItem> lstListItems = new List<SP.ListItem>();
             try
@@ -371,7 +371,7 @@ namespace MiraRio
         }
 
         /// <summary>
-        /// All items of the batch belong to the list IntializeListItemCollection cached. Each item
+        /// All items of the batch belong to the list InitializeListItemCollection cached. Each item
         /// gives "&lt;Id&gt;_ListItems.data.xml", its document or page ".library" file and its
         /// ".attachment" files, under "\Lists\&lt;listId&gt;_&lt;RootFolder&gt;".
         /// </summary>

@@ -67,13 +67,13 @@ namespace MiraRio
         private string backupFilePath = String.Empty;
         private string spTimeZoneSiteUrl = String.Empty;
         private string rootFolderName = String.Empty;
-        internal IPreBackupWebEntity[] preBackupWebEntites
+        internal IPreBackupWebEntity[] preBackupWebEntities
         {
             get;
             set;
         }
 
-        internal IPreBackupListEntity[] preBackupListEntites
+        internal IPreBackupListEntity[] preBackupListEntities
         {
             get;
             set;
@@ -388,7 +388,7 @@ namespace MiraRio
 
                                     metadataConnectionInfoEntity.TargetUrl = preBackupListItemEntities[0].SiteUrl;
                                     connect = Utility.InitializeConnect(metadataConnectionInfoEntity, connect, utility, useProxy, proxyUrl, proxyUserName, proxyPassword);
-                                    listItemCollection = IntializeListItemCollection(preBackupListItemEntities[0].ListEntityID, preBackupListItemEntities[0].ListParentWebUrl, metadataConnectionInfoEntity);
+                                    listItemCollection = InitializeListItemCollection(preBackupListItemEntities[0].ListEntityID, preBackupListItemEntities[0].ListParentWebUrl, metadataConnectionInfoEntity);
                                 }
 
                                 run.WaitOne();
@@ -408,7 +408,7 @@ namespace MiraRio
                                 {
                                     metadataConnectionInfoEntity.TargetUrl = preBackupListItemEntities[0].SiteUrl;
 
-                                    listItemCollection = IntializeListItemCollection(preBackupListItemEntities[0].ListEntityID, preBackupListItemEntities[0].ListParentWebUrl, metadataConnectionInfoEntity);
+                                    listItemCollection = InitializeListItemCollection(preBackupListItemEntities[0].ListEntityID, preBackupListItemEntities[0].ListParentWebUrl, metadataConnectionInfoEntity);
                                 }
 
                                 BackupListItemsInc(preBackupListItemEntities);
@@ -431,7 +431,7 @@ namespace MiraRio
 
         /// <summary>
         /// This builds the inventory that is later used to choose what to back up. Results are
-        /// published to preBackupWebEntites and preBackupListEntites only after all entries
+        /// published to preBackupWebEntities and preBackupListEntities only after all entries
         /// succeed.
         /// </summary>
         private void StartPreBackup(MetadataConnectionInfoEntity metadataConnectionInfoEntity, MetadataWebEntity[] metadataWebEntities, MetadataListEntity[] metadataListEntities)
@@ -502,8 +502,8 @@ namespace MiraRio
                 }
                 #endregion list
 
-                preBackupWebEntites = preBackupWebEntityList.ToArray();
-                preBackupListEntites = preBackupListEntityList.ToArray();
+                preBackupWebEntities = preBackupWebEntityList.ToArray();
+                preBackupListEntities = preBackupListEntityList.ToArray();
             }
             catch
             {
@@ -646,7 +646,7 @@ namespace MiraRio
                     webEntity.MasterUrl = web.MasterUrl;
                     webEntity.QuickLaunchedEnabled = web.QuickLaunchEnabled;
                     webEntity.RecycleBinEnabled = web.RecycleBinEnabled;
-                    webEntity.SearchConfiguration = ExportSearchConfgiuration();
+                    webEntity.SearchConfiguration = ExportSearchConfiguration();
                     webEntity.ServerRelativeURL = web.ServerRelativeUrl;
                     webEntity.ShowUrlStructureForCurrentUser = web.ShowUrlStructureForCurrentUser;
                     webEntity.SyndicationEnabled = web.SyndicationEnabled;
@@ -807,7 +807,7 @@ namespace MiraRio
         /// This exports search settings at site collection level. An empty string means the export
         /// returned no value.
         /// </summary>
-        private string ExportSearchConfgiuration()
+        private string ExportSearchConfiguration()
         {
             string result = string.Empty;
 
@@ -1868,11 +1868,11 @@ namespace MiraRio
 
                             string fileContentTypes = String.Concat('\\', webGuidId, '_', "ContentTypes.xml");
                             byte[] contentTypes = BackupContentTypes();
-                            FileEntity fileContntTypeEnty = new FileEntity();
-                            fileContntTypeEnty.Data = contentTypes;
-                            fileContntTypeEnty.FileName = fileContentTypes;
+                            FileEntity fileContentTypeEnty = new FileEntity();
+                            fileContentTypeEnty.Data = contentTypes;
+                            fileContentTypeEnty.FileName = fileContentTypes;
                             run.WaitOne();
-                            fileEntityList.Add(fileContntTypeEnty);
+                            fileEntityList.Add(fileContentTypeEnty);
 
                             string fileFeatures = String.Concat('\\', webGuidId, '_', "Features.xml");
                             byte[] features = BackupFeatures();

@@ -99,7 +99,7 @@ namespace MiraRio
                                 // other sign-in error is thrown again at once.
                                 if (ex.ErrorCode == -2147186539)
                                 {
-                                    if (ut.RetryAttemptExcedded(ex, true))
+                                    if (ut.RetryAttemptExceeded(ex, true))
                                         throw;
                                 }
                                 else
@@ -164,7 +164,7 @@ namespace MiraRio
                     {
                         if (ex.ErrorCode == -2147186539)
                         {
-                            if (ut.RetryAttemptExcedded(ex, true))
+                            if (ut.RetryAttemptExceeded(ex, true))
                                 throw;
                         }
                         else
@@ -247,7 +247,7 @@ namespace MiraRio
                         {
                             if (ex.ErrorCode == -2147186539)
                             {
-                                if (ut.RetryAttemptExcedded(ex, true))
+                                if (ut.RetryAttemptExceeded(ex, true))
                                     throw;
                             }
                             else
@@ -354,7 +354,7 @@ namespace MiraRio
             catch (IOException ex)
             {
                 // try again -- our retry logic here will throw an exception after the max amount of attempts that we attempt.
-                if (utility.RetryAttemptExcedded(ex, true))
+                if (utility.RetryAttemptExceeded(ex, true))
                 throw;
             }
             catch (WebException ex)
@@ -369,7 +369,7 @@ namespace MiraRio
                     invoke = false;
                 }
 
-                if (utility.RetryAttemptExcedded(ex, true))
+                if (utility.RetryAttemptExceeded(ex, true))
                     throw;
             }
 
@@ -508,7 +508,7 @@ namespace MiraRio
                 {
                     // A network failure below the retry limit is swallowed, and the text read so
                     // far, often empty, is returned.
-                    if (utility.RetryAttemptExcedded(ex, recordError:true))
+                    if (utility.RetryAttemptExceeded(ex, recordError:true))
                     {
                         utility.RecordError(errorMsg + " after the max retry attempt: " + Constants.retryCount, ex.Message, ex.StackTrace, "Err_Web_doc_Rmv", generalExceptionVal);
                         throw;
@@ -551,7 +551,7 @@ namespace MiraRio
             {
                 if (ex is WebException || ex is System.IO.IOException)
                 {
-                    if (utility.RetryAttemptExcedded(ex, recordError:true))
+                    if (utility.RetryAttemptExceeded(ex, recordError:true))
                     {
                         // Once retries are used up, this overload records the caller's own
                         // resource keys and values instead of the fixed generic key.
@@ -622,7 +622,7 @@ namespace MiraRio
             {
                 if (ex is WebException || ex is System.IO.IOException)
                 {
-                    if (utility.RetryAttemptExcedded(ex, recordError: true))
+                    if (utility.RetryAttemptExceeded(ex, recordError: true))
                     {
                         utility.RecordError(errorMsg, ex.Message, ex.StackTrace, resourcefileWebExceptionKeys, resourceValues);
                         throw;
@@ -654,12 +654,12 @@ namespace MiraRio
             }
             catch (IOException ex)
             {
-                if (utility.RetryAttemptExcedded(ex, true))
+                if (utility.RetryAttemptExceeded(ex, true))
                     throw;
             }
             catch (WebException ex)
             {
-                if (utility.RetryAttemptExcedded(ex, recordError:true))
+                if (utility.RetryAttemptExceeded(ex, recordError:true))
                     throw;
             }
 
@@ -701,14 +701,14 @@ namespace MiraRio
 				fileInfo.Stream.Close();
 				utility.Success = true;
 			} catch(IOException ex) {
-				if(utility.RetryAttemptExcedded(ex, recordError: true)) {
+				if(utility.RetryAttemptExceeded(ex, recordError: true)) {
 					Utility.DebugLog("OpenBinaryDirect:: Failed " + serverRelativeUrl + " " + ex.Message + ex.StackTrace, true);
 					throw;
 				}
 			} catch(WebException ex) {
 				// This WebException passes recordError false to the retry check, unlike the IOException
 				// branch above, so giving up here records no Err_Connect error of the utility's own.
-				if(utility.RetryAttemptExcedded(ex, recordError: false)) {
+				if(utility.RetryAttemptExceeded(ex, recordError: false)) {
 					Utility.DebugLog("OpenBinaryDirect:: Failed " + serverRelativeUrl + " " + ex.Message + ex.StackTrace, true);
 					// When skipErrorFiles is set and retries are used up, the file is reported as
 					// a success with a null byte array, so the caller moves on to the next file
@@ -850,7 +850,7 @@ namespace MiraRio
 
                 // When the failure is retryable and the limit is not reached, an empty path comes
                 // back and the caller is expected to retry.
-                if (utility.RetryAttemptExcedded(ex, recordError:true))
+                if (utility.RetryAttemptExceeded(ex, recordError:true))
                     throw;
             }
 
@@ -866,12 +866,12 @@ namespace MiraRio
             }
             catch (IOException ex)
             {
-                if (utility.RetryAttemptExcedded(ex, true))
+                if (utility.RetryAttemptExceeded(ex, true))
                     throw;
             }
             catch (WebException ex)
             {
-                if (utility.RetryAttemptExcedded(ex, true))
+                if (utility.RetryAttemptExceeded(ex, true))
                     throw;
             }
         }

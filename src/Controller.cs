@@ -799,8 +799,8 @@ namespace MiraRio
                 {
                     this.isError = true;
                 }
-                this.preBackupWebEntities = backup.preBackupWebEntites;
-                this.preBackupListEntities = backup.preBackupListEntites;
+                this.preBackupWebEntities = backup.preBackupWebEntities;
+                this.preBackupListEntities = backup.preBackupListEntities;
                 // notificationType is set before the UI event is signalled, so a waiter released
                 // by WaitMREUIController already sees Consume and the new entities.
                 this.notificationType = NotificationType.Consume;

@@ -406,17 +406,17 @@ namespace MiraRio
                         // theme, so the final order starts with theme, then masterpage, then
                         // design, followed by the rest in server order.
                         string[] systemListToBeSorted = new string[] { "design", "masterpage", "theme" };
-                        List<LiveListEntity> filterdList = outLiveListEntities.Where(p => (p.RootFolderName == systemListToBeSorted[0] || p.RootFolderName == systemListToBeSorted[1] || p.RootFolderName == systemListToBeSorted[2])).ToList();
+                        List<LiveListEntity> filteredList = outLiveListEntities.Where(p => (p.RootFolderName == systemListToBeSorted[0] || p.RootFolderName == systemListToBeSorted[1] || p.RootFolderName == systemListToBeSorted[2])).ToList();
                         for (int index = 0; index < 3; index++)
                         {
-                            LiveListEntity systemList = filterdList.Find(p => p.RootFolderName == systemListToBeSorted[index]);
+                            LiveListEntity systemList = filteredList.Find(p => p.RootFolderName == systemListToBeSorted[index]);
                             if (systemList != null)
                             {
                                 outLiveListEntities.Remove(systemList);
                                 outLiveListEntities.Insert(0, systemList);
                             }
                         }
-                        filterdList.Clear();
+                        filteredList.Clear();
                     }
                 }
             }

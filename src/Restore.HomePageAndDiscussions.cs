@@ -31,7 +31,7 @@ namespace MiraRio
             try
             {
                 string testWelcomePage = welcomePage.Substring(0, welcomePage.IndexOf('.')), newName = string.Empty;
-                string strFilerRef = ltItemEntity.FieldValuesAsTexts["FileRef"];
+                string strFileRef = ltItemEntity.FieldValuesAsTexts["FileRef"];
                 if (randVal == int.MinValue)
                 {
                     // The seed is the product of hour, minute and second, so every time with any
@@ -43,11 +43,11 @@ namespace MiraRio
                     // "SitePages/Home123.aspx".
                     testWelcomePage = testWelcomePage.Substring(testWelcomePage.LastIndexOf('/') + 1, testWelcomePage.Length - (testWelcomePage.LastIndexOf('/') + 1));
                     newName = welcomePage.Replace(testWelcomePage, testWelcomePage + randVal);
-                    strFilerRef = strFilerRef.Replace(testWelcomePage, testWelcomePage + randVal);
+                    strFileRef = strFileRef.Replace(testWelcomePage, testWelcomePage + randVal);
                 }
                 else if (lstItem != null)
                 {
-                    // This runs only on the second pass. Here strFilerRef and welcomePage are
+                    // This runs only on the second pass. Here strFileRef and welcomePage are
                     // unchanged, so the upload that follows goes back to the original name.
                     while (!utility.Success)
                     {
@@ -72,7 +72,7 @@ namespace MiraRio
                         // Drops the last character of the root URL so that appending FileRef,
                         // which starts with "/", does not double the separator.
                         urlWithNoBreakInURL = urlWithNoBreakInURL.Remove(urlWithNoBreakInURL.Length - 1, 1);
-                        newFile.Url = urlWithNoBreakInURL + strFilerRef;
+                        newFile.Url = urlWithNoBreakInURL + strFileRef;
                         if (lstFolders == null)
                             lstFolders = new Dictionary<string, Folder>();
 

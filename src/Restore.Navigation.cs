@@ -435,7 +435,7 @@ namespace MiraRio
         /// </summary>
         private Tuple<string, ClientContext, bool> GetClientContextWebParent(ref MetadataConnectionInfoEntity metadataConnectionInfoEntity)
         {
-            Tuple<string, ClientContext, bool> tUplele = null;
+            Tuple<string, ClientContext, bool> parentWebEntry = null;
             try
             {
                 int lastIndexOf = metadataConnectionInfoEntity.TargetUrl.LastIndexOf('/');
@@ -461,7 +461,7 @@ namespace MiraRio
                         }
                         catch (IOException ex)
                         {
-                            if (utility.RetryAttemptExcedded(ex, true))
+                            if (utility.RetryAttemptExceeded(ex, true))
                             {
                                 break;
                             }
@@ -472,7 +472,7 @@ namespace MiraRio
                             // blnLoaded still false, and the method then returns null.
                             if (wex.Message.Contains("timed out"))
                             {
-                                if (!utility.RetryAttemptExcedded(wex, true))
+                                if (!utility.RetryAttemptExceeded(wex, true))
                                 {
                                     continue;
                                 }
@@ -490,11 +490,11 @@ namespace MiraRio
                     {
                         if (CheckTargetUrlForRootUrl(metadataConnectionInfoEntity.TargetUrl))
                         {
-                            tUplele = new Tuple<string, ClientContext, bool>(web.Id.ToString(), cctx, true);
+                            parentWebEntry = new Tuple<string, ClientContext, bool>(web.Id.ToString(), cctx, true);
                         }
                         else
                         {
-                            tUplele = new Tuple<string, ClientContext, bool>(web.Id.ToString(), cctx, false);
+                            parentWebEntry = new Tuple<string, ClientContext, bool>(web.Id.ToString(), cctx, false);
                         }
                     }
                     else
@@ -507,7 +507,7 @@ namespace MiraRio
             {
                 throw;
             }
-            return tUplele;
+            return parentWebEntry;
         }
 
         private void GetDependantUniqueId()
@@ -632,7 +632,7 @@ namespace MiraRio
                     // limit; any other error is recorded and rethrown at once.
                     if (ex.Message == "AttemptRetry" || ex is IOException)
                     {
-                        if (utility.RetryAttemptExcedded(ex, true))
+                        if (utility.RetryAttemptExceeded(ex, true))
                         {
                             RecordError("Failed to restore some of the Exclusive properties of this Survey:  " + title, ex.Message, ex.StackTrace, "Err_lst_Surv", title);
                             throw;

@@ -16,9 +16,9 @@ namespace MiraRio
             if (backupHasUniqueRoles && roleAssignmentEntities != null)
             {
                 RoleDefinitionCollection roleCol = ctx.Web.RoleDefinitions;
-                foreach (IRoleAssignmentEntity roleAssignemnt in roleAssignmentEntities)
+                foreach (IRoleAssignmentEntity roleAssignment in roleAssignmentEntities)
                 {
-                    SeldaraSharePointOnlineEntities.Backup.RoleAssignmentEntity roleAssignmentEntity = (SeldaraSharePointOnlineEntities.Backup.RoleAssignmentEntity)roleAssignemnt;
+                    SeldaraSharePointOnlineEntities.Backup.RoleAssignmentEntity roleAssignmentEntity = (SeldaraSharePointOnlineEntities.Backup.RoleAssignmentEntity)roleAssignment;
                     try
                     {
                         // Once stopRestore is set, the remaining entries are walked but skipped.
@@ -102,9 +102,9 @@ namespace MiraRio
             if (roleAssignmentEntities != null)
             {
                 RoleDefinitionCollection roleCol = ctx.Web.RoleDefinitions;
-                foreach (IRoleAssignmentEntity roleAssignemnt in roleAssignmentEntities)
+                foreach (IRoleAssignmentEntity roleAssignment in roleAssignmentEntities)
                 {
-                    SeldaraSharePointOnlineEntities.Backup.RoleAssignmentEntity roleAssignmentEntity = (SeldaraSharePointOnlineEntities.Backup.RoleAssignmentEntity)roleAssignemnt;
+                    SeldaraSharePointOnlineEntities.Backup.RoleAssignmentEntity roleAssignmentEntity = (SeldaraSharePointOnlineEntities.Backup.RoleAssignmentEntity)roleAssignment;
                     try
                     {
                         if (!stopRestore)
@@ -336,7 +336,7 @@ namespace MiraRio
                     ListItem item = listListItemCollection.FirstOrDefault(p => p.Id == itemId);
                     if (item == null)
                     {
-                        item = Utility.GetListItemFormMetaInfo(listListItemCollection, fieldValue);     //LookupItemFromMetaInfo
+                        item = Utility.GetListItemFromMetaInfo(listListItemCollection, fieldValue);     //LookupItemFromMetaInfo
                     }
 
                     if (item != null)
@@ -426,12 +426,12 @@ namespace MiraRio
             // cached and the method returns false, so the caller restores at once.
             if (baseTemplate == 102)
             {
-                foreach (ListItemEntity listItemEntit in listItemEntity)
+                foreach (ListItemEntity itemEntity in listItemEntity)
                 {
                     // An item is held back only when its backed-up Author text equals the
                     // connected user's Title, ignoring case. The return value is true if at least
                     // one such item was found; the caller restores the batch's other items at once.
-                    if (String.Equals(listItemEntit.FieldValuesAsTexts["Author"], currentUser.Title, StringComparison.OrdinalIgnoreCase))
+                    if (String.Equals(itemEntity.FieldValuesAsTexts["Author"], currentUser.Title, StringComparison.OrdinalIgnoreCase))
                     {
                         cached = true;
                         // The key joins list id and title with '|', e.g. "6f1c...|Feedback". Later
@@ -442,11 +442,11 @@ namespace MiraRio
                         if (dictCachedItems == null)
                             dictCachedItems = new Dictionary<string, Tuple<List<ListItemEntity>, IFieldEntity[], FileEntity[], FileEntity[], string, string[]>>();
                         if (dictCachedItems.ContainsKey(Key))
-                            dictCachedItems[Key].Item1.Add(listItemEntit);
+                            dictCachedItems[Key].Item1.Add(itemEntity);
                         else
                         {
                             List<ListItemEntity> listItems = new List<ListItemEntity>();
-                            listItems.Add(listItemEntit);
+                            listItems.Add(itemEntity);
                             Tuple<List<ListItemEntity>, IFieldEntity[], FileEntity[], FileEntity[], string, string[]> itemEntities = new Tuple<List<ListItemEntity>, IFieldEntity[], FileEntity[], FileEntity[], string, string[]>(listItems, fieldEntities, listItemFiles, listItemAttachments, welcomePage, guidCollection);
                             dictCachedItems.Add(Key, itemEntities);
                         }

@@ -120,13 +120,13 @@ namespace MiraRio
                     if (ctx != null && lstFieldEntity.Length > 0)
                     {
                         // get all the Site (and not List) Columns
-                        FieldCollection availableVifFields = web.AvailableFields;
+                        FieldCollection availableFields = web.AvailableFields;
                         while (!utility.Success)
                         {
                             // Web.Id is loaded here because the GUID branch compares it with
                             // SourceID and the cache keys on it.
                             ctx.Load(web, w => w.Id);
-                            ctx.Load(availableVifFields);
+                            ctx.Load(availableFields);
                             connect.ExecuteQuery(ctx);
                         }
                         // Same retry pattern as the other loops: keep going until the query
@@ -156,7 +156,7 @@ namespace MiraRio
                             Utility.DebugLog("RestoreSiteColumn:: Checking the Site Column " + fEntity.FieldName, false);
 
                               // workaround for bug 2548 Reports to restore Lookup field already existing
-                              if (availableVifFields.FirstOrDefault(t => t.InternalName == fEntity.FieldName) == null)
+                              if (availableFields.FirstOrDefault(t => t.InternalName == fEntity.FieldName) == null)
                               {
                                   Utility.DebugLog("RestoreSiteColumn:: SPO does not contain the Site Column " + fEntity.FieldName, true);
 
@@ -374,7 +374,7 @@ namespace MiraRio
         /// Adds one column from its schema XML to the web behind Item2 of the tuple. The call
         /// returns without doing anything if a stop was requested while paused.
         /// </summary>
-        private void UploadSiteColumn(Tuple<String, ClientContext, bool> tplCLientContext, string schemaXML)
+        private void UploadSiteColumn(Tuple<String, ClientContext, bool> tplClientContext, string schemaXML)
         {
             try
             {
@@ -384,14 +384,14 @@ namespace MiraRio
                     while (!utility.Success)
                     {
                         // Add the column to the web
-                        tplCLientContext.Item2.Web.Fields.AddFieldAsXml(schemaXML, false, AddFieldOptions.AddFieldToDefaultView);
-                        tplCLientContext.Item2.Web.Update();
+                        tplClientContext.Item2.Web.Fields.AddFieldAsXml(schemaXML, false, AddFieldOptions.AddFieldToDefaultView);
+                        tplClientContext.Item2.Web.Update();
 
-                        FieldCollection webCols = tplCLientContext.Item2.Web.AvailableFields;
+                        FieldCollection webCols = tplClientContext.Item2.Web.AvailableFields;
                         // The fields are loaded in the same batch, so one ExecuteQuery both adds
                         // the column and reads the fields back.
-                        tplCLientContext.Item2.Load(webCols);
-                        connect.ExecuteQuery(tplCLientContext.Item2);
+                        tplClientContext.Item2.Load(webCols);
+                        connect.ExecuteQuery(tplClientContext.Item2);
                     }
                     utility.ResetRetryVariables();
                 }

@@ -701,12 +701,12 @@ namespace MiraRio
                         }
                         catch (IOException ex)
                         {
-                            if (utility.RetryAttemptExcedded(ex, true))
+                            if (utility.RetryAttemptExceeded(ex, true))
                                 break;
                         }
                         catch (WebException ex)
                         {
-                            if (utility.RetryAttemptExcedded(ex, true))
+                            if (utility.RetryAttemptExceeded(ex, true))
                                 break;
                         }
                     }

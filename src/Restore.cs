@@ -330,11 +330,11 @@ namespace MiraRio
               // Getting the Parent Site related to the current Site. If the web is under a subsite,
               // we need to assign new roles to the web based on the Permissions of the Parent
               WebInformation parentWebInfo = null;
-              ClientContext parentsCtx = null;
+              ClientContext parentCtx = null;
               Web parentWeb = null;
 
               // There is no parent web for a site collection or for a My Site, so parentWeb and
-              // parentsCtx stay null in those cases and are passed to RestoreFeatures as null.
+              // parentCtx stay null in those cases and are passed to RestoreFeatures as null.
               if ( webEntity.SiteUrl == String.Empty && !Utility.IsMySite( ctx.Url ) )
               {
                 Utility.DebugLog( "RestoreWeb:: Trying to establish the connection with the Parent Site of the current Site.", true );
@@ -345,22 +345,22 @@ namespace MiraRio
                 Utility.DebugLog( "RestoreWeb:: Connection Successful.", true );
                 string parentUrl = Utility.GetCompleteUrl( ctx.Url, parentWebInfo.ServerRelativeUrl );
 
-                GetClientContext( parentUrl, metadataConnectionInfoEntity.User, metadataConnectionInfoEntity.Pwd, metadataConnectionInfoEntity.Domain, ref parentsCtx );
+                GetClientContext( parentUrl, metadataConnectionInfoEntity.User, metadataConnectionInfoEntity.Pwd, metadataConnectionInfoEntity.Domain, ref parentCtx );
 
                 run.WaitOne();
                 Utility.DebugLog( "RestoreWeb:: Loading the parent web properties from the url " + parentUrl, true );
 
-                parentWeb = parentsCtx.Web;
-                parentsCtx.Load( parentWeb, w => w.HasUniqueRoleAssignments );
+                parentWeb = parentCtx.Web;
+                parentCtx.Load( parentWeb, w => w.HasUniqueRoleAssignments );
 
-                connect.ExecuteQuery( parentsCtx );
+                connect.ExecuteQuery( parentCtx );
               }
               else
               {
                 Utility.DebugLog( "RestoreWeb:: Parent Web for the cuurent site is not being fetched as the current site is the root site", true );
               }
 
-              RestoreFeatures( parentWeb, parentsCtx, webNew, webEntity.Features );
+              RestoreFeatures( parentWeb, parentCtx, webNew, webEntity.Features );
 
               if ( webEntity.HasUniqueRoleAssignments )
               {
@@ -391,9 +391,9 @@ namespace MiraRio
 
               connect.ExecuteQuery( ctx );
 
-              if ( parentsCtx != null )
+              if ( parentCtx != null )
               {
-                parentsCtx.Dispose();
+                parentCtx.Dispose();
               }
             }
 

@@ -106,7 +106,7 @@ namespace MiraRio
         /// Exports the search settings owned by the site collection. The client result is only
         /// filled after ExecuteQuery runs.
         /// </summary>
-        internal string ExportSearchConfgiuration(ClientContext ctx)
+        internal string ExportSearchConfiguration(ClientContext ctx)
         {
             string searchConfig = string.Empty;
             try
@@ -346,19 +346,19 @@ namespace MiraRio
                 Stream reader = webResponse.GetResponseStream();
 
                 StreamReader reader_stream = new System.IO.StreamReader(webResponse.GetResponseStream());
-                string reponse_data = string.Empty;
+                string responseData = string.Empty;
 
-                reponse_data = reader_stream.ReadToEnd();
-                Encoding.UTF8.GetBytes(reponse_data);
+                responseData = reader_stream.ReadToEnd();
+                Encoding.UTF8.GetBytes(responseData);
                 reader.Close();
                 reader_stream.Close();
                 webResponse.Close();
 
                 // The RPC service answers with an HTML body. Success is detected only by this
                 // marker, and any other reply is recorded as an error carrying the full text.
-                if ((reponse_data.IndexOf("\n<p>message=successfully")) < 0)
+                if ((responseData.IndexOf("\n<p>message=successfully")) < 0)
                 {
-                    throw new Exception(reponse_data);
+                    throw new Exception(responseData);
                 }
 
                 string path = @"C:\PROJECTS\BACKUPSET\PublishingPageLibrary_20140307023056\Lists\25f4eaa7-f80f-4079-8091-f9661de3895a_Pages\13_ListItems.data.xml";
@@ -578,9 +578,9 @@ namespace MiraRio
             ctx.Load(oLists);
             ctx.ExecuteQuery();
             List cityList = oLists.GetByTitle("City");
-            FieldCollection cityColll = cityList.Fields;
+            FieldCollection cityFields = cityList.Fields;
             // Loads only the field definitions of the City list. Nothing is read from them here.
-            ctx.Load(cityColll);
+            ctx.Load(cityFields);
             ctx.ExecuteQuery();
         }
     }

@@ -522,7 +522,7 @@ namespace MiraRio
 
         internal static bool IsComposedLook(int baseTemplate)
         {
-            return baseTemplate == (int)ListTemplate.Composedlook;
+            return baseTemplate == (int)ListTemplate.ComposedLook;
         }
 
         /// <summary>
@@ -823,12 +823,12 @@ namespace MiraRio
             {
                 if (guidListFile.Data != null)
                 {
-                    string[] BakupInstGuidMap = Encoding.UTF8.GetString(guidListFile.Data).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] guidMapLines = Encoding.UTF8.GetString(guidListFile.Data).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (IFieldEntity fld in fields)
                     {
                         if (IsLookupField(fld.SchemaXML))
                         {
-                            string strId = GetFieldId(fld.SchemaXML, BakupInstGuidMap);
+                            string strId = GetFieldId(fld.SchemaXML, guidMapLines);
                             if (lookupID.Find(p => p == strId) == null)
                             {
                                 lookupID.Add(strId);
@@ -988,7 +988,7 @@ namespace MiraRio
                    DateTimeToUnixTimeStamp(ConvertDateTimeToUTC(Convert.ToDateTime(t.FieldValuesAsText["Created"]), spTimeZone)) == listItemCreateDate);
                 if (listItem == null)
                 {
-                    listItem = GetListItemFormMetaInfo(lstListItemCollection, listItemEntityId, listItemCreateDate, spTimeZone);
+                    listItem = GetListItemFromMetaInfo(lstListItemCollection, listItemEntityId, listItemCreateDate, spTimeZone);
                 }
                 else
                 {
@@ -1022,7 +1022,7 @@ namespace MiraRio
                    && DateTimeToUnixTimeStamp(ConvertDateTimeToUTC(_connect, _ctx, Convert.ToDateTime(t["Created"], GetSiteCulture(_ctx.Web.RegionalSettings.LocaleId)))) == listItemCreateDate);
                 if (listItem == null)
                 {
-                    listItem = GetListItemFormMetaInfo(lstListItemCollection, listItemEntityId, listItemCreateDate, _connect, _ctx);
+                    listItem = GetListItemFromMetaInfo(lstListItemCollection, listItemEntityId, listItemCreateDate, _connect, _ctx);
                 }
                 else
                 {
@@ -1039,19 +1039,19 @@ namespace MiraRio
             return listItem;
         }
 
-        internal static ListItem GetListItemFormMetaInfo(List<ListItem> lstListItemCollection, string listItemEntityId)
+        internal static ListItem GetListItemFromMetaInfo(List<ListItem> lstListItemCollection, string listItemEntityId)
         {
             return lstListItemCollection.FirstOrDefault(t => GetMetaInfoIdColFromMeta(t["MetaInfo"].ToString()).FirstOrDefault(p => p == listItemEntityId) != null);
         }
 
-        internal static ListItem GetListItemFormMetaInfo(List<ListItem> lstListItemCollection, string listItemEntityId, string listItemCreateDate, TimeZoneInfo spTimeZone)
+        internal static ListItem GetListItemFromMetaInfo(List<ListItem> lstListItemCollection, string listItemEntityId, string listItemCreateDate, TimeZoneInfo spTimeZone)
         {
             // Both the creation time and the MetaInfo source id must match. Either one alone is
             // not enough.
             return lstListItemCollection.FirstOrDefault(t => DateTimeToUnixTimeStamp(ConvertDateTimeToUTC(Convert.ToDateTime(t["Created"]), spTimeZone)) == listItemCreateDate && GetMetaInfoIdColFromMeta(t["MetaInfo"].ToString()).FirstOrDefault(p => p == listItemEntityId) != null);
         }
 
-        internal static ListItem GetListItemFormMetaInfo(List<ListItem> lstListItemCollection, string listItemEntityId, string listItemCreateDate, Connect _connect, ClientContext _ctx)
+        internal static ListItem GetListItemFromMetaInfo(List<ListItem> lstListItemCollection, string listItemEntityId, string listItemCreateDate, Connect _connect, ClientContext _ctx)
         {
             return lstListItemCollection.FirstOrDefault(t => DateTimeToUnixTimeStamp(ConvertDateTimeToUTC(_connect, _ctx, Convert.ToDateTime(t["Created"], GetSiteCulture(_ctx.Web.RegionalSettings.LocaleId)))) == listItemCreateDate && GetMetaInfoIdColFromMeta(t["MetaInfo"].ToString()).FirstOrDefault(p => p == listItemEntityId) != null);
         }
@@ -1246,7 +1246,7 @@ namespace MiraRio
         /// does it grow the wait by Constants.waitTime, so attempt n waits about n × waitTime plus
         /// any Retry-After seconds added on the way. Returns true once the retry limit is reached.
         /// </summary>
-        internal bool RetryAttemptExcedded(Exception webEx, bool recordError = true)
+        internal bool RetryAttemptExceeded(Exception webEx, bool recordError = true)
         {
             this.CurrentRetryNo++;
             bool status = RetryExecuteQuery(webEx, recordError);
@@ -1300,7 +1300,7 @@ namespace MiraRio
                 }
             }
 
-            // The limit check comes after the counter was incremented by RetryAttemptExcedded.
+            // The limit check comes after the counter was incremented by RetryAttemptExceeded.
             // With retryCount 3, the third failure gives up without sleeping.
             if (this.CurrentRetryNo >= Constants.retryCount)
             {
@@ -1503,7 +1503,7 @@ namespace MiraRio
             WebPageLibrary = 119,
             SolutionGallery = 121,
             ThemeGallery = 123,
-            Composedlook = 124,
+            ComposedLook = 124,
             DataConnectionLibrary = 130,
             ListTemplateCatalog = 151,
             MaintenanceLogs = 175,

@@ -124,18 +124,18 @@ namespace MiraRio.Tests
                 u.ResetRetryVariables();
                 Exception ex = null;
                 try { throw new Exception("server busy"); } catch (Exception e) { ex = e; }
-                Assert.False(u.RetryAttemptExcedded(ex));
-                Assert.False(u.RetryAttemptExcedded(ex));
+                Assert.False(u.RetryAttemptExceeded(ex));
+                Assert.False(u.RetryAttemptExceeded(ex));
                 Assert.True(u.ErrorNotRecorded());
-                Assert.True(u.RetryAttemptExcedded(ex));
+                Assert.True(u.RetryAttemptExceeded(ex));
                 string[] messages = u.ReportProgress();
                 Assert.Equal(3, messages.Length);
                 Assert.EndsWith("3", messages[0]);
                 Assert.Equal("server busy", messages[1]);
-                Assert.True(u.RetryAttemptExcedded(ex, false));
+                Assert.True(u.RetryAttemptExceeded(ex, false));
                 Assert.True(u.ErrorNotRecorded());
                 u.ResetRetryVariables();
-                Assert.False(u.RetryAttemptExcedded(ex));
+                Assert.False(u.RetryAttemptExceeded(ex));
                 // A web error that carries the server's answer (a 401 from the web endpoints, which start with
                 // the first context) still gives up at the limit.
                 Env.Tenant();
@@ -145,8 +145,8 @@ namespace MiraRio.Tests
                     try { WebRequest.Create(Env.Root + "/x").GetResponse(); } catch (WebException e) { return e; }
                     return null;
                 };
-                Assert.False(u.RetryAttemptExcedded(denied()));
-                Assert.True(u.RetryAttemptExcedded(denied()));
+                Assert.False(u.RetryAttemptExceeded(denied()));
+                Assert.True(u.RetryAttemptExceeded(denied()));
             }
             finally
             {
