@@ -99,13 +99,11 @@ namespace MiraRio
                 // Setting Consume hands buffer 1 to the consumer. If buffer 2 is also waiting to
                 // be consumed, the producer has nowhere to write, so it blocks here until the
                 // consumer pulses lock_DataTransfer.
-                if (notificationType_Buf1 == NotificationType.Consume
-                    && notificationType_Buf1 != null)
+                if (notificationType_Buf1 == NotificationType.Consume)
                 {
                     lock (lock_DataTransfer)
                     {
-                        if (notificationType_Buf2 == NotificationType.Consume
-                            && notificationType_Buf2 != null)
+                        if (notificationType_Buf2 == NotificationType.Consume)
                         {
                             // A null currentBufNo means neither buffer can take new files while
                             // both are waiting for the consumer.
@@ -115,13 +113,11 @@ namespace MiraRio
                             // After waking, buffer 1 is picked before buffer 2 when both have been
                             // handed back as Produce. If neither has been handed back,
                             // currentBufNo stays null.
-                            if (notificationType_Buf1 == NotificationType.Produce
-                                && notificationType_Buf1 != null)
+                            if (notificationType_Buf1 == NotificationType.Produce)
                             {
                                 currentBufNo = 1;
                             }
-                            else if (notificationType_Buf2 == NotificationType.Produce
-                                    && notificationType_Buf2 != null)
+                            else if (notificationType_Buf2 == NotificationType.Produce)
                             {
                                 currentBufNo = 2;
                             }
@@ -156,24 +152,20 @@ namespace MiraRio
 
                 // This mirrors NotificationType_Buf1 with the buffers swapped. The two setters
                 // must stay symmetric or the hand-off will stall on one side.
-                if (notificationType_Buf2 == NotificationType.Consume
-                   && notificationType_Buf2 != null)
+                if (notificationType_Buf2 == NotificationType.Consume)
                 {
                     lock (lock_DataTransfer)
                     {
-                        if (notificationType_Buf1 == NotificationType.Consume
-                            && notificationType_Buf1 != null)
+                        if (notificationType_Buf1 == NotificationType.Consume)
                         {
                             currentBufNo = null;
                             Monitor.Wait(lock_DataTransfer);
 
-                            if (notificationType_Buf1 == NotificationType.Produce
-                                && notificationType_Buf1 != null)
+                            if (notificationType_Buf1 == NotificationType.Produce)
                             {
                                 currentBufNo = 1;
                             }
-                            else if (notificationType_Buf2 == NotificationType.Produce
-                                    && notificationType_Buf2 != null)
+                            else if (notificationType_Buf2 == NotificationType.Produce)
                             {
                                 currentBufNo = 2;
                             }
@@ -253,7 +245,7 @@ namespace MiraRio
             catch (Exception ex)
             {
                 string.Concat(Environment.NewLine, ex.Message, " Stack trace: ", ex.StackTrace, Environment.NewLine);
-                RecordError(string.Concat("Failed to run Pre-Backup."), ex.Message, ex.StackTrace, "Err_Bck_Pre");
+                RecordError("Failed to run Pre-Backup.", ex.Message, ex.StackTrace, "Err_Bck_Pre");
                 isError = true;
             }
             finally
@@ -424,7 +416,7 @@ namespace MiraRio
             catch (Exception ex)
             {
                 string.Concat(Environment.NewLine, ex.Message, " Stack trace: ", ex.StackTrace, Environment.NewLine);
-                RecordError(string.Concat("Backup failed."), ex.Message, ex.StackTrace, "Err_Bck");
+                RecordError("Backup failed.", ex.Message, ex.StackTrace, "Err_Bck");
                 throw;
             }
         }
@@ -539,7 +531,7 @@ namespace MiraRio
             }
             catch (Exception ex)
             {
-                RecordError(string.Concat("Connection failed."), ex.Message, ex.StackTrace, "Err_Bck_Cn");
+                RecordError("Connection failed.", ex.Message, ex.StackTrace, "Err_Bck_Cn");
                 throw;
             }
         }
@@ -1134,7 +1126,7 @@ namespace MiraRio
                             /*Free the resources that were instantiated for the XML creation process.*/
                             using (XmlWriter xmlWriter = XmlWriter.Create(stream))
                             {
-                                xmlWriter.WriteStartElement(string.Concat("SiteColumns"));
+                                xmlWriter.WriteStartElement("SiteColumns");
 
                                 foreach (FieldEntity entity in siteColumnEntities)
                                 {
@@ -2889,20 +2881,12 @@ namespace MiraRio
         /// </summary>
         private long GetSizeBuffer1()
         {
-            long size;
-
-            size = fileEntityList_Buf1.Sum(f => f.FileSize);
-
-            return Convert.ToInt64(size);
+            return fileEntityList_Buf1.Sum(f => f.FileSize);
         }
 
         private long GetSizeBuffer2()
         {
-            long size;
-
-            size = fileEntityList_Buf2.Sum(f => f.FileSize);
-
-            return Convert.ToInt64(size);
+            return fileEntityList_Buf2.Sum(f => f.FileSize);
         }
 
         /// <summary>

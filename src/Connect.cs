@@ -73,13 +73,13 @@ namespace MiraRio
                         // same ctx is reused, every earlier handler runs again on each request.
                         if (this.useProxy)
                         {
-                            ctx.ExecutingWebRequest += (EventHandler<WebRequestEventArgs>)((sen, args) =>
+                            ctx.ExecutingWebRequest += (sen, args) =>
                             {
                                 WebProxy webProxy = new WebProxy();
                                 webProxy.Address = new Uri(proxyUrl);
                                 webProxy.Credentials = new System.Net.NetworkCredential(proxyUserName, proxyPassword);
                                 args.WebRequestExecutor.WebRequest.Proxy = webProxy;
-                            });
+                            };
                         }
 
                         Utility ut = new Utility();
@@ -174,13 +174,13 @@ namespace MiraRio
                 ut.ResetRetryVariables();
                 if (useProxy)
                 {
-                    liveCtx.ExecutingWebRequest += (EventHandler<WebRequestEventArgs>)((sen, args) =>
+                    liveCtx.ExecutingWebRequest += (sen, args) =>
                    {
                        WebProxy webProxy = new WebProxy();
                        webProxy.Address = new Uri(proxyUrl);
                        webProxy.Credentials = new System.Net.NetworkCredential(proxyUserName, proxyPassword);
                        args.WebRequestExecutor.WebRequest.Proxy = webProxy;
-                   });
+                   };
                 }
                 success = true;
             }
@@ -227,13 +227,13 @@ namespace MiraRio
                     this.adminCtx = new ClientContext(adminTargetUrl);
                     if (useProxy)
                     {
-                        adminCtx.ExecutingWebRequest += (EventHandler<WebRequestEventArgs>)((sen, args) =>
+                        adminCtx.ExecutingWebRequest += (sen, args) =>
                         {
                             WebProxy webProxy = new WebProxy();
                             webProxy.Address = new Uri(proxyUrl);
                             webProxy.Credentials = new System.Net.NetworkCredential(proxyUserName, proxyPassword);
                             args.WebRequestExecutor.WebRequest.Proxy = webProxy;
-                        });
+                        };
                     }
                     passWord = Utility.ConvertToSecureString(password);
                     while (!ut.Success)
@@ -342,8 +342,6 @@ namespace MiraRio
 
         internal bool ExecuteQuery(ClientContext _ctx)
         {
-            bool invoke = true;
-            
             try
             {
                 _ctx.ExecuteQuery();
@@ -359,15 +357,10 @@ namespace MiraRio
             }
             catch (WebException ex)
             {
-                // invoke is local and always true here, so the 401/403 check runs on every
-                // WebException. Those codes are thrown at once with no retry.
-                if (invoke)
-                {
-                    if (ThrowException(ex.Message))
-                        throw;
-
-                    invoke = false;
-                }
+                // The 401/403 check runs on every WebException. Those codes are thrown at once with
+                // no retry.
+                if (IsAuthorizationFailure(ex.Message))
+                    throw;
 
                 if (utility.RetryAttemptExceeded(ex, true))
                     throw;
@@ -378,7 +371,7 @@ namespace MiraRio
             return false;
         }
 
-        private bool ThrowException(string errMsg)
+        private bool IsAuthorizationFailure(string errMsg)
         {
             // Authorization failures are found by matching the text of the exception message, so a
             // localized or reworded message will not match.
@@ -410,7 +403,7 @@ namespace MiraRio
 					 Expression<Func<T, object>>[] returnExpr = new List<Expression<Func<T, object>>>() {
                             javascriptLibraryUrlReference,
                             fileNameReference
-                        }.ToArray<Expression<Func<T, object>>>();
+                        }.ToArray();
                     success = true;
                     
                     return returnExpr;

@@ -130,20 +130,18 @@ namespace MiraRio
         /// </summary>
         public bool SetProxy(bool useProxy, string proxyUrl, string proxyUserName, string proxyPassword)
         {
-            bool flag = false;
             try
             {
                 this.useProxy = useProxy;
                 this.proxyUrl = proxyUrl;
                 this.proxyUserName = proxyUserName;
                 this.proxyPassword = proxyPassword;
-                flag = true;
             }
             catch (Exception)
             {
                 throw;
             }
-            return flag;
+            return true;
         }
 
         public void SetMREController()
@@ -189,23 +187,22 @@ namespace MiraRio
         private List<FileEntity> GetBufferToConsume(out int bufferNo)
         {
             bufferNo = 0;
-            List<FileEntity> list = null;
+            List<FileEntity> bufferFiles = null;
             NotificationType? notificationType_Buf = backup.NotificationType_Buf1;
-            // A null notification type counts as not ready. GetValueOrDefault together with
-            // HasValue keeps a missing value from matching Consume.
-            if (((notificationType_Buf.GetValueOrDefault() == NotificationType.Consume) & notificationType_Buf.HasValue))
+            // A null notification type counts as not ready.
+            if (notificationType_Buf == NotificationType.Consume)
             {
-                list = backup.fileEntityList_Buf1;
+                bufferFiles = backup.fileEntityList_Buf1;
                 bufferNo = 1;
-                return list;
+                return bufferFiles;
             }
             notificationType_Buf = backup.NotificationType_Buf2;
-            if (((notificationType_Buf.GetValueOrDefault() == NotificationType.Consume) & notificationType_Buf.HasValue))
+            if (notificationType_Buf == NotificationType.Consume)
             {
-                list = backup.fileEntityList_Buf2;
+                bufferFiles = backup.fileEntityList_Buf2;
                 bufferNo = 2;
             }
-            return list;
+            return bufferFiles;
         }
 
         public bool IsThreadCreated(string backupSetName)
@@ -351,7 +348,7 @@ namespace MiraRio
                     FileEntity entity = (FileEntity)fileEntity;
                     if (entity != null)
                     {
-                        if (!((!entity.FileName.EndsWith("webs.xml")) && (!entity.FileName.EndsWith(".list"))))
+                        if (entity.FileName.EndsWith("webs.xml") || entity.FileName.EndsWith(".list"))
                         {
                             indexFileEntity = new IndexFileEntity();
                             indexFileEntity.Url = entity.ServerRelativeUrl;
@@ -441,8 +438,8 @@ namespace MiraRio
                 // webServerRelativeUrl gives an empty web set.
                 if (webServerRelativeUrl != null)
                 {
-                    metadataWebEntities = new MetadataWebEntity[webServerRelativeUrl.Count<string>()];
-                    for (int i = 0; i < webServerRelativeUrl.Count<string>(); i++)
+                    metadataWebEntities = new MetadataWebEntity[webServerRelativeUrl.Count()];
+                    for (int i = 0; i < webServerRelativeUrl.Count(); i++)
                     {
                         metadataWebEntities[i] = new MetadataWebEntity();
                         metadataWebEntities[i].SiteUrl = webSiteUrl[i];
@@ -453,8 +450,8 @@ namespace MiraRio
                 MetadataListEntity[] metadataListEntities = new MetadataListEntity[0];
                 if (listServerRelativeUrl != null)
                 {
-                    metadataListEntities = new MetadataListEntity[listServerRelativeUrl.Count<string>()];
-                    for (int i = 0; i < listServerRelativeUrl.Count<string>(); i++)
+                    metadataListEntities = new MetadataListEntity[listServerRelativeUrl.Count()];
+                    for (int i = 0; i < listServerRelativeUrl.Count(); i++)
                     {
                         metadataListEntities[i] = new MetadataListEntity();
                         metadataListEntities[i].SiteUrl = listSiteUrl[i];
@@ -722,8 +719,8 @@ namespace MiraRio
                 // must be at least as long, and a null webServerRelativeUrl means no webs.
                 if (webServerRelativeUrl != null)
                 {
-                    metadataWebEntities = new MetadataWebEntity[webServerRelativeUrl.Count<string>()];
-                    for (int i = 0; i < webServerRelativeUrl.Count<string>(); i++)
+                    metadataWebEntities = new MetadataWebEntity[webServerRelativeUrl.Count()];
+                    for (int i = 0; i < webServerRelativeUrl.Count(); i++)
                     {
                         metadataWebEntities[i] = new MetadataWebEntity();
                         metadataWebEntities[i].SiteUrl = webSiteUrl[i];
@@ -739,8 +736,8 @@ namespace MiraRio
                 // IndexOutOfRangeException is thrown.
                 if (listServerRelativeUrl != null)
                 {
-                    metadataListEntities = new MetadataListEntity[listServerRelativeUrl.Count<string>()];
-                    for (int i = 0; i < listServerRelativeUrl.Count<string>(); i++)
+                    metadataListEntities = new MetadataListEntity[listServerRelativeUrl.Count()];
+                    for (int i = 0; i < listServerRelativeUrl.Count(); i++)
                     {
                         metadataListEntities[i] = new MetadataListEntity();
                         metadataListEntities[i].SiteUrl = listSiteUrl[i];
@@ -1526,7 +1523,7 @@ namespace MiraRio
                                     {
                                         siteGroupEntity.Users = new IUserEntity[0];
                                     }
-                                    List<IUserEntity> userEntities = siteGroupEntity.Users.ToList<IUserEntity>();
+                                    List<IUserEntity> userEntities = siteGroupEntity.Users.ToList();
                                     userEntities.Add(userEntity);
                                     // Users is rebuilt as a new array for every user added, so it
                                     // always holds every user read so far for that group.

@@ -509,8 +509,7 @@ namespace MiraRio
                             bool processMetaData = true;
                             do
                             {
-                                ListItemCollection listItemColl = null;
-                                listItemColl = list.GetItems(q);
+                                ListItemCollection listItemColl = list.GetItems(q);
                                 // This keeps issuing the query until the utility reports success,
                                 // so retries are governed by the state ExecuteQuery leaves in
                                 // utility. The retry state must be reset before the next retried
@@ -617,10 +616,10 @@ namespace MiraRio
                                     outLiveListItemEntities[s].SiteUrl = siteUrl;
                                     s++;
                                 }
-                                Utility.DebugLog("GetLiveListItems:: camlQ processed " + listItemColl.Count<ListItem>() + " in " + title + ((q.ListItemCollectionPosition != null) ? " items. More pages" : " items. No more pages"), true);
+                                Utility.DebugLog("GetLiveListItems:: camlQ processed " + listItemColl.Count() + " in " + title + ((q.ListItemCollectionPosition != null) ? " items. More pages" : " items. No more pages"), true);
                                 // s - 2 leaves out the two leading entries, so the count reflects
                                 // list items only.
-                                string customMessage = "GetLiveListItems: " + title + " " + listItemColl.Count<ListItem>() + " items @ " + (s - 2);
+                                string customMessage = "GetLiveListItems: " + title + " " + listItemColl.Count() + " items @ " + (s - 2);
                                 utility.StatusMessage("", "", "Info_Listing_Counter", customMessage);
                             } while (q.ListItemCollectionPosition != null);
                         }
@@ -737,10 +736,9 @@ namespace MiraRio
                                     outSites.Add(mySite);                                    
                                 }
                             }
-                            int index = -1;
                             // NextValue is parsed as an int, so a non-numeric value throws and is
                             // recorded as a personal-site failure.
-                            index = int.Parse(result.NextValue);
+                            int index = int.Parse(result.NextValue);
                             result = svc.GetUserProfileByIndex(index);
                         }
                     }

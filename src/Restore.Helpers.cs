@@ -562,7 +562,7 @@ namespace MiraRio
             catch (Exception ex)
             {
                 // If recording the error fails, the utility records a fixed message once.
-                utility.RecordError(string.Concat("Failed to report an unexpected error."), ex.Message, ex.StackTrace, "Err_Restore_Err", "");
+                utility.RecordError("Failed to report an unexpected error.", ex.Message, ex.StackTrace, "Err_Restore_Err", "");
                 throw;
             }
         }
@@ -582,7 +582,7 @@ namespace MiraRio
             }
             catch (Exception ex)
             {
-                utility.RecordError(string.Concat("Failed to report an unexpected error."), ex.Message, ex.StackTrace, "Err_Restore_Err", "");
+                utility.RecordError("Failed to report an unexpected error.", ex.Message, ex.StackTrace, "Err_Restore_Err", "");
                 throw ex;
             }
         }

@@ -199,10 +199,8 @@ namespace MiraRio
 
                             if (listItemEntity.Attachments != null)
                             {
-                                foreach (var attach in listItemEntity.Attachments)
+                                foreach (AttachmentEntity attachment in listItemEntity.Attachments)
                                 {
-                                    AttachmentEntity attachment = (AttachmentEntity)attach;
-
                                     run.WaitOne();
 
                                     if (!stopRestore)
@@ -335,7 +333,7 @@ namespace MiraRio
 
                 if (splits.FirstOrDefault(p => p == backupId) == null)
                 {
-                    if (!metaIdStr.EndsWith(','.ToString()))
+                    if (!metaIdStr.EndsWith(","))
                         metaIdStr = metaIdStr + ',' + backupId;
                     else
                         metaIdStr = metaIdStr + backupId;
@@ -348,9 +346,9 @@ namespace MiraRio
 
             var splits2 = metaIdStr.Split(new char[] { ',' });
 
-            if (splits2.FirstOrDefault(p => p == Convert.ToString(currentId)) == null)
+            if (splits2.FirstOrDefault(p => p == currentId) == null)
             {
-                if (!metaIdStr.EndsWith(','.ToString()))
+                if (!metaIdStr.EndsWith(","))
                     metaIdStr = metaIdStr + ',' + currentId;
                 else
                     metaIdStr = metaIdStr + currentId;

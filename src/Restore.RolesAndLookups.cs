@@ -349,7 +349,7 @@ namespace MiraRio
                 }
                 else                                        //LookupItemFromCurrList::LookupItemByColleagues
                 {
-                    GetListItemCollection(list as List, false, true, false);
+                    GetListItemCollection(list, false, true, false);
                     fieldLookupItemId = GetLookupItemIdFromItem(listListItemCollection, listItemInternalName, fieldValue);
                 }
             }

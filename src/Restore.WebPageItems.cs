@@ -57,13 +57,12 @@ namespace MiraRio
                         SP.Folder oFolder = null;
                         // Items are matched on FileRef first. FileRef is a server-relative URL, so
                         // a restored item lands at the same path it was backed up from.
-                        ListItem existingItem = listListItemCollection.FirstOrDefault(li => ((object)li["FileRef"]).ToString() == listItemEntity.FieldValuesAsTexts["FileRef"]);
+                        ListItem existingItem = listListItemCollection.FirstOrDefault(li => li["FileRef"].ToString() == listItemEntity.FieldValuesAsTexts["FileRef"]);
                         // When no item has the same path, a second lookup by the backed-up ID and
                         // Created value can still find the item if it was moved or renamed.
                         if (existingItem == null)
                         {
-                            int id = listItemEntity.Id;
-                            existingItem = GetExistingItem(id.ToString(), listItemEntity.FieldValuesAsTexts["Created"]);
+                            existingItem = GetExistingItem(listItemEntity.Id.ToString(), listItemEntity.FieldValuesAsTexts["Created"]);
                         }
                         // In the finish step of a chunked upload the item already exists from the
                         // start step, so it must not be deleted here.
@@ -655,8 +654,7 @@ namespace MiraRio
                     }
                     catch (Exception ex)
                     {
-                        bool logEx;
-                        logEx = true;
+                        bool logEx = true;
                         if (ex is SP.ServerException)
                         {
                             // This server error code is treated as expected. It is neither logged

@@ -580,8 +580,7 @@ namespace MiraRio
                         if (posEndTag - pos > 1)
                         {
                             string strVal = pageContent.Substring(pos, posEndTag - pos);
-                            var result = strVal.All(p => p == ' ');
-                            if (result)
+                            if (strVal.All(p => p == ' '))
                             {
                                 pageContent = pageContent.Remove(pos, strVal.Length);
                             }

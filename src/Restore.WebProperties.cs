@@ -283,7 +283,7 @@ namespace MiraRio
                         // Matching is by file name only, and the match is exact and
                         // case-sensitive.
                         var fileExistsOnServer = fileCollection.FirstOrDefault
-                            (p => p.Name == pageEntity.DocumentName) != null ? true : false;
+                            (p => p.Name == pageEntity.DocumentName) != null;
 
                         RestoreWebRootPage(pageEntity, userFromConnection, fileExistsOnServer);
 
@@ -470,7 +470,7 @@ namespace MiraRio
                 string authEndpointURL = ctx.Url + "/_vti_bin/_vti_aut/author.dll";
                 string method = Utility.GetEncodedString("put document:15.0.0.4420");
                 string serviceName = Utility.GetEncodedString(ctx.Web.ServerRelativeUrl);
-                string putOption = ("overwrite");
+                string putOption = "overwrite";
                 // When the connecting user is known, the modified-by and author fields are set to
                 // that user's email. Otherwise no meta_info is sent.
                 string modifiedBy = currentUser != null ? string.Format("[vti_modifiedby;SW|{0};vti_author;SW|{0}]]", currentUser.Email) : string.Empty;

@@ -127,7 +127,7 @@ namespace MiraRio
 
         string url = Utility.GetCompleteUrl( metadataConnectionInfoEntity.TargetUrl, webEntity.ServerRelativeURL );
 
-        if ( ctx == null || ( ( ClientRuntimeContext )ctx ).Url != url )
+        if ( ctx == null || ctx.Url != url )
         {
           run.WaitOne();
           Utility.DebugLog( "RestoreWeb:: ClientContext is either null or different. Re-Initializing it", true );

@@ -346,9 +346,7 @@ namespace MiraRio
                 Stream reader = webResponse.GetResponseStream();
 
                 StreamReader reader_stream = new System.IO.StreamReader(webResponse.GetResponseStream());
-                string responseData = string.Empty;
-
-                responseData = reader_stream.ReadToEnd();
+                string responseData = reader_stream.ReadToEnd();
                 Encoding.UTF8.GetBytes(responseData);
                 reader.Close();
                 reader_stream.Close();

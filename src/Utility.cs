@@ -638,10 +638,9 @@ namespace MiraRio
                     }
                     catch (Exception) { throw; }
                 }
-                string strKey = string.Empty;
                 // With splitKey, anything after ":" in the stored key is ignored when comparing,
                 // so "source_item_id_Col:x" also matches.
-                strKey = splitKey ?
+                string strKey = splitKey ?
                     metaInfoMap.Keys.FirstOrDefault(p => p.Split(':')[0] == "source_item_id_Col") :
                     metaInfoMap.Keys.FirstOrDefault(p => p == "source_item_id_Col");
                 // If no matching key exists, the result is an empty string.
@@ -654,12 +653,11 @@ namespace MiraRio
         }
 
         /// <summary>
-        /// The separator array holds the same character twice, so this splits on every single
-        /// underscore. Element 0 is the part before the first "_".
+        /// This splits on every single underscore. Element 0 is the part before the first "_".
         /// </summary>
         internal static string[] GetMetaInfoIdTime(string strValue)
         {
-            return strValue.Split(new char[] { '_', '_' });
+            return strValue.Split('_');
         }
 
         internal static string GetMetaInfoId(string strValue)
@@ -672,7 +670,7 @@ namespace MiraRio
         /// </summary>
         internal static string[] GetMetaInfoIdColFromTime(string strValue)
         {
-            return GetMetaInfoId(strValue).Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            return GetMetaInfoId(strValue).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         internal static string[] GetMetaInfoIdColFromMeta(string metaInfoString)
@@ -1163,8 +1161,7 @@ namespace MiraRio
         /// </summary>
         internal static string[] ExtractDecimalsFromString(string input)
         {
-            string words = @"[^0-9\.,]+";
-            return Regex.Split(input, words);
+            return Regex.Split(input, @"[^0-9\.,]+");
         }
 
         /// <summary>
@@ -1373,7 +1370,7 @@ namespace MiraRio
 
         internal static string GetDomainName(string url)
         {
-            string[] urlParts = url.Split(new char[1] { '/' });
+            string[] urlParts = url.Split('/');
             string[] tokens = (urlParts.FirstOrDefault(t => t.Contains('.'))).Split('.');
             return tokens[0];
         }
