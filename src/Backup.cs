@@ -361,7 +361,7 @@ namespace MiraRio
                     for (int index = 0; index < count; index += preBackupListItemEntities.Length)
                     {
                         int take = count - index;
-                        take = take > 5 ? 5 : take;
+                        take = take > Constants.listItemBatchLimit ? Constants.listItemBatchLimit : take;
 
                         preBackupListItemEntities = preBackupListItemEntityFull.Skip(index).Take(take).TakeWhile(i => i.ListEntityID == preBackupListItemEntityFull[index].ListEntityID).ToArray();
 
@@ -2602,7 +2602,7 @@ namespace MiraRio
                                 // Files under 500,000,000 bytes are read into memory. Larger ones
                                 // are saved to tempFileLocation and referenced through
                                 // TempFileLocation.
-                                if (long.Parse(fieldStringValues["File_x0020_Size"]) < 500000000L)
+                                if (long.Parse(fieldStringValues["File_x0020_Size"]) < Constants.backupFileThreshold)
                                 {
                                     fileEntity.Data = connect.OpenBinaryDirect(ctx, fileName1, false);
                                 }
@@ -2697,7 +2697,7 @@ namespace MiraRio
                             FileEntity fileEntity = new FileEntity();
                             // Base template 119 pages are requested under "SitePages/", and all
                             // others under "Pages/".
-                            string webPartsZone = (baseTemplate == 119) ? "SitePages/" : "Pages/";
+                            string webPartsZone = (baseTemplate == (int)SP.ListTemplateType.WebPageLibrary) ? "SitePages/" : "Pages/";
                             string webParts = GetWebPartsPage(webPartsZone + fieldStringValueDictionary["FileLeafRef"]);
                             byte[] webPart = Encoding.UTF8.GetBytes(webParts);
 

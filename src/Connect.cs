@@ -97,7 +97,7 @@ namespace MiraRio
                             {
                                 // Only this one IDCRL error code counts as worth retrying. Any
                                 // other sign-in error is thrown again at once.
-                                if (ex.ErrorCode == -2147186539)
+                                if (ex.ErrorCode == Constants.idcrlRetryCode)
                                 {
                                     if (ut.RetryAttemptExceeded(ex, true))
                                         throw;
@@ -162,7 +162,7 @@ namespace MiraRio
                     }
                     catch (Microsoft.SharePoint.Client.IdcrlException ex)
                     {
-                        if (ex.ErrorCode == -2147186539)
+                        if (ex.ErrorCode == Constants.idcrlRetryCode)
                         {
                             if (ut.RetryAttemptExceeded(ex, true))
                                 throw;
@@ -245,7 +245,7 @@ namespace MiraRio
                         }
                         catch (Microsoft.SharePoint.Client.IdcrlException ex)
                         {
-                            if (ex.ErrorCode == -2147186539)
+                            if (ex.ErrorCode == Constants.idcrlRetryCode)
                             {
                                 if (ut.RetryAttemptExceeded(ex, true))
                                     throw;
@@ -673,13 +673,13 @@ namespace MiraRio
 				// The download timeout is raised to 1,800,000 ms (30 minutes) so large files are
 				// not cut off by the context's normal request timeout; the finally block puts the
 				// caller's value back even when the download throws.
-				_ctx.RequestTimeout = 1800000;
+				_ctx.RequestTimeout = Constants.largeFileWaitTime;
 				var fileInfo = Microsoft.SharePoint.Client.File.OpenBinaryDirect(_ctx, serverRelativeUrl);
 				// Some streams throw when their timeout properties are set, so they are changed
 				// only when CanTimeout is true.
 				if(fileInfo.Stream.CanTimeout) {
-					fileInfo.Stream.WriteTimeout = 1800000;
-					fileInfo.Stream.ReadTimeout = 1800000;
+					fileInfo.Stream.WriteTimeout = Constants.largeFileWaitTime;
+					fileInfo.Stream.ReadTimeout = Constants.largeFileWaitTime;
 				}
 
 				byte[] buffer = new byte[16384];

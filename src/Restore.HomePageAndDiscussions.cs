@@ -191,7 +191,7 @@ namespace MiraRio
                                     }
                                     // For lists with BaseTemplate 119 whose saved Title is blank,
                                     // the display name is used as Title.
-                                    if (fileLstItem.ParentList.BaseTemplate == 119 && fileLstItem.FieldValuesAsText.FieldValues.ContainsKey("Title") && string.IsNullOrWhiteSpace(ltItemEntity.FieldValuesAsTexts["Title"]))
+                                    if (fileLstItem.ParentList.BaseTemplate == (int)ListTemplateType.WebPageLibrary && fileLstItem.FieldValuesAsText.FieldValues.ContainsKey("Title") && string.IsNullOrWhiteSpace(ltItemEntity.FieldValuesAsTexts["Title"]))
                                     {
                                         fileLstItem["Title"] = ltItemEntity.DisplayName;
                                     }
@@ -317,7 +317,7 @@ namespace MiraRio
 
                             // FSObjType 1 marks a folder, which is a discussion topic. All other
                             // items are replies.
-                            if (int.Parse(listItemEntity.FieldValuesAsTexts["FSObjType"]) == 1)
+                            if (int.Parse(listItemEntity.FieldValuesAsTexts["FSObjType"]) == (int)FileSystemObjectType.Folder)
                             {
                                 uploadItem = Microsoft.SharePoint.Client.Utilities.Utility.CreateNewDiscussion(ctx, list, System.Net.WebUtility.HtmlDecode(listItemEntity.DisplayName));
                             }

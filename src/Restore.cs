@@ -645,7 +645,7 @@ namespace MiraRio
 
               Utility.DebugLog( "CreateSite:: Unable to connect to the root Site. Current retry count " + retryCount, true );
 
-              if ( retryCount > 10 )
+              if ( retryCount > Constants.retryLimit )
               {
                 Utility.DebugLog( "CreateSite:: Exceeded the maximum retry count. Unable to connect to the site at " + ctx.Url, true );
 
@@ -655,10 +655,10 @@ namespace MiraRio
               }
               else
               {
-                Utility.DebugLog( "CreateSite:: Will reconnect to the site after the given milliseconds: " + 300000, true );
+                Utility.DebugLog( "CreateSite:: Will reconnect to the site after the given milliseconds: " + Constants.retryTime, true );
 
-                // 300000 ms is five minutes between connection attempts.
-                Thread.Sleep( 300000 );
+                // Constants.retryTime is five minutes between connection attempts.
+                Thread.Sleep( Constants.retryTime );
               }
             }
           }
