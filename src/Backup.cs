@@ -746,11 +746,11 @@ namespace MiraRio
                         strOwnerDomain = "https://" + strOwnerDomain + "-admin.sharepoint.com";
 
 
-                        Microsoft.Online.SharePoint.TenantAdministration.SiteProperties tenant = GetSiteProperties(strOwnerDomain);
+                        Microsoft.Online.SharePoint.TenantAdministration.SiteProperties siteProperties = GetSiteProperties(strOwnerDomain);
 
-                        webEntity.CompatibilityLevel = tenant.CompatibilityLevel;
+                        webEntity.CompatibilityLevel = siteProperties.CompatibilityLevel;
 
-                        webEntity.Owner = tenant.Owner;
+                        webEntity.Owner = siteProperties.Owner;
                         // When the tenant reports no owner, the connecting user's name is recorded
                         // instead.
                         if (String.IsNullOrEmpty(webEntity.Owner))
@@ -758,11 +758,11 @@ namespace MiraRio
                             webEntity.Owner = connect.userName;
                         }
 
-                        webEntity.StorageMaximumLevel = tenant.StorageMaximumLevel;
+                        webEntity.StorageMaximumLevel = siteProperties.StorageMaximumLevel;
 
-                        webEntity.Template = tenant.Template;
-                        webEntity.SiteUrl = tenant.Url;
-                        webEntity.UserCodeMaximumLevel = tenant.UserCodeMaximumLevel;
+                        webEntity.Template = siteProperties.Template;
+                        webEntity.SiteUrl = siteProperties.Url;
+                        webEntity.UserCodeMaximumLevel = siteProperties.UserCodeMaximumLevel;
                     }
                     // The entity is serialized under a single "WebEntity" root element.
                     memoryStream = new MemoryStream();
@@ -1049,33 +1049,33 @@ namespace MiraRio
             FileEntity fileEnty = null;
 
             //Check if there is an alt image for the image specified
-            string fileCollRelativeUrl = new Uri(connect.targetURL + list.ParentWebUrl + list.ImageUrl).ToString();
+            string imageUrl = new Uri(connect.targetURL + list.ParentWebUrl + list.ImageUrl).ToString();
 
             try
             {
                 if (!stopBackup)
                 {
-                    string strFileName = Path.Combine("\\", "GhostImages");
-                    string strFileShortName = GetFileName(fileCollRelativeUrl);
+                    string strFolderName = Path.Combine("\\", "GhostImages");
+                    string strFileShortName = GetFileName(imageUrl);
                     strFileShortName = string.Concat(listID, '_', strFileShortName);
 
-                    string strFileName1 = Path.Combine(strFileName, strFileShortName);
+                    string strFilePath = Path.Combine(strFolderName, strFileShortName);
 
                     while (!utility.Success)
                     {
                         // Create the HttpWebRequest object.
-                        HttpWebRequest wRequest = (HttpWebRequest)WebRequest.Create(fileCollRelativeUrl);
+                        HttpWebRequest wRequest = (HttpWebRequest)WebRequest.Create(imageUrl);
                         fileEnty = new FileEntity();
-                        fileEnty.Data = connect.GetResponseByte(wRequest, "Failed to backup the rootFolder document: " + fileCollRelativeUrl + " after the max retry attempt: " + Constants.retryCount, "Err_Web_Root_doc", fileCollRelativeUrl, new string[] { "Err_Web_Root_doc", "Err_Restore_Put_Doc2" }, new string[] { fileCollRelativeUrl, Constants.retryCount.ToString() });
+                        fileEnty.Data = connect.GetResponseByte(wRequest, "Failed to backup the rootFolder document: " + imageUrl + " after the max retry attempt: " + Constants.retryCount, "Err_Web_Root_doc", imageUrl, new string[] { "Err_Web_Root_doc", "Err_Restore_Put_Doc2" }, new string[] { imageUrl, Constants.retryCount.ToString() });
 
-                        fileEnty.FileName = strFileName1;
+                        fileEnty.FileName = strFilePath;
                     }
                     utility.ResetRetryVariables();
                 }
             }
             catch (Exception ex)
             {
-                RecordError("Failed to backup the rootFolder document: " + fileCollRelativeUrl, ex.Message, ex.StackTrace, "Err_Web_Root_doc", fileCollRelativeUrl);
+                RecordError("Failed to backup the rootFolder document: " + imageUrl, ex.Message, ex.StackTrace, "Err_Web_Root_doc", imageUrl);
                 throw ex;
             }
 
@@ -1502,16 +1502,16 @@ namespace MiraRio
 
                         if (includeSubWeb)
                         {
-                            SP.Web webCollection = ctx.Web;
+                            SP.Web parentWeb = ctx.Web;
 
                             while (!utility.Success)
                             {
-                                ctx.Load(webCollection.Webs);
+                                ctx.Load(parentWeb.Webs);
                                 connect.ExecuteQuery(ctx);
                             }
                             utility.ResetRetryVariables();
 
-                            foreach (SP.Web childWeb in webCollection.Webs)
+                            foreach (SP.Web childWeb in parentWeb.Webs)
                             {
                                 run.WaitOne();
                                 preBackupWebEntityList.AddRange(GetPreBackupInfo(metadataConnectionInfoEntity, childWeb.ServerRelativeUrl, childWeb.Title, strSiteUrl, includeSubWeb));
@@ -1841,10 +1841,10 @@ namespace MiraRio
                             byte[] webXML = this.BackupWebProperties(ref webGuidId, ref webRelativeUrl);
 
                             //add to list of files to be backed up
-                            string fileExtensionName = String.Concat('\\', webGuidId, '_', "webs.xml");
+                            string fileWebs = String.Concat('\\', webGuidId, '_', "webs.xml");
                             FileEntity fileEntity = new FileEntity();
                             fileEntity.Data = webXML;
-                            fileEntity.FileName = fileExtensionName;
+                            fileEntity.FileName = fileWebs;
                             fileEntity.ServerRelativeUrl = webRelativeUrl;
                             fileEntity.FileGuid = webGuidId;
                             run.WaitOne();
@@ -1899,9 +1899,9 @@ namespace MiraRio
                             fileEntityList.Add(fileRoleAssignmentsEnty);
 
                             string fileListTemplates = String.Concat('\\', webGuidId, '_', "ListTemplates.xml");
-                            byte[] fileListTemps = BackupListTemplates();
+                            byte[] listTemplates = BackupListTemplates();
                             FileEntity fileListTempEnty = new FileEntity();
-                            fileListTempEnty.Data = fileListTemps;
+                            fileListTempEnty.Data = listTemplates;
                             fileListTempEnty.FileName = fileListTemplates;
                             run.WaitOne();
                             fileEntityList.Add(fileListTempEnty);
@@ -1996,9 +1996,9 @@ namespace MiraRio
                         connect.ExecuteQuery(ctx);
                     }
                     utility.ResetRetryVariables();
-                    foreach (SP.Folder folder1 in folder.Folders)
+                    foreach (SP.Folder subFolder in folder.Folders)
                     {
-                        BackupListForms(currentFolderPath, folder1, listRootFolderName);
+                        BackupListForms(currentFolderPath, subFolder, listRootFolderName);
                     }
 
                 }
@@ -2063,9 +2063,9 @@ namespace MiraRio
                         connect.ExecuteQuery(ctx);
                     }
                     utility.ResetRetryVariables();
-                    foreach (SP.Folder folder1 in folder.Folders)
+                    foreach (SP.Folder subFolder in folder.Folders)
                     {
-                        areFilesProcessed = BackupLibraryForms(currentFolderPath, folder1, listRootFolderName);
+                        areFilesProcessed = BackupLibraryForms(currentFolderPath, subFolder, listRootFolderName);
                         if (areFilesProcessed)
                             break;
                     }
@@ -2159,8 +2159,8 @@ namespace MiraRio
             try
             {
                 string webPartTag = GetWebPartTag(webPartPage, webPartID);
-                zoneId = GetZoneIdFromPage("ZoneID", ref webPartTag);
-                referenceID = GetZoneIdFromPage("ID", ref webPartTag);
+                zoneId = GetTagValue("ZoneID", ref webPartTag);
+                referenceID = GetTagValue("ID", ref webPartTag);
 
                 if (!string.IsNullOrWhiteSpace(referenceID))
                 {
@@ -2204,10 +2204,10 @@ namespace MiraRio
         }
 
         /// <summary>
-        /// This reads the value of attribute or element strKey from the tag and trims webPartPage
+        /// This reads the value of attribute or element strKey from the tag and trims webPartTag
         /// past that value.
         /// </summary>
-        private string GetZoneIdFromPage(string strKey, ref string webPartPage)
+        private string GetTagValue(string strKey, ref string webPartTag)
         {
             string value = string.Empty;
             int attempt = 0;
@@ -2217,42 +2217,42 @@ namespace MiraRio
             {
                 while (true)
                 {
-                    index = webPartPage.IndexOf(strKey, index);
+                    index = webPartTag.IndexOf(strKey, index);
                     if (index > -1)
                     {
                         // A match counts only after a space or '<', so searching for "ID" skips
                         // the "ID" inside "ZoneID".
-                        if (webPartPage[index - 1] != ' ' && webPartPage[index - 1] != '<')
+                        if (webPartTag[index - 1] != ' ' && webPartTag[index - 1] != '<')
                         {
                             index++;
                             continue;
                         }
 
                         index += strKey.Length;
-                        if (webPartPage[index] == '=')
+                        if (webPartTag[index] == '=')
                         {
                             // The value follows a key in the form key="value": two characters skip
                             // the '=' and the opening quote.
                             index += 2;
-                            int quoteIndex = webPartPage.IndexOf('"', index);
-                            value = webPartPage.Substring(index, quoteIndex - index);
-                            webPartPage = webPartPage.Substring(quoteIndex);
+                            int quoteIndex = webPartTag.IndexOf('"', index);
+                            value = webPartTag.Substring(index, quoteIndex - index);
+                            webPartTag = webPartTag.Substring(quoteIndex);
                             isDone = true;
                         }
-                        else if (webPartPage[index] == '>')
+                        else if (webPartTag[index] == '>')
                         {
                             // For the element form <key>value</key>, the value runs to the next
                             // '<', and the text is then cut after the closing key name.
                             index++;
-                            int closeIndex = webPartPage.IndexOf('<', index);
-                            value = webPartPage.Substring(index, closeIndex - index);
+                            int closeIndex = webPartTag.IndexOf('<', index);
+                            value = webPartTag.Substring(index, closeIndex - index);
                             closeIndex += strKey.Length + 1;
-                            webPartPage = webPartPage.Substring(closeIndex);
+                            webPartTag = webPartTag.Substring(closeIndex);
                             isDone = true;
                         }
                         else
                         {
-                            webPartPage = webPartPage.Substring(index);
+                            webPartTag = webPartTag.Substring(index);
                             index = 0;
                         }
 
@@ -2554,14 +2554,14 @@ namespace MiraRio
                     if (fieldStringValues != null)
                     {
                         Dictionary<string, string> fieldStringValueDictionary = fieldStringValues.FieldValues;
-                        string fileName1 = fieldStringValueDictionary["FileRef"];
-                        Utility.DebugLog("BackupFilesInc::  Requesting: " + fileName1, true);
-                        string fileName2 = fieldStringValueDictionary["FileLeafRef"];
-                        string localPath = fieldStringValueDictionary["FileDirRef"];
+                        string fileRef = fieldStringValueDictionary["FileRef"];
+                        Utility.DebugLog("BackupFilesInc::  Requesting: " + fileRef, true);
+                        string fileLeafRef = fieldStringValueDictionary["FileLeafRef"];
+                        string fileDirRef = fieldStringValueDictionary["FileDirRef"];
                         // The section folder path is the part of FileDirRef after the last
                         // occurrence of folderName. For example, "/s/Docs/Sub/In" with "Docs"
                         // gives "Sub/In".
-                        string sectionFolderPath = localPath.Substring(localPath.LastIndexOf(folderName) + folderName.Length, localPath.Length - (localPath.LastIndexOf(folderName) + folderName.Length));
+                        string sectionFolderPath = fileDirRef.Substring(fileDirRef.LastIndexOf(folderName) + folderName.Length, fileDirRef.Length - (fileDirRef.LastIndexOf(folderName) + folderName.Length));
                         if (sectionFolderPath != string.Empty)
                         {
                             if (sectionFolderPath.IndexOf('/') == 0 || sectionFolderPath.IndexOf('\'') == 0)
@@ -2571,7 +2571,7 @@ namespace MiraRio
                             folderPath = Path.Combine(filePath, folderName, sectionFolderPath);
                         }
 
-                        if (!fileName2.EndsWith(".000"))
+                        if (!fileLeafRef.EndsWith(".000"))
                         {
 
                             // Pending requests are flushed first, so the download does not run
@@ -2604,7 +2604,7 @@ namespace MiraRio
                                 // TempFileLocation.
                                 if (long.Parse(fieldStringValues["File_x0020_Size"]) < Constants.backupFileThreshold)
                                 {
-                                    fileEntity.Data = connect.OpenBinaryDirect(ctx, fileName1, false);
+                                    fileEntity.Data = connect.OpenBinaryDirect(ctx, fileRef, false);
                                 }
                                 else
                                 {
@@ -2629,7 +2629,7 @@ namespace MiraRio
                                     {
                                         try
                                         {
-                                            fileEntity.TempFileLocation = connect.DownloadAndSaveFile(ctx, authCookieValue, ctx.Web.ServerRelativeUrl, fileName1.Replace(ctx.Web.ServerRelativeUrl, ""), fieldStringValues["FileLeafRef"], tempFileLocation);
+                                            fileEntity.TempFileLocation = connect.DownloadAndSaveFile(ctx, authCookieValue, ctx.Web.ServerRelativeUrl, fileRef.Replace(ctx.Web.ServerRelativeUrl, ""), fieldStringValues["FileLeafRef"], tempFileLocation);
                                             break;
                                         }
                                         catch (Exception downloadFileException)
@@ -2648,7 +2648,7 @@ namespace MiraRio
                             }
                             utility.ResetRetryVariables();
 
-                            string strFileName = fileName2.EndsWith(".000") ? Path.Combine(folderPath + '\\' + fileName2) : Path.Combine(folderPath + '\\' + fileName2 + ".library");
+                            string strFileName = fileLeafRef.EndsWith(".000") ? Path.Combine(folderPath + '\\' + fileLeafRef) : Path.Combine(folderPath + '\\' + fileLeafRef + ".library");
 
                             fileEntity.FileName = strFileName;
                             fileEntity.ServerRelativeUrl = fieldStringValues["FileRef"];
@@ -2678,10 +2678,10 @@ namespace MiraRio
                     if (fieldStringValues != null)
                     {
                         Dictionary<string, string> fieldStringValueDictionary = fieldStringValues.FieldValues;
-                        string fileName1 = fieldStringValueDictionary["FileRef"];
-                        string fileName2 = fieldStringValueDictionary["FileLeafRef"];
-                        string localPath = fieldStringValueDictionary["FileDirRef"];
-                        string sectionFolderPath = localPath.Substring(localPath.LastIndexOf(folderName) + folderName.Length, localPath.Length - (localPath.LastIndexOf(folderName) + folderName.Length));
+                        string fileRef = fieldStringValueDictionary["FileRef"];
+                        string fileLeafRef = fieldStringValueDictionary["FileLeafRef"];
+                        string fileDirRef = fieldStringValueDictionary["FileDirRef"];
+                        string sectionFolderPath = fileDirRef.Substring(fileDirRef.LastIndexOf(folderName) + folderName.Length, fileDirRef.Length - (fileDirRef.LastIndexOf(folderName) + folderName.Length));
                         if (sectionFolderPath != string.Empty)
                         {
                             if (sectionFolderPath.IndexOf('/') == 0 || sectionFolderPath.IndexOf('\'') == 0)
@@ -2692,17 +2692,17 @@ namespace MiraRio
                         }
 
 
-                        if (!fileName2.EndsWith(".000"))
+                        if (!fileLeafRef.EndsWith(".000"))
                         {
                             FileEntity fileEntity = new FileEntity();
                             // Base template 119 pages are requested under "SitePages/", and all
                             // others under "Pages/".
-                            string webPartsZone = (baseTemplate == (int)SP.ListTemplateType.WebPageLibrary) ? "SitePages/" : "Pages/";
-                            string webParts = GetWebPartsPage(webPartsZone + fieldStringValueDictionary["FileLeafRef"]);
+                            string pagesFolder = (baseTemplate == (int)SP.ListTemplateType.WebPageLibrary) ? "SitePages/" : "Pages/";
+                            string webParts = GetWebPartsPage(pagesFolder + fieldStringValueDictionary["FileLeafRef"]);
                             byte[] webPart = Encoding.UTF8.GetBytes(webParts);
 
                             fileEntity.Data = webPart;
-                            string strFileName = fileName2.EndsWith(".000") ? Path.Combine(folderPath + '\\' + fileName2) : Path.Combine(folderPath + '\\' + fileName2 + ".library");
+                            string strFileName = fileLeafRef.EndsWith(".000") ? Path.Combine(folderPath + '\\' + fileLeafRef) : Path.Combine(folderPath + '\\' + fileLeafRef + ".library");
 
                             fileEntity.FileName = strFileName;
                             fileEntity.ServerRelativeUrl = fieldStringValues["FileRef"];

@@ -393,16 +393,16 @@ namespace MiraRio
                     var prop2 = Expression.Property(param, typeof(T).GetProperty(propertyName2));
 					
 					
-                    var ref1 = Expression.Convert(prop1, typeof(object));
-                    var ref2 = Expression.Convert(prop2, typeof(object));
-                    var javascriptLibraryUrlReference = Expression.Lambda<Func<T, object>>(ref1, param);
-                    var fileNameReference = Expression.Lambda<Func<T, object>>(ref2, param);
+                    var body1 = Expression.Convert(prop1, typeof(object));
+                    var body2 = Expression.Convert(prop2, typeof(object));
+                    var selector1 = Expression.Lambda<Func<T, object>>(body1, param);
+                    var selector2 = Expression.Lambda<Func<T, object>>(body2, param);
 
 
 					
 					 Expression<Func<T, object>>[] returnExpr = new List<Expression<Func<T, object>>>() {
-                            javascriptLibraryUrlReference,
-                            fileNameReference
+                            selector1,
+                            selector2
                         }.ToArray();
                     success = true;
                     
@@ -729,7 +729,7 @@ namespace MiraRio
             {
                 Uri targetSite = new Uri(ctx.Web.Url);
 
-                string siteUrl = ctx.Url + "/_vti_bin/_vti_aut/author.dll";
+                string authorDllUrl = ctx.Url + "/_vti_bin/_vti_aut/author.dll";
 
                 // The method string is sent with a fixed server version, and the service and
                 // document names are encoded the same way before they go into the form body.
@@ -753,7 +753,7 @@ namespace MiraRio
                     string.Format("method={0}&service%5fname={1}&document%5fname={2}&old%5ftheme%5fhtml={3}&force={4}&get%5foption={5}&doc%5fversion={6}&timeout={7}&expandWebPartPages={8}",
                     method, serviceName, documentName, old_theme_html, force, get_option, doc_version, timeout, expandWebPartPages);
 
-                HttpWebRequest webRequest = WebRequest.Create(siteUrl) as HttpWebRequest;
+                HttpWebRequest webRequest = WebRequest.Create(authorDllUrl) as HttpWebRequest;
                 webRequest.Method = "POST";
                 // author.dll only accepts the FrontPage RPC form. The vermeer content type, user
                 // agent and auth headers must match, or the server answers with an error page
@@ -793,14 +793,14 @@ namespace MiraRio
                         using (var serverFileStream = webRequest.GetResponse().GetResponseStream())
                         {
                             byte[] buffer = new byte[16384];
-                            bool filterFlag = false;
+                            bool markerFound = false;
                             int bytesRead;
 
                             while ((bytesRead = serverFileStream.Read(buffer, 0, buffer.Length)) > 0)
                             {
                                 // Until the marker is found no bytes are written at all. If the
                                 // tag never shows up, the saved file stays empty.
-                                if (!filterFlag)
+                                if (!markerFound)
                                 {
                                     // Only the first chunk that holds the marker is searched. The
                                     // author.dll response puts an HTML status block in front of
@@ -820,7 +820,7 @@ namespace MiraRio
                                         if (pos < bytesRead && buffer[pos] == '\n')
                                             pos++;
                                         localFileStream.Write(buffer, pos, bytesRead - pos);
-                                        filterFlag = true;
+                                        markerFound = true;
                                     }
                                 }
                                 else

@@ -319,12 +319,12 @@ namespace MiraRio
                 byte[] data = new byte[mStream.Length];
                 mStream.Position = 0L;
                 mStream.Read(data, 0, data.Length);
-                IFileEntity siteFileEntity = new FileEntity();
-                siteFileEntity.Data = data;
+                IFileEntity indexFileEntity = new FileEntity();
+                indexFileEntity.Data = data;
                 // The site index and the list index are told apart only by these two names,
                 // "\Index.xml" and "\Lists\Index.xml".
-                siteFileEntity.FileName = IsList ? @"\Lists\Index.xml" : @"\Index.xml";
-                lstFileEntity.Add(siteFileEntity);
+                indexFileEntity.FileName = IsList ? @"\Lists\Index.xml" : @"\Index.xml";
+                lstFileEntity.Add(indexFileEntity);
             }
             catch (Exception)
             {
@@ -336,7 +336,7 @@ namespace MiraRio
         /// Adds one index entry per downloaded file whose name ends in "webs.xml" or ".list". All
         /// other files, such as items and attachments, are not indexed.
         /// </summary>
-        private void GetRelativeUrl(IFileEntity[] files, ref List<IndexFileEntity> lstIndexFileEntity)
+        private void AddIndexEntries(IFileEntity[] files, ref List<IndexFileEntity> lstIndexFileEntity)
         {
             try
             {
@@ -603,8 +603,8 @@ namespace MiraRio
                 if (Utility.rm == null)
                 {
                     string baseName = "SeldaraRes";
-                    string str2 = AppDomain.CurrentDomain.BaseDirectory;
-                    Utility.rm = ResourceManager.CreateFileBasedResourceManager(baseName, str2, null);
+                    string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                    Utility.rm = ResourceManager.CreateFileBasedResourceManager(baseName, baseDirectory, null);
                 }
                 if (Utility.culture == null)
                 {
@@ -853,7 +853,7 @@ namespace MiraRio
                 backup.StartBackupIncremental(metadataConnectionInfoEntity, preBackupWebEntities, null, null);
                 GetDownloadedFiles();
                 List<IndexFileEntity> lstIndexFileEntity = new List<IndexFileEntity>();
-                GetRelativeUrl(this.files, ref lstIndexFileEntity);
+                AddIndexEntries(this.files, ref lstIndexFileEntity);
                 if (lstIndexFileEntity.Count > 0)
                 {
                     CreateIndexFileBytes(lstIndexFileEntity);
@@ -903,7 +903,7 @@ namespace MiraRio
                 backup.StartBackupIncremental(metadataConnectionInfoEntity, null, preBackupListEntities, null);
                 GetDownloadedFiles();
                 List<IndexFileEntity> lstIndexFileEntity = new List<IndexFileEntity>();
-                GetRelativeUrl(files, ref lstIndexFileEntity);
+                AddIndexEntries(files, ref lstIndexFileEntity);
                 if (lstIndexFileEntity.Count > 0)
                 {
                     CreateIndexFileBytes(lstIndexFileEntity);
@@ -1127,7 +1127,7 @@ namespace MiraRio
         public IndexFileEntity[] GetIndexItemInfo(FileEntity fileEntity)
         {
             List<IndexFileEntity> itemEntities = new List<IndexFileEntity>();
-            IndexFileEntity indexFile = null;
+            IndexFileEntity indexEntry = null;
             try
             {
                 MemoryStream memoryStream = null;
@@ -1145,11 +1145,11 @@ namespace MiraRio
                     {
                         while (reader.Read())
                         {
-                            indexFile = new IndexFileEntity();
-                            indexFile.ReadXml(reader);
-                            if (indexFile.Id != null)
+                            indexEntry = new IndexFileEntity();
+                            indexEntry.ReadXml(reader);
+                            if (indexEntry.Id != null)
                             {
-                                itemEntities.Add(indexFile);
+                                itemEntities.Add(indexEntry);
                             }
                         }
                     }
@@ -1600,7 +1600,7 @@ namespace MiraRio
             {
                 file.FileGuid = listEntity.Id;
                 // Unlike GetListFileEntities, this uses the list Title as the file name. That name
-                // has no ".list" suffix, so GetRelativeUrl would not index it.
+                // has no ".list" suffix, so AddIndexEntries would not index it.
                 file.FileName = listEntity.Title;
                 file.ServerRelativeUrl = listEntity.ParentWebUrl;
                 file.Data = GetListBytes(listEntity);
@@ -1623,7 +1623,7 @@ namespace MiraRio
                     file.FileGuid = listEntity.Id;
                     // The file name is the list Id, an underscore, the root folder name, and
                     // ".list". For example, Id "A1B2" with root folder "Tasks" gives
-                    // "A1B2_Tasks.list". The ".list" suffix is what GetRelativeUrl uses to put the
+                    // "A1B2_Tasks.list". The ".list" suffix is what AddIndexEntries uses to put the
                     // list into the index.
                     file.FileName = listEntity.Id + '_' + listEntity.RootFolderName + ".list";
                     file.ServerRelativeUrl = listEntity.ParentWebUrl;
@@ -2129,17 +2129,17 @@ namespace MiraRio
                                 // Takes the text between List=" and the next quote. For example,
                                 // List="{A1B2}" yields "{A1B2}", and the next step strips the
                                 // braces to give "A1B2".
-                                string strDependantField = fldEntity.SchemaXML.Substring(fldEntity.SchemaXML.IndexOf("List=\"") + "List=\"".Length, (fldEntity.SchemaXML.IndexOf("\"", fldEntity.SchemaXML.IndexOf("List=\"") + "List=\"".Length)) - (fldEntity.SchemaXML.IndexOf("List=\"") + "List=\"".Length));
-                                if (strDependantField.StartsWith("{"))
+                                string strLookupListId = fldEntity.SchemaXML.Substring(fldEntity.SchemaXML.IndexOf("List=\"") + "List=\"".Length, (fldEntity.SchemaXML.IndexOf("\"", fldEntity.SchemaXML.IndexOf("List=\"") + "List=\"".Length)) - (fldEntity.SchemaXML.IndexOf("List=\"") + "List=\"".Length));
+                                if (strLookupListId.StartsWith("{"))
                                 {
                                     // Assumes a leading brace always has a matching closing brace.
                                     // It drops the first and last characters, so "{A1B2}" becomes
                                     // "A1B2".
-                                    strDependantField = strDependantField.Substring(1, strDependantField.Length - 2);
+                                    strLookupListId = strLookupListId.Substring(1, strLookupListId.Length - 2);
                                 }
-                                if (!lstEntityDependantIDs.Contains(strDependantField))
+                                if (!lstEntityDependantIDs.Contains(strLookupListId))
                                 {
-                                    lstEntityDependantIDs.Add(strDependantField);
+                                    lstEntityDependantIDs.Add(strLookupListId);
                                 }
                             }
                         }
@@ -2208,23 +2208,23 @@ namespace MiraRio
                     // ends up first. The final head is theme, masterpage, design, followed by the
                     // rest. RootFolderName is matched exactly and case-sensitively, and only the
                     // first match of each name is moved.
-                    SeldaraSharePointOnlineEntities.Backup.ListEntity e = orderedListEntities.FirstOrDefault(l => l.RootFolderName == "design");
-                    if (e != null)
+                    SeldaraSharePointOnlineEntities.Backup.ListEntity designList = orderedListEntities.FirstOrDefault(l => l.RootFolderName == "design");
+                    if (designList != null)
                     {
-                        orderedListEntities.Remove(e);
-                        orderedListEntities.Insert(0, e);
+                        orderedListEntities.Remove(designList);
+                        orderedListEntities.Insert(0, designList);
                     }
-                    SeldaraSharePointOnlineEntities.Backup.ListEntity m = orderedListEntities.FirstOrDefault(l => l.RootFolderName == "masterpage");
-                    if (m != null)
+                    SeldaraSharePointOnlineEntities.Backup.ListEntity masterPageList = orderedListEntities.FirstOrDefault(l => l.RootFolderName == "masterpage");
+                    if (masterPageList != null)
                     {
-                        orderedListEntities.Remove(m);
-                        orderedListEntities.Insert(0, m);
+                        orderedListEntities.Remove(masterPageList);
+                        orderedListEntities.Insert(0, masterPageList);
                     }
-                    SeldaraSharePointOnlineEntities.Backup.ListEntity t = orderedListEntities.FirstOrDefault(l => l.RootFolderName == "theme");
-                    if (t != null)
+                    SeldaraSharePointOnlineEntities.Backup.ListEntity themeList = orderedListEntities.FirstOrDefault(l => l.RootFolderName == "theme");
+                    if (themeList != null)
                     {
-                        orderedListEntities.Remove(t);
-                        orderedListEntities.Insert(0, t);
+                        orderedListEntities.Remove(themeList);
+                        orderedListEntities.Insert(0, themeList);
                     }
                 }
                 catch (Exception)

@@ -130,15 +130,15 @@ namespace MiraRio
                     utility.ResetRetryVariables();
                     // Like the tenant listing, this forces the https scheme so URLs match those
                     // produced by GetSiteCollections.
-                    String url403 = scSite.Url.Contains("http:") ? scSite.Url.Replace("http:", "https:") : scSite.Url;
+                    String httpsUrl = scSite.Url.Contains("http:") ? scSite.Url.Replace("http:", "https:") : scSite.Url;
                     site = new LiveSiteEntity();
-                    site.SiteURL = url403;
+                    site.SiteURL = httpsUrl;
                     site.SiteName = scRootWeb.Title;
                     site.CompatibilityLevel = scSite.CompatibilityLevel;
                     LiveWebEntity webEntity = new LiveWebEntity();
                     webEntity.IsRootWeb = true;
                     webEntity.ServerRelativeURL = scRootWeb.ServerRelativeUrl;
-                    webEntity.SiteURL = url403;
+                    webEntity.SiteURL = httpsUrl;
                     webEntity.Title = scRootWeb.Title;
 
                     // Subsites
@@ -185,17 +185,17 @@ namespace MiraRio
                             Utility.DebugLog("GetSiteCollections:: sites found " + iterator.Count, true);
                             foreach (SiteProperties site in iterator)
                             {
-                                String url403 = site.Url.Contains("http:") ? site.Url.Replace("http:", "https:") : site.Url;
+                                String httpsUrl = site.Url.Contains("http:") ? site.Url.Replace("http:", "https:") : site.Url;
                                 LiveSiteEntity liveSite = new LiveSiteEntity();
-                                liveSite.SiteURL = url403;
+                                liveSite.SiteURL = httpsUrl;
                                 liveSite.SiteName = site.Title;
                                 liveSite.CompatibilityLevel = site.CompatibilityLevel;
                                 LiveWebEntity webEntity = new LiveWebEntity();
                                 webEntity.IsRootWeb = true;
                                 // The root web's server-relative path is derived from the absolute
                                 // URL, because tenant site properties give no RootWeb object.
-                                webEntity.ServerRelativeURL = Utility.GetServerRelativeUrl(url403);
-                                webEntity.SiteURL = url403;
+                                webEntity.ServerRelativeURL = Utility.GetServerRelativeUrl(httpsUrl);
+                                webEntity.SiteURL = httpsUrl;
                                 webEntity.Title = site.Title;
                                 liveSite.LiveWebEntity = webEntity;
                                 outSites.Add(liveSite);                            
@@ -270,12 +270,12 @@ namespace MiraRio
                         // Slot 0 holds an entry for the web itself, titled ".webmetadata", and
                         // sub-webs follow at i + 1. For example, a web with 3 sub-webs yields 4
                         // entries.
-                        int subWebs = 1;
+                        int webCount = 1;
                         if (web.Webs != null)
                         {
-                            subWebs += web.Webs.Count;
+                            webCount += web.Webs.Count;
                         }
-                        outWebs = new LiveWebEntity[subWebs];
+                        outWebs = new LiveWebEntity[webCount];
                         int i = 0;
                         LiveWebEntity outWeb = new LiveWebEntity();
                         outWeb.IsRootWeb = false;
@@ -381,22 +381,22 @@ namespace MiraRio
                                 l => l.Title);
                             connect.ExecuteQuery(connect.liveCtx);
                             utility.ResetRetryVariables();
-                            LiveListEntity sqlList = new LiveListEntity();
+                            LiveListEntity liveList = new LiveListEntity();
                             // Created is stored as text without time-zone conversion. The modified
                             // and deleted dates are converted to UTC timestamps.
-                            sqlList.Created = web.Lists[i].Created.ToString();
-                            sqlList.Description = web.Lists[i].Description;
-                            sqlList.Id = web.Lists[i].Id.ToString();
-                            sqlList.ItemCount = web.Lists[i].ItemCount;
-                            sqlList.LastItemDeletedDate = Utility.DateTimeToUnixTimeStamp(ConvertDateTimeToUTC(web.Lists[i].LastItemDeletedDate));
-                            sqlList.LastItemModifiedDate = Utility.DateTimeToUnixTimeStamp(ConvertDateTimeToUTC(web.Lists[i].LastItemModifiedDate));                            
-                            sqlList.ParentWebUrl = web.Lists[i].ParentWebUrl;
-                            sqlList.RootFolderName = web.Lists[i].RootFolder.Name;
-                            sqlList.ServerRelativeUrl = web.ServerRelativeUrl;
-                            sqlList.SiteURL = siteUrl;
-                            sqlList.Title = web.Lists[i].Title;
-                            Utility.DebugLog("GetLiveLists:: adding list - " + sqlList.Title, true);
-                            outLiveListEntities.Add(sqlList);
+                            liveList.Created = web.Lists[i].Created.ToString();
+                            liveList.Description = web.Lists[i].Description;
+                            liveList.Id = web.Lists[i].Id.ToString();
+                            liveList.ItemCount = web.Lists[i].ItemCount;
+                            liveList.LastItemDeletedDate = Utility.DateTimeToUnixTimeStamp(ConvertDateTimeToUTC(web.Lists[i].LastItemDeletedDate));
+                            liveList.LastItemModifiedDate = Utility.DateTimeToUnixTimeStamp(ConvertDateTimeToUTC(web.Lists[i].LastItemModifiedDate));                            
+                            liveList.ParentWebUrl = web.Lists[i].ParentWebUrl;
+                            liveList.RootFolderName = web.Lists[i].RootFolder.Name;
+                            liveList.ServerRelativeUrl = web.ServerRelativeUrl;
+                            liveList.SiteURL = siteUrl;
+                            liveList.Title = web.Lists[i].Title;
+                            Utility.DebugLog("GetLiveLists:: adding list - " + liveList.Title, true);
+                            outLiveListEntities.Add(liveList);
                         }
                     }
                     if (outLiveListEntities != null && outLiveListEntities.Count > 0)
@@ -486,14 +486,14 @@ namespace MiraRio
                     if (web != null && web.Lists != null)
                     {
                         /// Loops through all the lists from SharePoint.
-                        for (int sch1 = 0; sch1 < web.Lists.Count; sch1++)
+                        for (int listIndex = 0; listIndex < web.Lists.Count; listIndex++)
                         {
                             // CompareTo with 0 is an exact, culture-sensitive title match, and the
                             // first list with that title wins. If no list matches, list stays null
                             // and the method returns null.
-                            if (title.CompareTo(web.Lists[sch1].Title) == 0)
+                            if (title.CompareTo(web.Lists[listIndex].Title) == 0)
                             {
-                                list = web.Lists[sch1];
+                                list = web.Lists[listIndex];
                                 break;
                             }
                         }
@@ -683,14 +683,14 @@ namespace MiraRio
                     svc.Url = url + "/_vti_bin/UserProfileService.asmx";
                     svc.UseDefaultCredentials = false;
                     Uri baseUrl = new Uri(url);
-                    string cookieCollection = connect.GetAuthenticationCookie(connect.adminCtx, baseUrl);
+                    string authCookie = connect.GetAuthenticationCookie(connect.adminCtx, baseUrl);
                     string myRootUrl = url.Replace("-admin.", "-my.");
                     // Without an authentication cookie, no profiles are read and an empty list is
                     // returned.
-                    if (!string.IsNullOrEmpty(cookieCollection))
+                    if (!string.IsNullOrEmpty(authCookie))
                     {
                         svc.CookieContainer = new CookieContainer();
-                        svc.CookieContainer.SetCookies(baseUrl, cookieCollection);                        
+                        svc.CookieContainer.SetCookies(baseUrl, authCookie);                        
                         // Index -1 requests the first profile. Each result carries NextValue, and
                         // "-1" marks the end of the enumeration.
                         GetUserProfileByIndexResult result = svc.GetUserProfileByIndex(-1);
@@ -759,11 +759,11 @@ namespace MiraRio
         /// </summary>
         private Connect InitializeConnect(string url, Utility utility, string userName, string password, string domain)
         {
-            string altUrl = Utility.ConvertToHttps(url);
+            string httpsUrl = Utility.ConvertToHttps(url);
 
             Connect connect = new Connect(utility, userName, password, domain, useProxy, proxyUrl, proxyUserName, proxyPassword);
-            connect.siteUrl = altUrl;
-            connect.ConnectToSharePointForBrowse(altUrl);
+            connect.siteUrl = httpsUrl;
+            connect.ConnectToSharePointForBrowse(httpsUrl);
 
             return connect;
         }

@@ -115,14 +115,14 @@ namespace MiraRio
                 {
                     SearchConfigurationPortability searchConfiguration = new SearchConfigurationPortability(ctx);
                     SearchObjectOwner owner = new SearchObjectOwner(ctx, SearchObjectLevel.SPSite);
-                    ClientResult<string> ss = searchConfiguration.ExportSearchConfiguration(owner);
+                    ClientResult<string> exportResult = searchConfiguration.ExportSearchConfiguration(owner);
                     ctx.ExecuteQuery();
 
                     // Blank or whitespace-only exports are returned as an empty string rather than
                     // as the raw value.
-                    if (ss != null && !string.IsNullOrWhiteSpace(ss.Value))
+                    if (exportResult != null && !string.IsNullOrWhiteSpace(exportResult.Value))
                     {
-                        searchConfig = ss.Value;
+                        searchConfig = exportResult.Value;
                     }
                 }
             }
@@ -267,7 +267,7 @@ namespace MiraRio
 
             // UrlEncode leaves '.' and '_' as they are, so GetEncodedString escapes them by hand
             // for the RPC request.
-            string hostPath = GetEncodedString("put document:15.0.0.4420");
+            string method = GetEncodedString("put document:15.0.0.4420");
             string servicePath = GetEncodedString("/teams/teamsite/prjsite-org1");
             string putOption = "overwrite";
             // Meta info entries are name;type|value pairs, so the author and modifier fields are
@@ -279,29 +279,29 @@ namespace MiraRio
             string document = string.Format("[document_name={0};meta_info={1}", "default.aspx", metaInfo);
             document = GetEncodedString(document);
             rpcCallString = "method={0}&service_name={1}&document={2}&put_option={3}&comment={4}&keep_checked_out=false\n";
-            rpcCallString = string.Format(rpcCallString, hostPath, servicePath, document, putOption, comment);
+            rpcCallString = string.Format(rpcCallString, method, servicePath, document, putOption, comment);
             // This runs after formatting, so underscores in the parameter names themselves are
             // sent as %5f as well.
             rpcCallString = rpcCallString.Replace("_", "%5f");
-            HttpWebRequest requestx = (WebRequest.Create(uploadUrl) as HttpWebRequest);
-            requestx.Method = "POST";
+            HttpWebRequest request = (WebRequest.Create(uploadUrl) as HttpWebRequest);
+            request.Method = "POST";
             // The RPC endpoint reads the body as a URL-encoded header line followed by raw file
             // bytes, so the form content type is not used.
-            requestx.Headers["Content"] = "application/x-vermeer-urlencoded";
-            requestx.Headers["X-Vermeer-Content-Type"] = "application/x-vermeer-urlencoded";
-            requestx.UserAgent = "FrontPage";
-            requestx.UseDefaultCredentials = false;
+            request.Headers["Content"] = "application/x-vermeer-urlencoded";
+            request.Headers["X-Vermeer-Content-Type"] = "application/x-vermeer-urlencoded";
+            request.UserAgent = "FrontPage";
+            request.UseDefaultCredentials = false;
             Uri baseUri = new Uri(ctx.Web.Url);
             SharePointOnlineCredentials customCredential = (SharePointOnlineCredentials)ctx.Credentials;
             string cookieString = customCredential.GetAuthenticationCookie(baseUri);
-            requestx.CookieContainer = new System.Net.CookieContainer();
-            requestx.CookieContainer.Add(new Cookie("FedAuth", cookieString.TrimStart("SPOIDCRL=".ToCharArray()),
+            request.CookieContainer = new System.Net.CookieContainer();
+            request.CookieContainer.Add(new Cookie("FedAuth", cookieString.TrimStart("SPOIDCRL=".ToCharArray()),
                 String.Empty, baseUri.Authority));
 
             // The upload continues asynchronously in gotRequestStream and gotResponse.
             // rpcCallString and newFileData must be set before this call, and this method returns
             // before the upload finishes.
-            requestx.BeginGetRequestStream(new AsyncCallback(gotRequestStream), requestx);
+            request.BeginGetRequestStream(new AsyncCallback(gotRequestStream), request);
         }
 
         /// <summary>
@@ -343,13 +343,13 @@ namespace MiraRio
                 HttpWebRequest webRequest = (HttpWebRequest)asynchronousResult.AsyncState;
                 HttpWebResponse webResponse = (HttpWebResponse)webRequest.EndGetResponse(asynchronousResult);
 
-                Stream reader = webResponse.GetResponseStream();
+                Stream responseStream = webResponse.GetResponseStream();
 
-                StreamReader reader_stream = new System.IO.StreamReader(webResponse.GetResponseStream());
-                string responseData = reader_stream.ReadToEnd();
+                StreamReader streamReader = new System.IO.StreamReader(webResponse.GetResponseStream());
+                string responseData = streamReader.ReadToEnd();
                 Encoding.UTF8.GetBytes(responseData);
-                reader.Close();
-                reader_stream.Close();
+                responseStream.Close();
+                streamReader.Close();
                 webResponse.Close();
 
                 // The RPC service answers with an HTML body. Success is detected only by this

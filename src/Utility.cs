@@ -436,27 +436,27 @@ namespace MiraRio
         internal static string UpdateGuidList(string newID, string oldId, ref byte[] guidListFileBytes)
         {
             // Blank lines are removed, so rewriting the bytes also normalises the line endings.
-            List<string> newIds = Encoding.UTF8.GetString(guidListFileBytes).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            List<string> guidMapLines = Encoding.UTF8.GetString(guidListFileBytes).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             // The match is a substring match, so an oldId contained in a longer entry or in a new
             // ID also matches that line.
-            int indexOf = newIds.FindIndex(p => p.Contains(oldId));
+            int lineIndex = guidMapLines.FindIndex(p => p.Contains(oldId));
             try
             {
-                if (indexOf > -1)
+                if (lineIndex > -1)
                 {
                     // Repeated calls for the same oldId keep appending, for example
                     // "old|new1|new2".
-                    newIds[indexOf] = newIds[indexOf] + "|" + newID;
+                    guidMapLines[lineIndex] = guidMapLines[lineIndex] + "|" + newID;
                 }
                 else
                 {
-                    newIds.Add(oldId + "|" + newID);
-                    indexOf = newIds.Count - 1;
+                    guidMapLines.Add(oldId + "|" + newID);
+                    lineIndex = guidMapLines.Count - 1;
                 }
-                guidListFileBytes = Encoding.UTF8.GetBytes(string.Join("\r\n", newIds));
+                guidListFileBytes = Encoding.UTF8.GetBytes(string.Join("\r\n", guidMapLines));
             }
             catch (Exception) { throw; }
-            return newIds[indexOf];
+            return guidMapLines[lineIndex];
         }
 
         /// <summary>
@@ -1121,20 +1121,20 @@ namespace MiraRio
         /// </summary>
         internal static bool CheckFileVersion(int baseTemplate)
         {
-            bool bValidateListTemplate;
+            bool checkVersion;
             try
             {
                 if (!(ValidateListTemplate(baseTemplate) || baseTemplate == (int)ListTemplate.SiteTemplateGallery))
                 {
-                    bValidateListTemplate = true;
+                    checkVersion = true;
                 }
                 else
                 {
-                    bValidateListTemplate = false;
+                    checkVersion = false;
                 }
             }
             catch (Exception) { throw; }
-            return bValidateListTemplate;
+            return checkVersion;
         }
 
         internal static CultureInfo GetSiteCulture(uint localeId)
