@@ -177,29 +177,29 @@ namespace MiraRio
 
                     // The body is the RPC header line ending in "\n", followed directly by the raw
                     // file bytes. The header must be written first.
-                    using (Stream sw = webRequest.GetRequestStream())
+                    using (Stream requestStream = webRequest.GetRequestStream())
                     {
                         //At first write the rpcCallString to Stream 
                         byte[] postData = Encoding.UTF8.GetBytes(rpcCallString);
-                        sw.Write(postData, 0, postData.Length);
+                        requestStream.Write(postData, 0, postData.Length);
 
                         //File is written to the stream
 
                         int chunkSize = 2 * 1024 * 1024;
                         int contentSize = fileEntityBytes.Length;
                         //If the content is more then chunk then divide the content
-                        int ModValue;
+                        int remainderSize;
                         // The content is written in 2 MB chunks, followed by any remainder. For
-                        // example, 5 MB gives two full chunks (DivideValue = 2) and then a 1 MB
+                        // example, 5 MB gives two full chunks (fullChunkCount = 2) and then a 1 MB
                         // tail at offset 4 MB. An empty file writes only the header.
-                        int DivideValue = Math.DivRem(fileEntityBytes.Length, chunkSize , out ModValue);
-                        for (int i = 0; i < DivideValue; ++i)
+                        int fullChunkCount = Math.DivRem(fileEntityBytes.Length, chunkSize , out remainderSize);
+                        for (int i = 0; i < fullChunkCount; ++i)
                         {
-                            sw.Write(fileEntityBytes, chunkSize * i, chunkSize);
+                            requestStream.Write(fileEntityBytes, chunkSize * i, chunkSize);
                         }
-                        if (ModValue > 0)
+                        if (remainderSize > 0)
                         {
-                            sw.Write(fileEntityBytes, chunkSize * DivideValue, ModValue);
+                            requestStream.Write(fileEntityBytes, chunkSize * fullChunkCount, remainderSize);
                         }
                         
                         postData = null;
@@ -246,7 +246,7 @@ namespace MiraRio
                 HttpWebResponse webResponse = (HttpWebResponse)webRequest.EndGetResponse(asynchronousResult);
 
                 // Display the content.
-                using (Stream obj = webResponse.GetResponseStream())
+                using (Stream responseStream = webResponse.GetResponseStream())
                 {
                     // This reader takes a second GetResponseStream call on the same response. Both
                     // are closed together before the response is closed.
@@ -254,7 +254,7 @@ namespace MiraRio
                     {
                         responseString = sr.ReadToEnd();
                         byte[] response = Encoding.UTF8.GetBytes(responseString);
-                        obj.Close();
+                        responseStream.Close();
                         sr.Close();
                     }
                     webResponse.Close();
@@ -621,7 +621,7 @@ namespace MiraRio
                 // Each tuple holds the web id, its context, and a flag. The flag is true only for
                 // the root web context added below. This list caches every web already loaded, so
                 // each parent is connected at most once.
-                List<Tuple<string, ClientContext, bool>> matchFound = new List<Tuple<string, ClientContext, bool>>();
+                List<Tuple<string, ClientContext, bool>> addedClientContexts = new List<Tuple<string, ClientContext, bool>>();
 
                 if (ctx != null)
                 {
@@ -640,7 +640,7 @@ namespace MiraRio
                         utility.ResetRetryVariables();
 
                         var webTuple = new Tuple<string, ClientContext, bool>(web.Id.ToString(), ctx, false);
-                        matchFound.Add(webTuple);
+                        addedClientContexts.Add(webTuple);
 
                         foreach (FieldEntity fEntity in lstFieldEntity) // Loop through field entity
                         {
@@ -648,7 +648,7 @@ namespace MiraRio
                             if (!stopRestore)
                             {
                                 //Check sitecolumn present on the web
-                                if ((from fieldName in fieldCollection where fieldName.InternalName == fEntity.FieldName select fieldName).FirstOrDefault() == null)
+                                if ((from field in fieldCollection where field.InternalName == fEntity.FieldName select field).FirstOrDefault() == null)
                                 {
                                     string webId = string.Empty;
                                     // The value is read from the SourceID attribute of the field
@@ -663,12 +663,12 @@ namespace MiraRio
                                     // true flag.
                                     if (webId.IndexOf("http") > -1)
                                     {
-                                        Tuple<string, ClientContext, bool> t1 = matchFound.Find(t => t.Item3);
+                                        Tuple<string, ClientContext, bool> rootWebTuple = addedClientContexts.Find(t => t.Item3);
 
-                                        if (t1 != null)
+                                        if (rootWebTuple != null)
                                         {
                                             run.WaitOne(); 
-                                            UploadSiteColumn(t1, fEntity.SchemaXML);
+                                            UploadSiteColumn(rootWebTuple, fEntity.SchemaXML);
                                             i++;
                                         }
                                         else
@@ -695,10 +695,10 @@ namespace MiraRio
                                                 }
                                                 utility.ResetRetryVariables();
 
-                                                var _t = new Tuple<string, ClientContext, bool>(forWeb.Id.ToString(), _ctx, true);
-                                                matchFound.Add(_t);
+                                                var newWeb = new Tuple<string, ClientContext, bool>(forWeb.Id.ToString(), _ctx, true);
+                                                addedClientContexts.Add(newWeb);
 
-                                                UploadSiteColumn(_t, fEntity.SchemaXML);
+                                                UploadSiteColumn(newWeb, fEntity.SchemaXML);
                                                 i++;
                                             }
                                         }
@@ -713,16 +713,16 @@ namespace MiraRio
                                         Guid guid = new Guid(webId);
                                         if (web.Id == guid)
                                         {
-                                            UploadSiteColumn(matchFound.Find(t => t.Item1 == web.Id.ToString()), fEntity.SchemaXML);
+                                            UploadSiteColumn(addedClientContexts.Find(t => t.Item1 == web.Id.ToString()), fEntity.SchemaXML);
                                             i++;
                                         }
                                         else
                                         {
                                             bool fieldFound = false;
                                             MetadataConnectionInfoEntity _metadataConnectionInfoEntity = metadataConnectionInfoEntity;
-                                            var t1 = matchFound.Find(t => t.Item1 == guid.ToString());
+                                            var potentialFieldOrigin = addedClientContexts.Find(t => t.Item1 == guid.ToString());
 
-                                            if (t1 == null)
+                                            if (potentialFieldOrigin == null)
                                             {
                                                 // Walks up the parent webs one at a time, caching
                                                 // each one, until the web whose id matches SourceID
@@ -732,20 +732,20 @@ namespace MiraRio
                                                 while (true)
                                                 {
                                                     run.WaitOne(); 
-                                                    t1 = GetClientContextWebParent(ref _metadataConnectionInfoEntity);
-                                                    if (t1 != null)
+                                                    potentialFieldOrigin = GetClientContextWebParent(ref _metadataConnectionInfoEntity);
+                                                    if (potentialFieldOrigin != null)
                                                     {
-                                                        //Add the new tuple item in matchFound
-                                                        matchFound.Add(t1);
+                                                        //Add the new tuple item in addedClientContexts
+                                                        addedClientContexts.Add(potentialFieldOrigin);
 
-                                                        if (t1.Item1 == guid.ToString())
+                                                        if (potentialFieldOrigin.Item1 == guid.ToString())
                                                         {
                                                             fieldFound = true;
                                                             break;
                                                         }
                                                         else
                                                         {
-                                                            if (t1.Item3)
+                                                            if (potentialFieldOrigin.Item3)
                                                                 break;
                                                             else
                                                                 continue;
@@ -757,14 +757,14 @@ namespace MiraRio
                                             }
                                             else
                                             {
-                                                // The SourceID web is already in matchFound.
+                                                // The SourceID web is already in addedClientContexts.
                                                 fieldFound = true;
                                             }
 
                                             if (fieldFound)
                                             {
                                                 run.WaitOne(); 
-                                                UploadSiteColumn(t1, fEntity.SchemaXML);
+                                                UploadSiteColumn(potentialFieldOrigin, fEntity.SchemaXML);
                                                 i++;
                                             }
                                         }

@@ -30,7 +30,7 @@ namespace MiraRio
             run.WaitOne();
             try
             {
-                string testWelcomePage = welcomePage.Substring(0, welcomePage.IndexOf('.')), newName = string.Empty;
+                string welcomePageName = welcomePage.Substring(0, welcomePage.IndexOf('.')), newName = string.Empty;
                 string strFileRef = ltItemEntity.FieldValuesAsTexts["FileRef"];
                 if (randVal == int.MinValue)
                 {
@@ -41,9 +41,9 @@ namespace MiraRio
                     // Keeps only the file name without folder or extension. For example,
                     // "SitePages/Home.aspx" becomes "Home", so with randVal 123 the new name is
                     // "SitePages/Home123.aspx".
-                    testWelcomePage = testWelcomePage.Substring(testWelcomePage.LastIndexOf('/') + 1, testWelcomePage.Length - (testWelcomePage.LastIndexOf('/') + 1));
-                    newName = welcomePage.Replace(testWelcomePage, testWelcomePage + randVal);
-                    strFileRef = strFileRef.Replace(testWelcomePage, testWelcomePage + randVal);
+                    welcomePageName = welcomePageName.Substring(welcomePageName.LastIndexOf('/') + 1, welcomePageName.Length - (welcomePageName.LastIndexOf('/') + 1));
+                    newName = welcomePage.Replace(welcomePageName, welcomePageName + randVal);
+                    strFileRef = strFileRef.Replace(welcomePageName, welcomePageName + randVal);
                 }
                 else if (lstItem != null)
                 {
@@ -68,11 +68,11 @@ namespace MiraRio
                         FileCreationInformation newFile = new FileCreationInformation();
                         newFile.ContentStream = fileContent;
                         newFile.Overwrite = true;
-                        string urlWithNoBreakInURL = GetRootUrl(ctx.Url);
+                        string rootUrl = GetRootUrl(ctx.Url);
                         // Drops the last character of the root URL so that appending FileRef,
                         // which starts with "/", does not double the separator.
-                        urlWithNoBreakInURL = urlWithNoBreakInURL.Remove(urlWithNoBreakInURL.Length - 1, 1);
-                        newFile.Url = urlWithNoBreakInURL + strFileRef;
+                        rootUrl = rootUrl.Remove(rootUrl.Length - 1, 1);
+                        newFile.Url = rootUrl + strFileRef;
                         if (lstFolders == null)
                             lstFolders = new Dictionary<string, Folder>();
 

@@ -170,7 +170,7 @@ namespace MiraRio
                             uniqueId = CheckForSpoGuid(listItemEntity.FieldValuesAsTexts["FileRef"]);
                         }
 
-                        MemoryStream sr = null;
+                        MemoryStream attachmentStream = null;
 
                         // Everything inside this loop is rebuilt on each retry: the creation info,
                         // the field values and the attachments. A failed ExecuteQuery therefore
@@ -214,10 +214,10 @@ namespace MiraRio
                                                     && p.FileName.EndsWith("\\" + attachment.FileName + Constants.attachExt));
 
                                         // Only the last stream created is disposed after the loop,
-                                        // because sr is overwritten on each attachment.
-                                        sr = new MemoryStream(fileEntity.Data);
+                                        // because attachmentStream is overwritten on each attachment.
+                                        attachmentStream = new MemoryStream(fileEntity.Data);
                                         AttachmentCreationInformation attchInfo = new AttachmentCreationInformation();
-                                        attchInfo.ContentStream = sr;
+                                        attchInfo.ContentStream = attachmentStream;
 
                                         attchInfo.FileName = attachment.FileName;
                                         oListItem.AttachmentFiles.Add(attchInfo);
@@ -242,9 +242,9 @@ namespace MiraRio
 
                         utility.ResetRetryVariables();
 
-                        if (sr != null)
+                        if (attachmentStream != null)
                         {
-                            sr.Dispose();
+                            attachmentStream.Dispose();
                         }
 
                         // Each write of MetaInfo, the unique role assignments and the Modified
@@ -329,9 +329,9 @@ namespace MiraRio
 
             if (!string.IsNullOrWhiteSpace(metaIdStr))
             {
-                string[] splits = metaIdStr.Split(new char[] { ',' });
+                string[] existingIds = metaIdStr.Split(new char[] { ',' });
 
-                if (splits.FirstOrDefault(p => p == backupId) == null)
+                if (existingIds.FirstOrDefault(p => p == backupId) == null)
                 {
                     if (!metaIdStr.EndsWith(","))
                         metaIdStr = metaIdStr + ',' + backupId;
@@ -344,9 +344,9 @@ namespace MiraRio
                 metaIdStr = string.Concat(new[] { backupId });
             }
 
-            var splits2 = metaIdStr.Split(new char[] { ',' });
+            var mergedIds = metaIdStr.Split(new char[] { ',' });
 
-            if (splits2.FirstOrDefault(p => p == currentId) == null)
+            if (mergedIds.FirstOrDefault(p => p == currentId) == null)
             {
                 if (!metaIdStr.EndsWith(","))
                     metaIdStr = metaIdStr + ',' + currentId;
@@ -416,9 +416,9 @@ namespace MiraRio
                                     // when it was first stored.
                                     if (setFieldValues.Keys.Count > 0)
                                     {
-                                        foreach (string val in setFieldValues.Keys)
+                                        foreach (string setFieldName in setFieldValues.Keys)
                                         {
-                                            oListItem[val] = setFieldValues[val];
+                                            oListItem[setFieldName] = setFieldValues[setFieldName];
                                         }
                                     }
                                 }
@@ -443,13 +443,13 @@ namespace MiraRio
                             {
                                 #region User Field
 
-                                oListItem[field] = UpdateUserValue(fieldValuesAsTexts[field]);
+                                oListItem[field] = GetUserValues(fieldValuesAsTexts[field]);
 
                                 if (setFieldValues.Keys.Count > 0)
                                 {
-                                    foreach (string val in setFieldValues.Keys)
+                                    foreach (string setFieldName in setFieldValues.Keys)
                                     {
-                                        oListItem[val] = setFieldValues[val];
+                                        oListItem[setFieldName] = setFieldValues[setFieldName];
                                     }
                                 }
 

@@ -375,7 +375,7 @@ namespace MiraRio
         /// <summary>
         /// Recurses through child nodes; Update is called on a parent only when it has children.
         /// </summary>
-        private void RestoreNodes(ref NavigationNode newNode, NavigationNodeEntity[] navigationNodeEntities)
+        private void RestoreNodes(ref NavigationNode parentNode, NavigationNodeEntity[] navigationNodeEntities)
         {
             foreach (NavigationNodeEntity navigationNodeEntity in navigationNodeEntities)
             {
@@ -387,11 +387,11 @@ namespace MiraRio
                     newNavNode.Url = SwapOldGuid(navigationNodeEntity.Url);
                     newNavNode.AsLastNode = true;
 
-                    NavigationNode newNode1 = newNode.Children.Add(newNavNode);
+                    NavigationNode childNode = parentNode.Children.Add(newNavNode);
                     if (navigationNodeEntity.NavigationNodeEntities.Length > 0)
                     {
-                        RestoreNodes(ref newNode1, navigationNodeEntity.NavigationNodeEntities);
-                        newNode1.Update();
+                        RestoreNodes(ref childNode, navigationNodeEntity.NavigationNodeEntities);
+                        childNode.Update();
                     }
                 }
                 catch (Exception ex)
@@ -648,7 +648,7 @@ namespace MiraRio
             utility.ResetRetryVariables();
         }
 
-        private Field AddLookupFields(string schemaXML, string fieldInternalName, string[] guidCollection, ref List documentLibrary)
+        private Field AddLookupFields(string schemaXML, string fieldInternalName, string[] guidCollection, ref List list)
         {
             Field fld = null;
             try
@@ -665,7 +665,7 @@ namespace MiraRio
                 // it, and the old id is replaced; the display title is restored afterwards.
                 string updatedSchemaXml = schemaXML.Replace("DisplayName=\"" + lookupFieldName + "\"", "DisplayName=\"" + fieldInternalName + "\"").Replace(fieldId, guidOfLookup);
 
-                fld = documentLibrary.Fields.AddFieldAsXml(updatedSchemaXml, false, AddFieldOptions.DefaultValue);
+                fld = list.Fields.AddFieldAsXml(updatedSchemaXml, false, AddFieldOptions.DefaultValue);
 
                 // The title is only set on the client object; it is saved only if a later Update
                 // and ExecuteQuery follow.
@@ -717,13 +717,13 @@ namespace MiraRio
 
                 if (blnAllowed)
                 {
-                    string strSplit = string.Empty;
+                    string blockedUrlEnding = string.Empty;
                     foreach (int i in Enum.GetValues(typeof(BlockedListRestore)))
                     {
-                        strSplit = Utility.GetEnumDescription((BlockedListRestore)i);
+                        blockedUrlEnding = Utility.GetEnumDescription((BlockedListRestore)i);
 
                         // The match is case-sensitive and on the URL ending only.
-                        if (rootFolderUrl.EndsWith(strSplit))
+                        if (rootFolderUrl.EndsWith(blockedUrlEnding))
                         {
                             blnAllowed = false;
                             break;

@@ -242,7 +242,7 @@ namespace MiraRio
         /// <summary>
         /// returns the UserID corresponding to corresponding to the email ids in the collection
         /// </summary>
-        private FieldUserValue[] UpdateUserValue(string fieldValues)
+        private FieldUserValue[] GetUserValues(string fieldValues)
         {
             List<FieldUserValue> fieldUserValues = new List<FieldUserValue>();
 
@@ -282,14 +282,14 @@ namespace MiraRio
 
         private FieldLookupValue[] GetLookupValueCollection(string fieldValues, string strLookupListId, string strFieldName)
         {
-            string[] fieldCollection = fieldValues.Split(';');
+            string[] lookupValues = fieldValues.Split(';');
             // The array is sized to the number of ';'-separated parts. Any lookup failure throws,
             // so a partly filled array is never returned.
-            FieldLookupValue[] fieldLookupValueCollection = new FieldLookupValue[fieldCollection.Length];
+            FieldLookupValue[] fieldLookupValueCollection = new FieldLookupValue[lookupValues.Length];
             try
             {
                 int i = 0;
-                foreach (string parentValue in fieldCollection)
+                foreach (string parentValue in lookupValues)
                 {
                     int id = GetLookupItemId(strLookupListId, parentValue.Trim(), strFieldName);
                     FieldLookupValue fieldLookupValue = new FieldLookupValue();
@@ -507,7 +507,7 @@ namespace MiraRio
         }
         private List InitializeListItemRestore(string strListId, string strListTitle, int listBaseTemplate, string listRootFolder, string displayName)
         {
-            List listItemCol = null;
+            List targetList = null;
             utility.ClearMessage();
             if (RestoreAllowed(listBaseTemplate, strListTitle, listRootFolder))
             {
@@ -549,8 +549,8 @@ namespace MiraRio
                 {
                     // The list is found by id ignoring case or by trimmed title, so a list
                     // recreated with a new id is still found by its title.
-                    listItemCol = listCol.FirstOrDefault(p => p.Id.ToString().ToLower() == strListId.ToLower() || p.Title.Trim() == strListTitle.Trim());
-                    if (listItemCol == null)
+                    targetList = listCol.FirstOrDefault(p => p.Id.ToString().ToLower() == strListId.ToLower() || p.Title.Trim() == strListTitle.Trim());
+                    if (targetList == null)
                     {
                         // The restore stops when the list is missing. RestoreListItems tells this
                         // case apart by its ParamName and records the list-missing error.
@@ -559,13 +559,13 @@ namespace MiraRio
                     }
                     else
                     {
-                        spList = listItemCol;
+                        spList = targetList;
                     }
                 }
                 else
-                    listItemCol = spList;
+                    targetList = spList;
             }
-            return listItemCol;
+            return targetList;
         }
 
         private bool IsListCached(string strListId, string strListTitle)

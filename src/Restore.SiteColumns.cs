@@ -87,7 +87,7 @@ namespace MiraRio
             this.listTemplateCollection = listTemplates;
         }
 
-        private void RestoreSiteColumn(Web web, SeldaraSharePointOnlineEntities.Backup.IFieldEntity[] lstFieldEntity, bool IsRootSite, ref bool ctxChanged)
+        private void RestoreSiteColumn(Web web, SeldaraSharePointOnlineEntities.Backup.IFieldEntity[] lstFieldEntity, bool isRootSite, ref bool ctxChanged)
         {
             Utility.DebugLog("RestoreSiteColumn::", true);
             try
@@ -195,13 +195,13 @@ namespace MiraRio
                                             // start searching up the chain of webs to find the column
                                             Utility.DebugLog("RestoreSiteColumn:: Searching the current client context for the selected Site Column", false);
 
-                                            string tempstr = GetRootUrl(metadataConnectionInfoEntity.TargetUrl);
+                                            string rootUrl = GetRootUrl(metadataConnectionInfoEntity.TargetUrl);
 
                                             //might changes after figure out how to load a client context contains the Site Collection with its own Site Columns
                                             ClientContext tempCtx = null;
                                             // tempCtx stays null if no context could be made; that
                                             // case is logged and the column is not restored.
-                                            GetClientContext(tempstr, metadataConnectionInfoEntity.User, metadataConnectionInfoEntity.Pwd, metadataConnectionInfoEntity.Domain, ref tempCtx);
+                                            GetClientContext(rootUrl, metadataConnectionInfoEntity.User, metadataConnectionInfoEntity.Pwd, metadataConnectionInfoEntity.Domain, ref tempCtx);
 
                                             if (tempCtx != null)
                                             {
@@ -276,7 +276,7 @@ namespace MiraRio
                                             // Climb the parent webs only when no cached web has
                                             // this id and the restore is not at the root site,
                                             // since a root site has no parent to climb to.
-                                            if (potentialFieldOrigin == null && !IsRootSite)
+                                            if (potentialFieldOrigin == null && !isRootSite)
                                             {
                                                 // get the parent webs until we have recursed to the very top
                                                 while (true)
@@ -407,7 +407,7 @@ namespace MiraRio
         /// entities, overwriting their stored values. A backup template with no match keeps its
         /// values.
         /// </summary>
-        private void RestoreListTemplates(Web web, SeldaraSharePointOnlineEntities.Backup.IListTemplateEntity[] iListTemplateEntity)
+        private void RestoreListTemplates(Web web, SeldaraSharePointOnlineEntities.Backup.IListTemplateEntity[] listTemplateEntities)
         {
             run.WaitOne();
             ListTemplateCollection currentListTemplates = null;
@@ -421,9 +421,9 @@ namespace MiraRio
             utility.ResetRetryVariables();
 
             // An empty array does nothing beyond the template load above.
-            if (iListTemplateEntity.Count() > 0)
+            if (listTemplateEntities.Count() > 0)
             {
-                foreach (SeldaraSharePointOnlineEntities.Backup.IListTemplateEntity listTemplateEntity in iListTemplateEntity)
+                foreach (SeldaraSharePointOnlineEntities.Backup.IListTemplateEntity listTemplateEntity in listTemplateEntities)
                 {
                     // A stop skips the remaining entries one by one instead of leaving the loop;
                     // null entries are ignored.

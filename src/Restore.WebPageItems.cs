@@ -166,8 +166,8 @@ namespace MiraRio
                                 connect.ExecuteQuery(ctx);
                                 utility.ResetRetryVariables();
                                 Utility.DebugLog("RestoreWebPageItem:: Beginning the Upload of the Large Document: " + listItemEntity.DisplayName, true);
-                                ClientResult<long> fileSize = null;
-                                long fileSize2 = 0;
+                                ClientResult<long> startUploadResult = null;
+                                long fileOffset = 0;
                                 run.WaitOne();
                                 using (MemoryStream mStream = new MemoryStream())
                                 {
@@ -183,19 +183,19 @@ namespace MiraRio
                                         {
                                             newMemStream.Position = 0;
                                             SP.File blank = list.RootFolder.Files.Add(fi);
-                                            fileSize = blank.StartUpload(uploadId, newMemStream);
+                                            startUploadResult = blank.StartUpload(uploadId, newMemStream);
                                             connect.ExecuteQuery(ctx);
                                         }
-                                        // fileSize.Value can only be read after ExecuteQuery has
+                                        // startUploadResult.Value can only be read after ExecuteQuery has
                                         // run. It is the byte offset the next chunk must continue
                                         // from.
-                                        fileSize2 = fileSize.Value;
+                                        fileOffset = startUploadResult.Value;
                                     }
                                     utility.ResetRetryVariables();
                                 }
                                 // Returns straight after the first chunk, so metadata, permissions
                                 // and check-in are applied only in the later finish call.
-                                return fileSize2;
+                                return fileOffset;
                             }
                             if (isFinishUpload)
                             {
@@ -484,7 +484,7 @@ namespace MiraRio
                         run.WaitOne();
                         // Builds the MetaInfo stub that links the backed-up ID with the new item
                         // ID. newListItem must be loaded by now, or reading ID fails.
-                        string onetstub = ConstructIdTime(listItemEntity.Id.ToString(), newListItem["ID"].ToString(), listItemEntity.FieldValuesAsTexts["MetaInfo"]);
+                        string listItemMetaInfo = ConstructIdTime(listItemEntity.Id.ToString(), newListItem["ID"].ToString(), listItemEntity.FieldValuesAsTexts["MetaInfo"]);
 
                         // Inheritance is broken without copying the parent's roles (false) and
                         // with child scopes cleared (true), so only the backed-up assignments are
@@ -511,7 +511,7 @@ namespace MiraRio
                                     oFile.CheckOut();
                             }
                             newListItem = UpdateListItemFields(list, newListItem, listItemEntity.FieldValuesAsTexts, listItemEntity.FieldValuesAsHtml, fieldEntities, guidCollection, list.Id.ToString());
-                            UpdateMetaInfo(newListItem, onetstub);
+                            UpdateMetaInfo(newListItem, listItemMetaInfo);
 
                             if (string.IsNullOrWhiteSpace(uniqueId))
                             {
@@ -682,12 +682,12 @@ namespace MiraRio
                 }
                 
             }
-            catch (Exception errMessage)
+            catch (Exception ex)
             {
                 // Wraps any error that escapes the per-item handling with the list title, then
                 // rethrows to the caller.
                 RecordError("Failed to restore one or more document library items of the List: " + list.Title,
-                    errMessage.Message, errMessage.StackTrace, "Err_Restore_ListItem_Web_Gen", list.Title);
+                    ex.Message, ex.StackTrace, "Err_Restore_ListItem_Web_Gen", list.Title);
                 throw;
             }
             return 0;

@@ -21,14 +21,14 @@ namespace MiraRio
         /// Method to validate the exception returned when trying to sync the document librabries
         /// </summary>
         /// <param name="listRootFolderName">Storees the value of list root folder name</param>
-        /// <param name="errMsg">Stores the exception message</param>
+        /// <param name="ex">The exception to check</param>
         /// <returns></returns>
-        bool ValidateDocLibrErr(string listRootFolderName, Exception errMsg)
+        bool ValidateDocLibrErr(string listRootFolderName, Exception ex)
         {
             // Returns true when the error should be reported: any error other than a version
             // conflict, and a "File Not Found" error unless it comes from the root folder named
             // "theme". Version conflicts are never reported.
-            if ((errMsg.Message.Contains("Version conflict.") == false) && ((errMsg.Message.Contains("File Not Found") == false) ||
+            if ((ex.Message.Contains("Version conflict.") == false) && ((ex.Message.Contains("File Not Found") == false) ||
                 (listRootFolderName != "theme")))
             {
                 return true;
@@ -43,7 +43,7 @@ namespace MiraRio
         /// <returns>Return a GUID if found null otherwise</returns>
         string CheckForSpoGuid(string fileLocation)
         {
-            string str = string.Empty;
+            string uniqueId = string.Empty;
 
             // Returns the mapped id only when that id is itself a key in the dictionary; the
             // mapping entry is then removed, so a second call for the same location returns an
@@ -57,11 +57,11 @@ namespace MiraRio
                         if (dictNavigationIds.ContainsKey(idVal))
                         {
                             dictNavigationIds.Remove(fileLocation);
-                            str = idVal;
+                            uniqueId = idVal;
                         }
                     }
 
-            return str;
+            return uniqueId;
         }
         #endregion SYNC_METHOD
         #region RESTORE_EVENTS
@@ -101,13 +101,13 @@ namespace MiraRio
 
                         // The new definition's Id must be loaded before it can be embedded in the
                         // page markup below.
-                        WebPartDefinition tmpWebPartDefinition = webPartManager.AddWebPart(importedPart.WebPart, iWebPart.ZoneId, iWebPart.ZoneIndex);
+                        WebPartDefinition addedPart = webPartManager.AddWebPart(importedPart.WebPart, iWebPart.ZoneId, iWebPart.ZoneIndex);
                         // The retry flag must be reset after every loop, or the next retry loop
                         // would see it still set and skip its query; every loop below ends with
                         // ResetRetryVariables for this reason.
                         while (!utility.Success)
                         {
-                            ctx.Load(tmpWebPartDefinition, w => w.Id);
+                            ctx.Load(addedPart, w => w.Id);
                             connect.ExecuteQuery(ctx);
                         }
                         utility.ResetRetryVariables();
@@ -135,11 +135,11 @@ namespace MiraRio
                                 string oldWebPartText = GetOldWebPartText(iWebPart.ReferenceId, ref pageHtmlContent);
                                 if (!string.IsNullOrWhiteSpace(oldWebPartText))
                                 {
-                                    listItem["WikiField"] = listItem["WikiField"].ToString().Replace(oldWebPartText, GetEmbeddedWPString(tmpWebPartDefinition.Id));
+                                    listItem["WikiField"] = listItem["WikiField"].ToString().Replace(oldWebPartText, GetEmbeddedWPString(addedPart.Id));
                                 }
                                 else
                                 {
-                                    listItem["WikiField"] = listItem["WikiField"] + "<br/>" + GetEmbeddedWPString(tmpWebPartDefinition.Id) + "<br/>";
+                                    listItem["WikiField"] = listItem["WikiField"] + "<br/>" + GetEmbeddedWPString(addedPart.Id) + "<br/>";
                                 }
                             }
                             else if (listItem.FieldValuesAsHtml.FieldValues.ContainsKey("PublishingPageContent"))
@@ -154,11 +154,11 @@ namespace MiraRio
                                 string oldWebPartText = GetOldWebPartText(iWebPart.ReferenceId, ref pageHtmlContent);
                                 if (!string.IsNullOrWhiteSpace(oldWebPartText))
                                 {
-                                    listItem["PublishingPageContent"] = listItem["PublishingPageContent"].ToString().Replace(oldWebPartText, GetEmbeddedWPString(tmpWebPartDefinition.Id));
+                                    listItem["PublishingPageContent"] = listItem["PublishingPageContent"].ToString().Replace(oldWebPartText, GetEmbeddedWPString(addedPart.Id));
                                 }
                                 else
                                 {
-                                    listItem["PublishingPageContent"] = listItem["PublishingPageContent"] + "<br/>" + GetEmbeddedWPString(tmpWebPartDefinition.Id) + "<br/>";
+                                    listItem["PublishingPageContent"] = listItem["PublishingPageContent"] + "<br/>" + GetEmbeddedWPString(addedPart.Id) + "<br/>";
                                 }
                             }
                             listItem.Update();
@@ -267,9 +267,9 @@ namespace MiraRio
                     xmlDocument.LoadXml(webpartXml);
                     // ListId as a direct child means the older part schema; otherwise the values
                     // sit as property elements under "properties", found by their name attribute.
-                    XmlElement xEle = xmlDocument.DocumentElement["ListId"];
+                    XmlElement xEleListId = xmlDocument.DocumentElement["ListId"];
                     XmlElement xEleListName = null, xEleListView = null, xElewebId = null;
-                    if (xEle != null)
+                    if (xEleListId != null)
                     {
                         xEleListName = xmlDocument.DocumentElement["ListName"];
                         xEleListView = xmlDocument.DocumentElement["ListViewXml"];
@@ -279,7 +279,7 @@ namespace MiraRio
                     {
                         XmlElement xmlElement = xmlDocument.DocumentElement;
                         XmlNode xNode = SelectNode(ref xmlElement, "properties");
-                        xEle = GetPropertyNode(ref xNode, "name", "ListId") as XmlElement;
+                        xEleListId = GetPropertyNode(ref xNode, "name", "ListId") as XmlElement;
                         xEleListName = GetPropertyNode(ref xNode, "name", "ListName") as XmlElement;
                         xEleListView = GetPropertyNode(ref xNode, "name", "XmlDefinition") as XmlElement;
                         xElewebId = GetPropertyNode(ref xNode, "name", "WebId") as XmlElement;
@@ -289,8 +289,8 @@ namespace MiraRio
                     // restored list.
                     string strViewUrl = Utility.SearchStringValue(xEleListView.InnerText, "Url=\"", "\"");
                     string viewID = string.Empty;
-                    string strListId = GetLatestListGuid(xEle.InnerText, titleUrl, strViewUrl, ref viewID);
-                    xEle.InnerText = strListId;
+                    string strListId = GetLatestListGuid(xEleListId.InnerText, titleUrl, strViewUrl, ref viewID);
+                    xEleListId.InnerText = strListId;
                     // ListName holds the same list id, upper-cased and in braces, and must agree
                     // with ListId.
                     xEleListName.InnerText = "{" + strListId.ToUpper() + "}";
@@ -299,9 +299,9 @@ namespace MiraRio
                     {
                         // The old view id inside the "View Name" attribute is replaced with the
                         // new one, also upper-cased in braces.
-                        var str = Utility.SearchStringValue(xEleListView.InnerText, "View Name=\"", "\"");
+                        var oldViewId = Utility.SearchStringValue(xEleListView.InnerText, "View Name=\"", "\"");
                         viewID = "{" + viewID.ToUpper() + "}";
-                        xEleListView.InnerText = xEleListView.InnerText.Replace(str, viewID);
+                        xEleListView.InnerText = xEleListView.InnerText.Replace(oldViewId, viewID);
                     }
                     if (xElewebId != null)
                     {
@@ -557,7 +557,7 @@ namespace MiraRio
         private string RemoveSpace(string pageContent)
         {
             int pos = 0;
-            bool isContinue = false;
+            bool isDone = false;
             try
             {
                 do
@@ -571,7 +571,7 @@ namespace MiraRio
                     pos = pageContent.IndexOf('>', pos);
                     if (pos == -1)
                     {
-                        isContinue = true;
+                        isDone = true;
                     }
                     else
                     {
@@ -586,7 +586,7 @@ namespace MiraRio
                             }
                         }
                     }
-                } while (isContinue != true);
+                } while (isDone != true);
             }
             catch (Exception ex)
             {

@@ -279,13 +279,13 @@ namespace MiraRio
             // restore the list  templates
             InitializeListTemplates( webEntity.ListTemplates );
 
-            bool IsInternalFieldsModified = false;
-            RestoreSiteColumn( webNew, webEntity.AvailableFields, ( webEntity.SiteUrl != String.Empty ), ref IsInternalFieldsModified );
+            bool ctxChanged = false;
+            RestoreSiteColumn( webNew, webEntity.AvailableFields, ( webEntity.SiteUrl != String.Empty ), ref ctxChanged );
 
-            // A new subsite, or site columns that were changed, leaves ctx on the parent or with
+            // A new subsite, or a ctx that RestoreSiteColumn replaced, leaves ctx on the parent or with
             // stale data, so ctx is rebuilt on the web's own url before content types and groups
             // are restored.
-            if ( newSubsite || IsInternalFieldsModified )
+            if ( newSubsite || ctxChanged )
             {
               url = Utility.GetCompleteUrl( metadataConnectionInfoEntity.TargetUrl, webEntity.ServerRelativeURL );
               GetClientContext( url, metadataConnectionInfoEntity.User, metadataConnectionInfoEntity.Pwd, metadataConnectionInfoEntity.Domain );
@@ -457,10 +457,10 @@ namespace MiraRio
       }
       catch ( Exception ex )
       {
-        string[] errorMessages = { "Err_New_Web_Sub_Crt", "Err_New_Web_Sub_Crt2" };
-        string[] whats = { title, serverRelativeURL };
+        string[] errorCodes = { "Err_New_Web_Sub_Crt", "Err_New_Web_Sub_Crt2" };
+        string[] errorParams = { title, serverRelativeURL };
 
-        RecordError( "CreateSubSite: Unable to add the Subsite: " + title + " at the url: " + serverRelativeURL, ex.Message, ex.StackTrace, errorMessages, whats );
+        RecordError( "CreateSubSite: Unable to add the Subsite: " + title + " at the url: " + serverRelativeURL, ex.Message, ex.StackTrace, errorCodes, errorParams );
 
         throw;
       }
@@ -669,12 +669,12 @@ namespace MiraRio
         {
           Utility.DebugLog( "CreateSite:: Unable to create the root Site. Avaialable Resource is insufficient. Available Resource:: " + resourceAvail + ". Required Resource:: " + userCodeMaximumLevel, true );
 
-          string[] whats = { resourceAvail.ToString(), userCodeMaximumLevel.ToString() };
+          string[] errorParams = { resourceAvail.ToString(), userCodeMaximumLevel.ToString() };
 
           // The resource key goes in as ParamName and the two numbers as ActualValue, so the outer
           // catch can tell this case apart from other failures and pass both values to
           // RecordError.
-          throw new ArgumentOutOfRangeException( "Err_Restore_Web_Resource", whats, "Unable to create the root Site. Avaialable Resource is insufficient. Available Resource:: " + resourceAvail + ". Required Resource:: " + userCodeMaximumLevel );
+          throw new ArgumentOutOfRangeException( "Err_Restore_Web_Resource", errorParams, "Unable to create the root Site. Avaialable Resource is insufficient. Available Resource:: " + resourceAvail + ". Required Resource:: " + userCodeMaximumLevel );
         }
       }
       catch ( Exception ex )
@@ -682,24 +682,24 @@ namespace MiraRio
         // Only an ArgumentOutOfRangeException with a ParamName gets the resource messages;
         // anything else, including the retry limits below, is recorded as a generic creation
         // failure and then rethrown.
-        ArgumentOutOfRangeException ex1 = ex as ArgumentOutOfRangeException;
+        ArgumentOutOfRangeException rangeEx = ex as ArgumentOutOfRangeException;
 
-        if ( ex1 != null && !String.IsNullOrEmpty( ex1.ParamName ) )
+        if ( rangeEx != null && !String.IsNullOrEmpty( rangeEx.ParamName ) )
         {
-          if ( ex1.ParamName == "Err_Restore_Web_StorageResource" )
+          if ( rangeEx.ParamName == "Err_Restore_Web_StorageResource" )
           {
-            string[] whats = { "Err_Restore_Web_StorageResource", "Err_Restore_Web_StorageResource2" };
-            string[] errorMessages = ex1.ActualValue as string[];
+            string[] errorCodes = { "Err_Restore_Web_StorageResource", "Err_Restore_Web_StorageResource2" };
+            string[] errorParams = rangeEx.ActualValue as string[];
 
-            RecordError( "CreateSite: " + ex.Message, ex.Message, ex.StackTrace, whats, errorMessages );
+            RecordError( "CreateSite: " + ex.Message, ex.Message, ex.StackTrace, errorCodes, errorParams );
 
           }
-          else if ( ex1.ParamName == "Err_Restore_Web_Resource" )
+          else if ( rangeEx.ParamName == "Err_Restore_Web_Resource" )
           {
-            string[] whats = { "Err_Restore_Web_Resource", "Err_Restore_Web_Resource2" };
-            string[] errorMessages = ex1.ActualValue as string[];
+            string[] errorCodes = { "Err_Restore_Web_Resource", "Err_Restore_Web_Resource2" };
+            string[] errorParams = rangeEx.ActualValue as string[];
 
-            RecordError( "CreateSite: " + ex.Message, ex.Message, ex.StackTrace, whats, errorMessages );
+            RecordError( "CreateSite: " + ex.Message, ex.Message, ex.StackTrace, errorCodes, errorParams );
           }
           else
           {
