@@ -78,7 +78,7 @@ namespace BackupHost
             foreach (LiveSiteEntity site in sites)
             {
                 Console.WriteLine("site " + site.SiteURL + " (" + site.SiteName + ")");
-                if (site.LiveWebEntity != null && site.CompatibilityLevel != null)
+                if (site.LiveWebEntity != null)
                 {
                     BrowseWeb(site.SiteURL, site.LiveWebEntity.ServerRelativeURL, "  ");
                 }
